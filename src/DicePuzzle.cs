@@ -92,7 +92,7 @@ internal class DicePuzzle : ShadowPuzzle
                 // Closer than 1.6 sizes (0.144) counts as too near; the second die is then set 1.8
                 // sizes (0.162) from the first along right.
                 if (d == 1 && (restPos[1] - restPos[0]).magnitude < Size * 1.6f)
-                    restPos[1] = restPos[0] + right * Size * 1.8f * (restPos[0].x > top.x ? -1f : 1f);
+                    restPos[1] = restPos[0] + right * Size * 1.8f * (Vector3.Dot(restPos[0] - top, right) > 0f ? -1f : 1f);
                 restRot[d] = Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) *
                              Quaternion.FromToRotation(Faces[Mathf.Clamp(d == 0 ? g : e, 1, 6)], Vector3.up);
                 spin[d] = Random.rotation;

@@ -143,7 +143,7 @@ namespace SelteRel
             Material galaxy, Material glow, Vector2 uvScale, float lift, float glowWidth, bool grow)
         {
             var host = new GameObject("Risse");
-            host.transform.SetParent(parent, false);
+            host.transform.SetParent(parent, true); // keeps world identity: the vertices are already world points
             var fm = host.AddComponent<FractureMesh>();
             fm.Init(s, paths, galaxy, glow, uvScale, lift, glowWidth, grow);
             return fm;

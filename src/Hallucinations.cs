@@ -248,7 +248,8 @@ internal class Hallucinations : MonoBehaviour
             parts.Add(part.transform);
             // These bounds are in root space and are only used for the size limit and the
             // recentring below.
-            Bounds partBounds = GeometryUtility.CalculateBounds(new Vector3[] { mesh.bounds.min, mesh.bounds.max }, local);
+            Vector3 lo = mesh.bounds.min, hi = mesh.bounds.max;
+            Bounds partBounds = GeometryUtility.CalculateBounds(new[] { lo, hi, new Vector3(hi.x, lo.y, lo.z), new Vector3(lo.x, hi.y, lo.z), new Vector3(lo.x, lo.y, hi.z), new Vector3(hi.x, hi.y, lo.z), new Vector3(hi.x, lo.y, hi.z), new Vector3(lo.x, hi.y, hi.z) }, local);
             if (!hasBounds)
             {
                 bounds = partBounds;

@@ -191,7 +191,8 @@ namespace SelteRel
                 mr.sharedMaterials = sm2; mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 list.Add((go.transform, mesh));
 
-                Bounds wb = GeometryUtility.CalculateBounds(new Vector3[] { mesh.bounds.min, mesh.bounds.max }, m);
+                Vector3 lo = mesh.bounds.min, hi = mesh.bounds.max;
+                Bounds wb = GeometryUtility.CalculateBounds(new[] { lo, hi, new Vector3(hi.x, lo.y, lo.z), new Vector3(lo.x, hi.y, lo.z), new Vector3(lo.x, lo.y, hi.z), new Vector3(hi.x, hi.y, lo.z), new Vector3(hi.x, lo.y, hi.z), new Vector3(lo.x, hi.y, hi.z) }, m);
                 if (!any) { bounds = wb; any = true; } else bounds.Encapsulate(wb);
             }
             // sehr grosse Koerper (kaputtgegangene Raeume, Rampeneffekte) sind keine Gestalt

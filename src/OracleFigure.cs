@@ -15,7 +15,7 @@ namespace SelteRel
         /// <summary>
         /// Idle, and any value not handled in HandPose, puts both hands in the resting pose.
         /// </summary>
-        public enum Gesture { Idle, Grab, Open, Point, Snap, Offer }
+        public enum Gesture { Idle, Grab, Open, Point, Snap, Offer, Chin, Outward }
 
         /// <summary>
         /// Inputs for one Tick: open is read only by Grab, snap only by Snap, and talk drives the
@@ -478,7 +478,15 @@ namespace SelteRel
                     targetRot = Quaternion.Euler(0f, 180f, 0f) * Quaternion.Euler(-90f, 0f, 0f) * Quaternion.Euler(0f, 0f, -side * 10f);
                     curl = new[] { 0.3f, 0.2f, 0.2f, 0.25f, 0.3f };
                     break;
+                case Gesture.Chin:
+                    // Nur die rechte Hand, unter dem Kinn; die linke ruht.
+                    posed = side > 0f;
+                    target = new Vector3(0.9f, 5.9f + sway * 0.2f, 3.3f);
+                    targetRot = Quaternion.Euler(-35f, -15f, 20f);
+                    curl = new[] { 0.45f, 0.55f, 0.7f, 0.8f, 0.85f };
+                    break;
                 case Gesture.Open:
+                case Gesture.Outward:
                     target = new Vector3(side * 6f, 5.4f + sway, 2.5f);
                     targetRot = Quaternion.Euler(-10f, -side * 15f, -side * 20f);
                     curl = new[] { 0.05f, 0.05f, 0.08f, 0.1f, 0.14f };

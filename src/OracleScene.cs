@@ -446,7 +446,7 @@ internal class OracleScene
         public bool Paid { get; private set; }
         public Vector3 Center => t != null ? t.position : Vector3.zero;
 
-        public static OfferCard Make(Transform root, OfferSide s, int art, bool paid, float side)
+        public static OfferCard Make(Transform root, OfferSide s, int art, bool paid, float side, OracleFigure fig)
         {
             var c = new OfferCard { side = side, Paid = paid };
             c.t = new GameObject(paid ? "Angebot_Preis" : "Angebot_Gratis").transform;
@@ -471,7 +471,7 @@ internal class OracleScene
             c.light.intensity = 1.5f;
             c.light.shadows = LightShadows.None;
             c.light.color = paid ? new Color(1f, 0.55f, 0.5f) : new Color(1f, 0.85f, 0.55f);
-            Vfx.Sparks(c.t.position, new Color(1f, 0.85f, 0.55f), 20, 2f);
+            Vfx.Sparks(fig.HandPos(side) + Vector3.up * 1.6f, new Color(1f, 0.85f, 0.55f), 20, 2f);
             return c;
         }
 
@@ -544,8 +544,8 @@ internal class OracleScene
             // If the side-1 hand lies right of the camera, the free card goes to the other side.
             // From the viewer the free card is then on the left, as the spoken offer line says.
             if (cam != null && Vector3.Dot(figure.HandPos(1f) - cam.transform.position, cam.transform.right) > 0f) side = -1f;
-            freeCard = OfferCard.Make(root, offer.free, 1, false, side);
-            if (offer.paid != null) paidCard = OfferCard.Make(root, offer.paid, 3, true, -side);
+            freeCard = OfferCard.Make(root, offer.free, 1, false, side, figure);
+            if (offer.paid != null) paidCard = OfferCard.Make(root, offer.paid, 3, true, -side, figure);
         }
 
         OfferCard? hover = null;

@@ -295,7 +295,7 @@ internal static class PuzzleKit
                   (f, d) => { var o = Vector3.Cross(Vector3.up, d) * .42f;
                               return FloorNear(v, f + o, out _) && FloorNear(v, f - o, out _) && Walkable(v, f + d * .8f, out _); },
                   out var floor, out var boxDir)) { Plugin.Log.LogWarning($"[SelteRel][SCHATTEN] #{v.Data.id} kein freier " +
-            "Boden für den Tisch, Rückfall"); boxDir = prefer; floor = new Vector3(v.DreamCenter.x, 0, v.DreamCenter.z) +
+            "Boden für den Tisch, Rückfall"); boxDir = prefer; floor = new Vector3(v.DreamCenter.x, Ground(v), v.DreamCenter.z) +
             boxDir * (v.HorizRadius + Mathf.Clamp(free - v.HorizRadius - .9f, .45f, .9f)); floor.y = FloorAt(v, floor); }
         dir = boxDir;
         // right runs along the table's 0.9 m side.

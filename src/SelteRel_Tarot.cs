@@ -295,8 +295,8 @@ internal class TarotCard : MonoBehaviour
         if (state != null && state.LocalIsBoss && (state.Watching || state.Listening)) return;
         var oob = OutOfBodyController.Instance;
         if (oob == null || !oob.StartOracle(rank)) return;
-        consumed = true;
         TarotCards.Instance?.RequestUse(this);
+        consumed = true;
     }
 }
 

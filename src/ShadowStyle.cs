@@ -58,7 +58,7 @@ namespace SelteRel
                     : "[SelteRel][SCHATTEN] Rätsel: kein Standard-Shader, flache Farben");
             }
             // The flat fallback is cached under the same key, so later calls return it directly.
-            if (standard == null) return cache[key] = Outline.Solid(albedo);
+            if (standard == null) return cache[key] = Outline.Solid(albedo, 2);
 
             var m = new Material(standard) { name = "SelteRel_Lit", color = albedo };
             m.SetFloat("_Glossiness", smooth);

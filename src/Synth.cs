@@ -22,9 +22,9 @@ internal static class Synth
 
     static AudioClip Make(string name, float seconds, Func<int, float[], System.Random, float[]> fill, int seed)
     {
-        // The cache key is name plus seed. The same variant therefore always returns the same
+        // The cache key is name, '#' and seed. The same variant therefore always returns the same
         // clip, because the seed also drives the Random.
-        string key = name + seed;
+        string key = name + "#" + seed;
         // Unity overrides == so a destroyed clip compares equal to null; such an entry is rebuilt
         // rather than returned.
         if (clips.TryGetValue(key, out AudioClip cached) && cached != null) return cached;
@@ -390,18 +390,19 @@ internal static class Synth
     public static AudioClip RiftHum() => Make("Risssummen", 4f, (n, d, r) =>
     {
         var flap = new Band(900, 2.5f);
-        for (int i = 0; i < n; i++)
+        int fade = Rate / 10;
+        // This runs 0.1 s (2205 samples) past the end and blends that continuation into the first
+        // 0.1 s, so the sample after the wrap continues smoothly. All tones and modulators complete
+        // whole cycles in 4 s (220, 330 and 881 cycles, modulator periods of 2, 4/3 and 4 s), so
+        // only the noise is changed.
+        for (int i = 0; i < n + fade; i++)
         {
             float t = i / (float)Rate;
             float tone = Mathf.Sin(2 * Mathf.PI * 55f * t) * 0.6f + Mathf.Sin(2 * Mathf.PI * 82.5f * t + Mathf.Sin(Mathf.PI * t) * 2f) * 0.35f
                 + Mathf.Sin(2 * Mathf.PI * 220.25f * t) * 0.12f * (0.5f + 0.5f * Mathf.Sin(Mathf.PI * 1.5f * t));
-            d[i] = tone * (0.8f + 0.2f * Mathf.Sin(Mathf.PI * 0.5f * t)) + flap.Step(Noise(r)) * 0.5f;
+            float v = tone * (0.8f + 0.2f * Mathf.Sin(Mathf.PI * 0.5f * t)) + flap.Step(Noise(r)) * 0.5f;
+            if (i < n) d[i] = v; else { float k = (i - n) / (float)fade; d[i - n] = d[i - n] * k + v * (1f - k); }
         }
-        int fade = Rate / 10;
-        // This blends the first 0.1 s (2205 samples) with the last 0.1 s so the sample after the
-        // wrap continues smoothly. All tones and modulators complete whole cycles in 4 s: 220, 330
-        // and 881 cycles, with modulator periods of 2, 4/3 and 4 s.
-        for (int i = 0; i < fade; i++) { float k = i / (float)fade; d[i] = d[i] * k + d[n - fade + i] * (1f - k); }
         return d;
     }, 0);
 
