@@ -49,21 +49,20 @@ public static partial class GameHost
         preset.name = "Valuables - Generic";
         foreach (var (n, type, min, max, size, color) in new[] {
             ("Ring", ValuableVolume.Type.Tiny, 150f, 400f, new Vector3(0.1f, 0.1f, 0.1f), new Color(1f, 0.85f, 0.2f)),
-            ("Crystal Shard", ValuableVolume.Type.Small, 300f, 700f, new Vector3(0.2f, 0.3f, 0.2f), new Color(0.6f, 0.2f, 0.9f)),
+            ("Crystal", ValuableVolume.Type.Small, 300f, 700f, new Vector3(0.2f, 0.3f, 0.2f), new Color(0.6f, 0.2f, 0.9f)),
             ("Vase", ValuableVolume.Type.Medium, 800f, 1500f, new Vector3(0.3f, 0.5f, 0.3f), new Color(0.3f, 0.5f, 0.9f)),
             ("Clock", ValuableVolume.Type.Big, 2000f, 4000f, new Vector3(0.6f, 0.8f, 0.4f), new Color(0.5f, 0.3f, 0.1f)),
             ("Painting", ValuableVolume.Type.Wide, 1500f, 3000f, new Vector3(1f, 0.7f, 0.1f), new Color(0.8f, 0.7f, 0.5f)),
             ("Statue", ValuableVolume.Type.Tall, 6000f, 9000f, new Vector3(0.5f, 1.6f, 0.5f), new Color(0.85f, 0.85f, 0.8f)) })
         {
-            string path = "Valuables/Valuable " + n;
-            Valuable(path, PrimitiveType.Cube, size, color, type, min, max);
-            var r = new PrefabRef { PrefabName = "Valuable " + n, ResourcePath = path };
+            Valuable("Valuables/" + n, PrimitiveType.Cube, size, color, type, min, max);
+            var r = new PrefabRef { PrefabName = n, ResourcePath = "Valuables/" + n };
             new[] { preset.tiny, preset.small, preset.medium, preset.big, preset.wide, preset.tall, preset.veryTall }[(int)type].Add(r);
             if (type == ValuableVolume.Type.Tall) preset.veryTall.Add(r);
         }
-        am.enemyValuableSmall = Valuable("Valuables/Enemy Valuable Small", PrimitiveType.Sphere, Vector3.one * 0.25f, Color.red, ValuableVolume.Type.Tiny, 400f, 800f);
-        am.enemyValuableMedium = Valuable("Valuables/Enemy Valuable Medium", PrimitiveType.Sphere, Vector3.one * 0.35f, Color.red, ValuableVolume.Type.Small, 1000f, 2000f);
-        am.enemyValuableBig = Valuable("Valuables/Enemy Valuable Big", PrimitiveType.Sphere, Vector3.one * 0.45f, Color.red, ValuableVolume.Type.Medium, 2500f, 4000f);
+        am.enemyValuableSmall = Valuable("Valuables/Orb Small", PrimitiveType.Sphere, Vector3.one * 0.25f, Color.red, ValuableVolume.Type.Tiny, 400f, 800f);
+        am.enemyValuableMedium = Valuable("Valuables/Orb Medium", PrimitiveType.Sphere, Vector3.one * 0.35f, Color.red, ValuableVolume.Type.Small, 1000f, 2000f);
+        am.enemyValuableBig = Valuable("Valuables/Orb Big", PrimitiveType.Sphere, Vector3.one * 0.45f, Color.red, ValuableVolume.Type.Medium, 2500f, 4000f);
 
         int k = 0;
         foreach (var (key, type) in new[] {

@@ -38,7 +38,7 @@ public class PlayerAvatar : MonoBehaviour
         head.transform.position = transform.position + Vector3.up * 1.2f;
         head.transform.localScale = Vector3.one * 0.4f;
         head.AddComponent<PhotonView>().Owner = photonView.Owner;
-        head.AddComponent<Rigidbody>();
+        head.AddComponent<Rigidbody>().isKinematic = !SemiFunc.RunIsLevel();   // no floor to land on outside a level
         head.AddComponent<PhysGrabObjectCollider>();
         head.AddComponent<PhysGrabObject>();
         playerDeathHead = head.AddComponent<PlayerDeathHead>();
