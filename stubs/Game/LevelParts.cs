@@ -39,7 +39,7 @@ public class Item : ScriptableObject
 
 public class Module : MonoBehaviour
 {
-    public enum Type { Normal, Passage, DeadEnd, Exit }
+    public enum Type { Normal, Exit }
     public Type type;
 }
 
