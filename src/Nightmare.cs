@@ -217,7 +217,7 @@ namespace SelteRel
             }
 
             // Er erscheint, möglichst an einem Ort, den du gerade nicht siehst.
-            if (own == null && otherSleeper < 0 && dreamTime >= AppearSeconds)
+            if (own == null && otherSleeper < 0 && dreamTime >= AppearSeconds && !OutOfBodyController.Busy)
                 SpawnOwn(me, space);
 
             // During the scare the coroutine alone moves the body.

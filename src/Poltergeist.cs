@@ -212,7 +212,7 @@ namespace SelteRel
             EndGrab();
         }
 
-        private static bool InputFree()
+        internal static bool InputFree()
         {
             if (ChatManager.instance != null && !ChatManager.instance.StateIsInactive()) return false;
             return MenuManager.instance == null || Acc.Get<Object>(MenuManager.instance, "currentMenuPage", null) == null;

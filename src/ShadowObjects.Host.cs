@@ -40,7 +40,7 @@ internal partial class ShadowObjects
             {
                 // Winzige Plätze fassen die mittlere Ersatzvorlage nicht
                 var type = Acc.Get(vol, "VolumeType", (ValuableVolume.Type)(-1));
-                if (type.ToString() == "Tiny") continue;
+                if (type == ValuableVolume.Type.Tiny) continue;
                 PrefabRef pr = null;
                 ShadowParts parts = null;
                 for (int i = 0; i < 3 && parts == null; i++)

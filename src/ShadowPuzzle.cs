@@ -73,9 +73,7 @@ internal abstract class ShadowPuzzle
     }
 
     // kein Chat, kein Menü offen
-    protected static bool InputFree =>
-        (ChatManager.instance == null || ChatManager.instance.StateIsInactive())
-        && (MenuManager.instance == null || Acc.Get<UnityEngine.Object>(MenuManager.instance, "currentMenuPage", null) == null);
+    protected static bool InputFree => Poltergeist.InputFree();
 
     // Mikrofonpegel des eigenen Spielers
     protected static float Loudness() =>

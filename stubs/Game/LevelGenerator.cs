@@ -174,8 +174,7 @@ public class LevelGenerator : MonoBehaviour
             DestroyImmediate(GameHost.Box(body.transform, part, pos, size, mat, shape).GetComponent<Collider>());
         var rb = body.AddComponent<Rigidbody>();
         rb.mass = 50f;
-        rb.isKinematic = true;   // stands where it was placed
-        rb.useGravity = false;
+        rb.useGravity = false;   // stands where it was placed, yet pulls (AddForce) move it
         var erb = body.AddComponent<EnemyRigidbody>();
         erb.rb = rb;
         body.AddComponent<PhysGrabObject>().isEnemy = true;
