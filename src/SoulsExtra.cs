@@ -535,14 +535,15 @@ namespace SelteRel
             catch (Exception e) { Plugin.Log.LogWarning("[SelteRel][SOUL] Sound-Fehler: " + e.Message); }
         }
 
-        public static void Pickup(Vector3 pos) => PlaySound(pickup ?? shutdown, pos);
-        public static void Break(Vector3 pos)  => PlaySound(shutdown ?? pickup, pos, 1.2f);
-        public static void Charge(Vector3 pos) => PlaySound(charge, pos, 1.3f);
-        public static void Boom(Vector3 pos)   => PlaySound(boom ?? shutdown, pos, 2f);
+        public static void Pickup(Vector3 pos) { Init(); PlaySound(pickup ?? shutdown, pos); }
+        public static void Break(Vector3 pos)  { Init(); PlaySound(shutdown ?? pickup, pos, 1.2f); }
+        public static void Charge(Vector3 pos) { Init(); PlaySound(charge, pos, 1.3f); }
+        public static void Boom(Vector3 pos)   { Init(); PlaySound(boom ?? shutdown, pos, 2f); }
 
         /// <summary>Anfangsgeräusch je Juwelen-Art.</summary>
         public static void Start(SoulType type, Vector3 pos)
         {
+            Init();
             switch (type)
             {
                 case SoulType.Chain: PlaySound(start0, pos, 1.3f); break;

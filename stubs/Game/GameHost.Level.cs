@@ -69,7 +69,7 @@ public static partial class GameHost
             ("Item Power Crystal", SemiFunc.itemType.power_crystal), ("Item Upgrade Player Health", SemiFunc.itemType.player_upgrade),
             ("Item Upgrade Map Player Count", SemiFunc.itemType.item_upgrade), ("Item Health Pack Small", SemiFunc.itemType.health_pack_small),
             ("Item Gun Handgun", SemiFunc.itemType.gun_handgun), ("Item Drone Feather", SemiFunc.itemType.drone_feather),
-            ("Item Orb Zero Gravity", SemiFunc.itemType.drone_zero_gravity) })
+            ("Item Orb Zero Gravity", SemiFunc.itemType.drone_zero_gravity), ("Item Orb Battery", SemiFunc.itemType.drone_zero_gravity) })
         {
             var g = Grabbable("Items/" + key, PrimitiveType.Cube, Vector3.one * 0.25f, new Color(0.5f, 0.3f, 0.9f), 0.5f);
             var it = ScriptableObject.CreateInstance<Item>();

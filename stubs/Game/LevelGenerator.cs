@@ -122,7 +122,7 @@ public class LevelGenerator : MonoBehaviour
         {
             var v = GameHost.Part(t, "Valuable Volume", new Vector3(k == 1 ? 3.5f : -3.5f, 0f, k == 2 ? 3.5f : -3.5f)).AddComponent<ValuableVolume>();
             v.VolumeType = Volumes[(i - 1) * 3 + k];
-            volumes.Add(v);
+            if (k != 1) volumes.Add(v);   // the game fills only part of its volumes: the second one stays empty
         }
     }
 

@@ -16,6 +16,7 @@ namespace Photon.Pun
     public static class PhotonHost
     {
         public static List<SentEvent> Outbox = new List<SentEvent>();
+        public static int MasterActor = 1;   // the room's master client: the local player (1) or a puppet
         internal static List<object> Callbacks = new List<object>();
         internal static List<EventData> Queue = new List<EventData>();
 
@@ -66,6 +67,7 @@ namespace Photon.Pun
         public static void Reset()
         {
             LeaveRoom();
+            MasterActor = 1;
             Outbox.Clear();
             Callbacks.Clear();
             PhotonNetwork.LocalPlayer.CustomProperties.Clear();

@@ -1,4 +1,4 @@
-// Stand-in for Photon.Pun's PhotonNetwork: one local client, master of its room, no real network.
+// Stand-in for Photon.Pun's PhotonNetwork: one local client, master of its room (unless the host hands that to a puppet), no real network.
 using System.Linq;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
@@ -15,8 +15,8 @@ namespace Photon.Pun
         public static Player LocalPlayer = new Player(1, "Host");
         public static Room CurrentRoom;
         public static bool InRoom => CurrentRoom != null;
-        public static bool IsMasterClient => InRoom;
-        public static Player MasterClient => InRoom ? LocalPlayer : null;
+        public static Player MasterClient => InRoom && CurrentRoom.Players.TryGetValue(PhotonHost.MasterActor, out var m) ? m : null;
+        public static bool IsMasterClient => InRoom && MasterClient == LocalPlayer;
         public static Player[] PlayerList => InRoom ? CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray() : new Player[0];
         public static double Time => UnityEngine.Time.unscaledTime;
 
@@ -29,7 +29,7 @@ namespace Photon.Pun
             var o = raiseEventOptions ?? new RaiseEventOptions();
             PhotonHost.Outbox.Add(new SentEvent { Code = eventCode, Content = eventContent, Receivers = o.Receivers, TargetActors = o.TargetActors,
                 Reliable = sendOptions.Reliable, Frame = UnityEngine.Time.frameCount });
-            bool local = o.TargetActors != null ? o.TargetActors.Contains(LocalPlayer.ActorNumber) : o.Receivers != ReceiverGroup.Others;
+            bool local = o.TargetActors != null ? o.TargetActors.Contains(LocalPlayer.ActorNumber) : o.Receivers == ReceiverGroup.All || o.Receivers == ReceiverGroup.MasterClient && IsMasterClient;
             if (local) PhotonHost.Queue.Add(new EventData { Code = eventCode, CustomData = eventContent, Sender = LocalPlayer.ActorNumber });
             return true;
         }

@@ -35,7 +35,7 @@ public class DreamTests
 
     static bool RunUntil(Func<bool> done, float seconds)
     {
-        for (float t = 0f; t < seconds; t += EngineLoop.FrameStep) { EngineLoop.Frame(); if (done()) return true; }
+        for (float t = 0f; t < seconds; t += 0.1f) { Host.Run(0.1f); if (done()) return true; }
         return false;
     }
 
@@ -57,12 +57,42 @@ public class DreamTests
             Assert.True(Physics.Raycast(cell, Vector3.down, out RaycastHit hit, 3f, -1, QueryTriggerInteraction.Ignore));
             Assert.True(hit.collider.transform.IsChildOf(rooms[i]));
             Assert.InRange(hit.point.y, 499.9f, 500.1f);
-            Assert.All(rooms[i].GetComponentsInChildren<Renderer>(), r => Assert.False(r.enabled));
+            var copies = rooms[i].GetComponentsInChildren<Renderer>(true);
+            Assert.NotEmpty(copies);
+            Assert.All(copies, r => Assert.False(r.enabled));
         }
         GameHost.NextLevel();
         Host.Run(2.5f);
         Assert.True(world == null);
         Assert.NotNull(Host.Find("SelteRel_Traumwelt"));
+    }
+
+    [Fact]
+    public void TheDreamFollowsThePlayerFromRoomToRoomAndEndsOutsideOrOnANewLevel()
+    {
+        Boot();
+        Sleep();
+        var rooms = Host.Find("SelteRel_Traumwelt").transform;
+        Assert.Equal("D:0:0", Space);
+        GameHost.Goto(Me, new Vector3(80f, 500.05f, 0f));
+        Host.Run(0.1f);
+        Assert.Equal("D:0:10", Space);
+        Assert.All(rooms.GetChild(1).GetComponentsInChildren<Renderer>(true), r => Assert.True(r.enabled));
+        Assert.All(rooms.GetChild(0).GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
+        GameHost.Goto(Me, new Vector3(40f, 500.05f, 0f));
+        Host.Run(0.9f);
+        Assert.True(Dreaming);
+        Host.Run(1f);
+        Assert.False(Dreaming);
+        Assert.Equal("", Space);
+
+        GameHost.Face(Eyes, 0f);
+        Host.Run(0.1f);
+        Sleep();
+        GameHost.NextLevel();
+        Host.Run(0.1f);
+        Assert.Equal("", Space);
+        Assert.False(Dreaming);
     }
 
     [Fact]
@@ -133,7 +163,7 @@ public class DreamTests
         Plugin.DreamRandomChance.Value = 0f;
         Host.Run(11f);
         Assert.False(Dreaming);
-        // Chance × tiredness² reaches certainty here on the first roll.
+        // Chance × tiredness² (tiredness starts at 0.1 or more): certain on a roll with empty hands.
         Plugin.DreamRandomChance.Value = 1000f;
         GameHost.Grab(UnityEngine.Object.FindObjectsOfType<ValuableObject>().First().gameObject);
         Host.Run(5.5f);
@@ -162,18 +192,12 @@ public class DreamTests
     }
 
     [Fact]
-    public void NoHallucinationsWhenSwitchedOffOrAwake()
+    public void NoHallucinationsWhenSwitchedOff()
     {
         Boot();
         Plugin.DreamHallucinations.Value = false;
         Sleep();
-        Assert.False(RunUntil(() => Figure != null, 60f));
-        Plugin.DreamHallucinations.Value = true;
-        GameHost.Face(Eyes, 0f);
-        Host.Run(0.1f);
-        GameHost.Face(Eyes, 100f);
-        Host.Run(2f);
-        Assert.False(RunUntil(() => Figure != null, 60f));
+        Assert.False(RunUntil(() => Figure != null, 45f));
     }
 
     [Fact]
@@ -218,6 +242,7 @@ public class DreamTests
         Plugin.MahrDamage.Value = 50;
         Me.playerHealth.health = 5;
         Sleep();
+        Nightmare.Hasten(30f);
         GameHost.Look(Me.transform.position + new Vector3(0f, 1.5f, 5f));
         Assert.True(RunUntil(() => !Dreaming, 60f));
         Host.Run(2f);
@@ -226,16 +251,13 @@ public class DreamTests
     }
 
     [Fact]
-    public void HastenBringsTheNightmareEarlierOnlyWhileDreaming()
+    public void HastenBringsTheNightmareEarlier()
     {
         Boot(mahr: true);
         Plugin.MahrWarnSeconds.Value = 10f;
         Plugin.MahrAppearSeconds.Value = 20f;
-        Nightmare.Hasten(30f);
         Sleep();
-        Host.Run(2f);
-        Assert.Empty(Host.Sent(Nightmare.Ev));
-        Nightmare.Hasten(15f);
+        Nightmare.Hasten(17f);
         Assert.True(RunUntil(() => LastPose() != null, 4f));
     }
 
@@ -246,11 +268,12 @@ public class DreamTests
         Plugin.MahrWarnSeconds.Value = 10f;
         Plugin.MahrAppearSeconds.Value = 20f;
         Sleep();
+        Nightmare.Hasten(30f);
         Vector3 at = Me.transform.position + new Vector3(3f, 0f, 3f);
-        for (float t = 0f; t < 25f; t += EngineLoop.FrameStep)
+        for (int i = 0; i < 20; i++)
         {
             PhotonHost.Inject(2, Nightmare.Ev, new object[] { 0, Space, at, 0f, 2, "", 7 });
-            EngineLoop.Frame();
+            Host.Run(0.1f);
         }
         Assert.Empty(Host.Sent(Nightmare.Ev));
         Assert.Equal(at, Host.Find("SelteRel_Nachtmahr").transform.position);

@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using ExitGames.Client.Photon;
 using Photon.Pun;
+using Photon.Realtime;
 using SelteRel;
 using UnityEngine;
 using Xunit;
@@ -9,103 +11,406 @@ namespace DreamersMod.Tests;
 
 public class RiftTests
 {
-    static void Log(string s) => System.IO.File.AppendAllText("/tmp/scratch/out.txt", s + "\n");
-    static GameObject OpenRift(float open = 60f)
+    static GameObject OpenRift(float open = 60f, bool boot = true)
     {
-        Host.Boot();
+        if (boot) Host.Boot();
         Plugin.RiftEarliest.Value = 0f; Plugin.RiftLatest.Value = 0f; Plugin.RiftSeconds.Value = open;
         Host.Run(31.1f);
         return Host.Find("SelteRel_Riss");
     }
 
+    static void BootBoss()
+    {
+        Host.Boot(level: false);
+        Plugin.CoinChance.Value = 1f;
+        PhotonNetwork.CurrentRoom.Players[2].SetCustomProperties(new Hashtable { { Plugin.ModProp, null } });
+        GameHost.NextLevel();
+        Assert.True(BossState.Instance.LocalIsBoss);
+    }
+
+    static Vector3 Mouth(GameObject rift) => rift.transform.position + rift.transform.forward * 0.2f;
+
+    static object[][] Rift(int msg) => Host.Sent(LevelRift.Ev).Select(e => (object[])e.Content).Where(d => (int)d[0] == msg).ToArray();
+
     static void Put(GameObject g, Vector3 p)
     {
+        var rb = g.GetComponentInParent<Rigidbody>();
         g.transform.position = p;
-        var rb = g.GetComponentInParent<Rigidbody>() ?? g.GetComponent<Rigidbody>();
-        if (rb != null) { rb.position = p; rb.linearVelocity = Vector3.zero; }
+        if (rb != null) { rb.position = rb.transform.position; rb.linearVelocity = Vector3.zero; }
     }
-    static string Ev(byte code) => string.Join(" | ", Host.Sent(code).Select(e => (e.TargetActors != null ? "@" + string.Join(",", e.TargetActors) + " " : "") + string.Join(",", (object[])e.Content)));
+
+    static EnemyParent Enemy(EnemyParent.Difficulty d) => EnemyDirector.instance.enemiesSpawned.First(e => e.difficulty == d);
+
+    // A crystal dropped from 0.6 m over the Library floor (1.5 m from the Medium enemy); breaks with BreakSpeed 1.
+    static GameObject Crystal(SoulType t, float breakSpeed = 1f, Vector3? at = null)
+    {
+        Plugin.SoulBreakSpeed.Value = breakSpeed;
+        var go = SoulCrystals.Instance.SpawnForShop(at ?? new Vector3(11f, 0.6f, 11f), t);
+        Host.Run(0.6f);
+        return go;
+    }
+
+    static object[] Effect() => (object[])Host.Sent(SoulCrystals.EvEffect).Last().Content;
+
+    // ---- job 1: the level rift ----
 
     [Fact]
-    public void Explore3()
+    public void RiftTearsOpenOnceALevelOnASurfaceAndClosesAfterItsTime()
     {
         Host.Boot();
-        Host.Run(6f);
-        var cs = UnityEngine.Object.FindObjectsOfType<SoulCrystal>();
-        Log("crystals " + string.Join(",", cs.Select(c => c.type + "@" + c.transform.position)) + " ev190 " + Ev(190));
-        Plugin.SoulBreakSpeed.Value = 1f;
-        var ens = EnemyDirector.instance.enemiesSpawned;
-        foreach (SoulType t in Enum.GetValues(typeof(SoulType)))
-        {
-            PhotonHost.Outbox.Clear();
-            var before = EngineLoop.AllObjects.Count(g => g.GetComponent<ValuableObject>());
-            var at = ens[0].Enemy.CenterTransform.position + new Vector3(2f, 0.5f, 0f);
-            var go = SoulCrystals.Instance.SpawnForShop(at, t);
-            Host.Run(1f);
-            if (go != null) Log("  crystal at " + go.transform.position + " v " + go.GetComponent<Rigidbody>().linearVelocity + " contacts " + string.Join(",", UnityEngine.Physics.OverlapSphere(go.transform.position, 0.2f).Select(c => c.name)));
-            var pos = ens.Select(e => e.Enemy.transform.position).ToList();
-            var names = EngineLoop.AllObjects.Where(g => g.name.StartsWith("SelteRel_So")).Select(g => g.name).Distinct();
-            Log(t + " gone " + (go == null) + " 192 " + Ev(192) + " 193 " + Ev(193).Length + " objs " + string.Join(",", names)
-                + " freeze " + string.Join(",", ens.Select(e => e.Enemy.freezeTimer)) + " spawned " + string.Join(",", ens.Select(e => e.Spawned))
-                + " vals " + (EngineLoop.AllObjects.Count(g => g.GetComponent<ValuableObject>()) - before));
-            Host.Run(4f);
-            Log("   moved " + string.Join(",", ens.Select((e, i) => Vector3.Distance(pos[i], e.Enemy.transform.position))) + " spawned " + string.Join(",", ens.Select(e => e.Spawned)) + " lp " + (UnityEngine.Object.FindObjectsOfType<AudioLowPassFilter>().Length));
-            Host.Run(20f);
-        }
-        Log("errors " + string.Join("\n", EngineLoop.Errors.Select(e => e.Message + e.StackTrace.Split('\n')[0])));
+        Plugin.RiftEarliest.Value = 0f; Plugin.RiftLatest.Value = 0f; Plugin.RiftSeconds.Value = 10f;
+        Host.Run(29.9f);
+        Assert.Null(Host.Find("SelteRel_Riss"));
+        Host.Run(1.2f);
+        var rift = Host.Find("SelteRel_Riss");
+        Assert.NotNull(rift);
+        var open = Host.Sent(LevelRift.Ev)[0];
+        var d = (object[])open.Content;
+        Assert.Equal(ReceiverGroup.Others, open.Receivers);
+        Assert.Equal(rift.transform.position, (Vector3)d[2]);
+        Assert.InRange((float)d[5], 9.9f, 10f);
+        // The sheet lies on level geometry: behind it, within a few cm, is a solid collider.
+        Assert.True(Physics.Raycast(rift.transform.position + rift.transform.forward * 0.3f, -rift.transform.forward, 0.4f, ~4, QueryTriggerInteraction.Ignore));
+        // The cracks stand at the rift, not a second rift offset away.
+        var verts = rift.GetComponentsInChildren<MeshFilter>().Where(m => m.transform.parent.name == "Risse")
+            .SelectMany(m => m.sharedMesh.vertices.Select(v => m.transform.TransformPoint(v))).ToList();
+        Assert.NotEmpty(verts);
+        Assert.All(verts, v => Assert.InRange(Vector3.Distance(v, rift.transform.position), 0f, 1.6f));
+
+        Host.Run(11f);
+        Assert.Equal(2, Rift(0).Length);
+        Assert.InRange((float)Rift(0)[1][5], 4.5f, 5.1f);
+        var close = Rift(1).Single();
+        Assert.Equal(d[1], close[1]);
+        Assert.False((bool)close[2]);
+        Host.Run(40f);
+        Assert.Null(Host.Find("SelteRel_Riss"));
+        Assert.Single(Rift(1));
     }
 
     [Fact]
-    public void Explore2()
+    public void RiftStaysShutWhenDisabledAndStaysLongerWithRiftSense()
     {
-        var rift = OpenRift(60f);
-        var mouth = rift.transform.position + rift.transform.forward * 0.2f;
-        var val = UnityEngine.Object.FindObjectsOfType<ValuableObject>().First(v => v.dollarValueCurrent > 6000);
-        Log("val " + val.name + " " + val.dollarValueCurrent);
-        Put(val.gameObject, mouth);
-        Host.Run(0.3f);
-        Log("val gone " + (val == null) + " ev " + Ev(175));
-        Host.Run(2f);
-        var cards = UnityEngine.Object.FindObjectsOfType<TarotCard>();
-        Log("cards " + cards.Length + " " + Ev(174));
-        var card = TarotCards.Instance.SpawnCard(mouth + Vector3.up * 2, 1);
+        Host.Boot();
+        Plugin.RiftEnabled.Value = false;
+        Assert.Null(OpenRift(60f, boot: false));
+        Assert.Empty(Host.Sent(LevelRift.Ev));
+
+        Plugin.RiftEnabled.Value = true;
+        PhotonNetwork.CurrentRoom.Players[2].SetCustomProperties(new Hashtable { { "BP_OU", new[] { 0, 2, 0, 0, 0 } } });
+        GameHost.NextLevel();
+        Assert.NotNull(OpenRift(5f, boot: false));
+        Assert.InRange((float)Rift(0)[0][5], 49.9f, 50f);
+    }
+
+    // ---- job 2: what the rift does with what reaches it ----
+
+    [Fact]
+    public void RiftRaisesCardsSwallowsValuablesBanishesChasersAndRevivesFromAHead()
+    {
+        var rift = OpenRift();
+        var id = Rift(0)[0][1];
+        var card = TarotCards.Instance.SpawnCard(Mouth(rift) + Vector3.up * 3f, 1);
         Host.Run(0.1f);
-        Put(card, mouth);
+        Put(card, Mouth(rift));
         Host.Run(2f);
-        Log("cards " + string.Join(",", UnityEngine.Object.FindObjectsOfType<TarotCard>().Select(c => c.rank + " " + c.GetComponent<ItemAttributes>().itemName)) + " " + Ev(174));
-        var ep = EnemyDirector.instance.enemiesSpawned.First(e => e.difficulty == EnemyParent.Difficulty.Big);
-        Put(ep.Enemy.gameObject, mouth - (ep.Enemy.CenterTransform.position - ep.Enemy.transform.position));
-        ep.Enemy.CurrentState = EnemyState.Targeting;
-        GameHost.Goto(GameHost.Local, mouth + new Vector3(3, 0, 3));
+        Assert.True(card == null);
+        var back = UnityEngine.Object.FindObjectsOfType<TarotCard>().Single();
+        Assert.Equal(2, back.rank);
+        Assert.Equal("Tarot Card II", back.GetComponent<ItemAttributes>().itemName);
+        Assert.Equal(2, (int)((object[])Host.Sent(TarotCards.Ev).Last().Content)[2]);
+
+        var val = UnityEngine.Object.FindObjectsOfType<ValuableObject>().First(v => v.transform.position.y < 50f);
+        Put(val.gameObject, Mouth(rift));
         Host.Run(0.3f);
-        Log("enemy spawned " + ep.Spawned + " timer " + ep.DespawnedTimer + " " + Ev(175));
+        Assert.True(val == null);
+        Assert.Contains(Rift(2), f => f[1].Equals(id) && (int)f[2] == LevelRift.FxSwallow);
+
+        GameHost.Goto(GameHost.Local, Mouth(rift) + new Vector3(3f, 0f, 0f));
+        var big = Enemy(EnemyParent.Difficulty.Big);
+        Put(big.Enemy.gameObject, Mouth(rift) - (big.Enemy.CenterTransform.position - big.Enemy.transform.position));
+        big.Enemy.CurrentState = EnemyState.Targeting;
+        Host.Run(0.3f);
+        Assert.False(big.Spawned);
+        Assert.True(big.DespawnedTimer > 99000f);
+        Assert.Contains(Rift(2), f => (int)f[2] == LevelRift.FxBanish);
+        Assert.Empty(Rift(1));
+
         var p2 = GameHost.Player(2);
         GameHost.Kill(p2);
         Host.Run(0.1f);
-        Put(p2.playerDeathHead.gameObject, mouth);
+        Put(p2.playerDeathHead.gameObject, Mouth(rift));
         Host.Run(0.3f);
-        Log("p2 disabled " + p2.isDisabled + " " + Ev(175) + " rift " + (Host.Find("SelteRel_Riss") != null));
-        Log("errors " + string.Join("\n", EngineLoop.Errors));
+        Assert.False(p2.isDisabled);
+        var revive = Host.Sent(LevelRift.Ev).Single(e => (int)((object[])e.Content)[0] == 3);
+        Assert.Equal(new[] { 2 }, revive.TargetActors);
+        Assert.True((bool)Rift(1).Single()[2]);
     }
 
     [Fact]
-    public void Explore()
+    public void RiftLetsQuietEnemiesBeAndAMediumOneExhaustsIt()
     {
-        var rift = OpenRift(10f);
-        Assert.NotNull(rift);
-        var open = Host.Sent(LevelRift.Ev).Last();
-        var d = (object[])open.Content;
-        Log(string.Join(",", d) + " " + rift.transform.position + " " + rift.transform.forward);
-        var risse = rift.GetComponentsInChildren<MeshFilter>().Where(m => m.name == "Risse").ToList();
-        foreach (var mf in rift.GetComponentsInChildren<MeshFilter>())
+        var rift = OpenRift();
+        GameHost.Goto(GameHost.Local, Mouth(rift) + new Vector3(3f, 0f, 0f));
+        var med = Enemy(EnemyParent.Difficulty.Medium);
+        med.Enemy.Freeze(99f);
+        med.Enemy.CurrentState = EnemyState.Roaming;
+        Put(med.Enemy.gameObject, Mouth(rift) - (med.Enemy.CenterTransform.position - med.Enemy.transform.position));
+        Host.Run(0.5f);
+        Assert.True(med.Spawned);
+        med.Enemy.Freeze(0f);
+        Host.Run(0.3f);
+        Assert.False(med.Spawned);
+        Assert.True((bool)Rift(1).Single()[2]);
+    }
+
+    [Fact]
+    public void RiftThrowsBackOrTunnelsAPlayerWhoJumpsIn()
+    {
+        var rift = OpenRift();
+        var me = GameHost.Local;
+        GameHost.Goto(me, Mouth(rift) - Vector3.up * 0.9f);
+        Host.Run(0.3f);
+        var jump = Rift(2).Single(f => (int)f[2] == LevelRift.FxJump);
+        Assert.Equal(Rift(0)[0][1], jump[1]);
+        Assert.True(me.playerHealth.health < 100 && me.tumble.isTumbling || Host.Find("SelteRel_Quantentunnel") != null);
+    }
+
+    [Fact]
+    public void RiftSpitsShardsLootOrACrystalEvery20To30Seconds()
+    {
+        var rift = OpenRift(90f);
+        Assert.Empty(Rift(2));
+        Host.Run(20f);
+        var first = Rift(2).Where(f => (int)f[2] == LevelRift.FxShard || (int)f[2] == LevelRift.FxSpit).ToList();
+        Assert.Single(first);
+        Host.Run(30f);
+        Assert.Equal(2, Rift(2).Count(f => (int)f[2] == LevelRift.FxShard || (int)f[2] == LevelRift.FxSpit));
+    }
+
+    // ---- job 3: soul crystals ----
+
+    [Fact]
+    public void SoulCrystalsLieInDreamRoomsAndBreakOnAHardImpact()
+    {
+        BootBoss();
+        Host.Run(5f);
+        var setups = Host.Sent(SoulCrystals.EvSetup).Select(e => (object[])e.Content).ToList();
+        Assert.Equal(3, setups.Count);
+        Assert.Equal((int)SoulType.Unknown, (int)setups[0][1]);
+        var crystals = UnityEngine.Object.FindObjectsOfType<SoulCrystal>();
+        Assert.Equal(3, crystals.Length);
+        var unknown = crystals.Single(c => c.type == SoulType.Unknown);
+        Assert.Equal("??? Crystal", unknown.GetComponent<ItemAttributes>().itemName);
+        Assert.DoesNotContain(unknown.GetComponent<PhysGrabObject>(), ItemManager.instance.powerCrystals);
+
+        var boot = StatsManager.instance.itemDictionary["Item Orb Battery"].prefab.Prefab.GetComponent<ItemOrb>().soundOrbBoot;
+        unknown.GetComponent<ItemEquippable>().isEquipped = true;
+        Host.Run(0.1f);
+        Assert.Equal(1, boot.Plays);
+
+        unknown.GetComponent<ItemEquippable>().isEquipped = false;
+        var rb = unknown.GetComponent<Rigidbody>();
+        rb.linearVelocity = Vector3.down * 3f;
+        Host.Run(0.5f);
+        Assert.False(unknown == null);
+        Assert.Empty(Host.Sent(SoulCrystals.EvEffect));
+        Put(unknown.gameObject, unknown.transform.position + Vector3.up * 0.5f);
+        rb.linearVelocity = Vector3.down * 6f;
+        Host.Run(0.5f);
+        Assert.True(unknown == null);
+        Assert.Equal((int)SoulType.Unknown, (int)Effect()[0]);
+        Assert.NotNull(Host.Find("SelteRel_Soul_Unknown"));
+    }
+
+    [Fact]
+    public void NoSoulCrystalsWhenPerLevelIsZero()
+    {
+        Host.Boot();
+        Plugin.SoulPerLevel.Value = 0;
+        GameHost.NextLevel();
+        Host.Run(5f);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<SoulCrystal>());
+    }
+
+    // ---- job 4: each crystal's effect ----
+
+    [Fact]
+    public void ChainAndShatterHoldTheEnemies()
+    {
+        Host.Boot();
+        Plugin.SoulSeconds.Value = 4f;
+        var med = Enemy(EnemyParent.Difficulty.Medium);
+        Crystal(SoulType.Chain);
+        Assert.Equal((int)SoulType.Chain, (int)Effect()[0]);
+        Assert.InRange(med.Enemy.freezeTimer, 3f, 4f);
+        Host.Run(4f);
+
+        var home = med.Enemy.transform.position;
+        Crystal(SoulType.Shatter);
+        Assert.InRange(Host.Sent(SoulCrystals.EvPiece).Length, 2, 16);
+        Assert.True(Vector3.Distance(home, med.Enemy.transform.position) > 10f);
+        Host.Run(7f);
+        Assert.True(Vector3.Distance(home, med.Enemy.transform.position) < 0.5f);
+    }
+
+    [Fact]
+    public void BlackHoleSwallowsNearEnemiesAndUnknownDisarmsThem()
+    {
+        Host.Boot();
+        var med = Enemy(EnemyParent.Difficulty.Medium);
+        var far = Enemy(EnemyParent.Difficulty.Big);
+        Crystal(SoulType.BlackHole);
+        Host.Run(2f);
+        Assert.False(med.Spawned);
+        Assert.True(far.Spawned);
+        Assert.True(med.DespawnedTimer < 1000f);
+
+        var me = GameHost.Local;
+        GameHost.Goto(me, far.Enemy.transform.position);
+        Host.Run(0.2f);
+        int hp = me.playerHealth.health;
+        Assert.True(hp < 100);
+        Crystal(SoulType.Unknown, at: far.Enemy.transform.position + new Vector3(1.5f, 0.6f, 0f));
+        Host.Run(3f);
+        Assert.Equal(hp, me.playerHealth.health);
+    }
+
+    [Fact]
+    public void TreasureSilenceEnergyAndSwitchReachLootAndPlayers()
+    {
+        Host.Boot();
+        int before = UnityEngine.Object.FindObjectsOfType<ValuableObject>().Length;
+        Crystal(SoulType.Treasure);
+        Assert.InRange(UnityEngine.Object.FindObjectsOfType<ValuableObject>().Length - before, 3, 5);
+
+        var me = GameHost.Local; var p2 = GameHost.Player(2);
+        GameHost.Goto(p2, new Vector3(10f, 0f, 8f));
+        Crystal(SoulType.Silence);
+        Assert.True(p2.voiceChat.overrides.On("DisableEnemyInvestigate"));
+        var lp = UnityEngine.Object.FindObjectOfType<AudioListener>().GetComponent<AudioLowPassFilter>();
+        Assert.Equal(320f, lp.cutoffFrequency);
+
+        Crystal(SoulType.Energy, at: me.transform.position + new Vector3(0.5f, 0.6f, 0f));
+        Assert.True(me.GetComponent<PlayerController>().overrides.On("Speed"));
+
+        var mine = me.transform.position; var theirs = p2.transform.position;
+        Crystal(SoulType.Switch, at: mine + new Vector3(0.5f, 0.6f, 0f));
+        var e = Effect();
+        Assert.Equal(new[] { 1, 2 }, new[] { (int)e[8], (int)e[9] });
+        Host.Run(2f);
+        Assert.True(Vector3.Distance(theirs, me.transform.position) < 1f);
+    }
+
+    // ---- job 5: the world rewind ----
+
+    [Fact]
+    public void RewindCrystalPutsTheWorldBackTenSeconds()
+    {
+        Host.Boot();
+        Host.Run(10f);
+        var vals = UnityEngine.Object.FindObjectsOfType<ValuableObject>().Where(v => v.transform.position.y < 50f).ToList();
+        var moved = vals[0]; var home = moved.transform.position;
+        var gone = vals[1]; string goneName = gone.name;
+        int goneCount = vals.Count(v => v.name == goneName);
+        Put(moved.gameObject, home + new Vector3(0.5f, 1f, 0.5f));
+        gone.GetComponent<PhysGrabObject>().DestroyPhysGrabObject();
+        SemiFunc.StatSetRunCurrency(777);
+        Host.Run(0.5f);
+        Crystal(SoulType.Rewind);
+        Host.Run(2.5f);
+        Assert.True(Vector3.Distance(home, moved.transform.position) < 0.3f);
+        Assert.Equal(goneCount, UnityEngine.Object.FindObjectsOfType<ValuableObject>().Count(v => v.name == goneName));
+        Assert.Equal(0, SemiFunc.StatGetRunCurrency());
+        var ev = Host.Sent(WorldRewind.EvWorld).First();
+        Assert.Equal(ReceiverGroup.Others, ev.Receivers);
+    }
+
+    [Fact]
+    public void RewindWithoutATenSecondOldRecordLeavesTheWorld()
+    {
+        Host.Boot();
+        SemiFunc.StatSetRunCurrency(777);
+        Crystal(SoulType.Rewind);
+        Host.Run(1f);
+        Assert.Equal(777, SemiFunc.StatGetRunCurrency());
+        Assert.Empty(Host.Sent(WorldRewind.EvWorld));
+    }
+
+    // ---- job 6: tarot card drops ----
+
+    [Fact]
+    public void EnemyDropsACardSurelyAfterTwoLevelsWithoutOne()
+    {
+        Host.Boot();
+        GameHost.NextLevel();
+        GameHost.NextLevel();
+        var med = Enemy(EnemyParent.Difficulty.Medium);
+        var at = med.Enemy.CenterTransform.position;
+        GameHost.KillEnemy(EnemyDirector.instance.enemiesSpawned.IndexOf(med));
+        Host.Run(0.05f);
+        var card = UnityEngine.Object.FindObjectsOfType<TarotCard>().Single();
+        Assert.Equal(2, card.rank);
+        Assert.True(Vector3.Distance(at + Vector3.up * 0.3f, card.transform.position) < 0.3f);
+        var ev = Host.Sent(TarotCards.Ev).Single();
+        Assert.Equal(ReceiverGroup.Others, ev.Receivers);
+        var d = (object[])ev.Content;
+        Assert.Equal(card.GetComponent<PhotonView>().ViewID, (int)d[1]);
+        Assert.True(card.GetComponentInChildren<PhysGrabObjectImpactDetector>().destroyDisable);
+
+        PhotonHost.Inject(2, TarotCards.Ev, new object[] { TarotCards.MsgUse, (int)d[1] });
+        Host.Run(0.1f);
+        Assert.True(card == null);
+    }
+
+    [Fact]
+    public void AtMostTwoCardsALevelAndNoneWhenDisabled()
+    {
+        Host.Boot();
+        Plugin.TarotChance.Value = 1f;
+        for (int i = 0; i < 12; i++)
         {
-            var v = mf.sharedMesh?.vertices;
-            if (v == null || v.Length == 0) continue;
-            var far = v.Max(x => Vector3.Distance(mf.transform.TransformPoint(x), rift.transform.position));
-            Log(mf.name + " far " + far);
+            var ep = EnemyDirector.instance.enemiesSpawned[i % 2];
+            if (!ep.Spawned) ep.Spawn();
+            GameHost.KillEnemy(i % 2);
+            Host.Run(0.05f);
         }
-        Host.Run(11f);
-        Log(string.Join(" | ", Host.Sent(LevelRift.Ev).Select(e => string.Join(",", (object[])e.Content))));
-        Log("rift " + (Host.Find("SelteRel_Riss") != null) + " errors " + string.Join("\n", EngineLoop.Errors));
+        Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<TarotCard>().Length);
+
+        Plugin.TarotEnabled.Value = false;
+        GameHost.NextLevel();
+        GameHost.NextLevel();
+        GameHost.NextLevel();
+        GameHost.KillEnemy(0);
+        Host.Run(0.05f);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<TarotCard>());
+    }
+
+    // ---- job 7: the boss room's cracks ----
+
+    [Fact]
+    public void BossRoomCracksGrowWithEachBreakAndTheThirdStopsTime()
+    {
+        BootBoss();
+        Host.Run(1f);
+        UnityEngine.InputSystem.InputHost.Tap(UnityEngine.InputSystem.Key.B);
+        Host.Run(2f);
+        var room = Host.Find("RaumRisse");
+        Assert.NotNull(room);
+        int Cracks() => room.GetComponentsInChildren<Transform>().Count(t => t.name == "Risse");
+        Assert.Equal(0, Cracks());
+        var inRoom = OutOfBodyController.RoomCenter + new Vector3(2f, 0.6f, 2f);
+        int last = 0;
+        for (int i = 1; i <= 3; i++)
+        {
+            Crystal(SoulType.Unknown, at: inRoom);
+            Assert.Equal(i, BossState.Instance.CrystalBreaks);
+            Assert.True(Cracks() > last);
+            last = Cracks();
+            if (i < 3) Assert.True(RoomFractures.HoldUntil < Time.unscaledTime);
+        }
+        Assert.True(RoomFractures.HoldUntil > Time.unscaledTime);
+        Assert.True(BossState.Instance.Defeated);
+        Assert.True(PostProcessing.Instance.overrides.Until.ContainsKey("LensDistortion"));
     }
 }
