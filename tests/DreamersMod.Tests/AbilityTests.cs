@@ -37,6 +37,7 @@ public class AbilityTests : IDisposable
         EngineLoop.FrameStep = 0.05f;
         Host.Run(0.5f);
         Assert.Equal(boss, BossState.Instance.BossActor);
+        Assert.Equal(pact > 0 ? pact : -1, BossState.Instance.PactedActor);
     }
 
     // The host's account of the boss (or partner) owns exactly these abilities.
@@ -96,6 +97,12 @@ public class AbilityTests : IDisposable
         Assert.False(Wheel.activeSelf);
     }
 
+    static bool Until(Func<bool> done, float seconds)
+    {
+        for (float t = 0; t < seconds && !done(); t += EngineLoop.FrameStep) EngineLoop.Frame();
+        return done();
+    }
+
     static bool Clicked(string type) => GameHost.Calls.Contains($"MenuManager.MenuEffectClick({type}, -1)");
 
     [Fact]
@@ -117,7 +124,8 @@ public class AbilityTests : IDisposable
         Assert.True(SemiFunc.PlayerCameraLocalViewGet(out var at, out _));
         Assert.Equal(eye.position, at);
 
-        Host.Run(60f);
+        Assert.False(Until(() => !BossState.Instance.Watching, 58f));
+        Assert.True(Until(() => !BossState.Instance.Watching, 3f));
         Assert.Equal(new object[] { false }, Last(BossState.EventWatching));
         Assert.Null(Host.Find("SelteRel_WatchCam"));
         Assert.True(P(2).playerAvatarVisuals.meshParent.GetComponent<MeshRenderer>().enabled);
@@ -248,5 +256,213 @@ public class AbilityTests : IDisposable
         PhotonHost.Inject(3, BossShop.EventShop, new object[] { (byte)6 });
         Host.Run(0.2f);
         Assert.Equal(new object[] { true }, Last(BossState.EventListening));
+    }
+
+    static void Charges(params int[] n) { var acc = F(BossShop.Instance, "boss"); SetF(acc, "charges", n); SetF(acc, "dirty", true); Host.Run(0.3f); }
+
+    // Loads sabotage `kind` from the wheel's second page and fires it with the middle button at `target`.
+    static void Sabotage(int kind, PlayerAvatar target)
+    {
+        Open();
+        if (Text("Titel") != "SABOTAGE") { InputHost.Scroll(1f); Host.Run(0.1f); }
+        Pick(Array.IndexOf(Labels, BossShop.Title((Sabo)kind)), Labels.Length);
+        Assert.Equal(kind, BossShop.Instance.Loaded);
+        GameHost.Look(target.transform.position + Vector3.up * 0.8f);
+        InputHost.Click("middle");
+        Host.Run(0.3f);
+        Assert.Equal(-1, BossShop.Instance.Loaded);
+    }
+
+    [Fact]
+    public void SabotageLuresSlamsDoorsAndChopsTheVoiceOfTheLookedAtPlayer()
+    {
+        Boot();
+        Charges(1, 1, 1);
+        var hinge = UnityEngine.Object.FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None).First();
+        Vector3 room = hinge.transform.parent.position;
+        GameHost.Goto(GameHost.Local, room + new Vector3(-2f, 0f, -2f));
+        GameHost.Goto(P(3), room + new Vector3(2f, 0f, 2f));
+        Host.Run(0.2f);
+        Assert.False(hinge.closed);
+
+        Sabotage(0, P(3));
+        Assert.Equal(P(3).transform.position + Vector3.up * 0.2f, EnemyDirector.instance.investigatePosition);
+        Assert.Equal(60f, EnemyDirector.instance.investigateRadius);
+
+        Sabotage(1, P(3));
+        Host.Run(0.5f);
+        Assert.True(hinge.closed);
+        hinge.OpenImpulse();
+        Host.Run(0.5f);
+        Assert.True(hinge.closed);
+        Host.Run(10f);
+        hinge.OpenImpulse();
+        Host.Run(0.5f);
+        Assert.False(hinge.closed);
+
+        Sabotage(2, P(3));
+        Assert.Equal(new object[] { (byte)5, 3 }, Last(BossShop.EventShop));
+        Assert.True(Until(() => P(3).voiceChat.overrides.On("VolumeMute"), 1f));
+        Assert.False(P(2).voiceChat.overrides.On("VolumeMute"));
+        Open();
+        Assert.Equal("SABOTAGE", Text("Titel"));
+        Assert.Equal("no charges", Text("Name"));
+    }
+
+    static string Screen => Host.Find("Supercomputer").transform.Find("Text").GetComponent<TextMeshPro>().text;
+    static void Press(string key)
+    {
+        var cap = Host.Find("Knopf_" + key);
+        GameHost.Look(cap.GetComponent<Collider>().bounds.center);
+        GameHost.TapInput(InputKey.Use);
+        Host.Run(0.3f);
+    }
+    static void AtDesk() { GameHost.Goto(GameHost.Local, OutOfBodyController.RoomCenter + new Vector3(0f, 0.05f, -2.4f)); Host.Run(0.2f); }
+
+    [Fact]
+    public void BossComputerShowsFundsShareShopAndHandbook()
+    {
+        Boot();
+        InputHost.Tap(Key.B);
+        Host.Run(1.5f);
+        AtDesk();
+        Assert.Contains("> Funds", Screen);
+        Assert.Contains("Pact share", Screen);
+        Press("Confirm");
+        Assert.Contains("Your funds", Screen);
+        Press("Back");
+        Press("Down");
+        Press("Confirm");
+        Press("Right");
+        Press("Right");
+        Press("Confirm");
+        Assert.Equal(10, BossMoney.Instance.Share);
+        Press("Down");
+        Press("Confirm");
+        Assert.Contains("Shop", Screen);
+        foreach (var o in BossShop.Instance.Offers) Assert.Contains(BossShop.Title(o), Screen);
+        Press("Back");
+        Press("Down");
+        Press("Confirm");
+        Assert.DoesNotContain("> Funds", Screen);
+    }
+
+    [Fact]
+    public void ComputerDeniesAPulledInStranger()
+    {
+        Boot(boss: 2, pact: 3);
+        PhotonHost.Inject(2, 188, new object[] { (byte)0 });
+        Host.Run(1.5f);
+        Assert.True(OutOfBodyController.GuestPulled);
+        AtDesk();
+        Assert.Contains("ACCESS DENIED", Screen);
+        Press("Confirm");
+        Assert.Contains("ACCESS DENIED", Screen);
+    }
+
+    static SentEvent To(byte code, int actor) => Host.Sent(code).Last(e => e.TargetActors != null && e.TargetActors.SequenceEqual(new[] { actor }));
+    static PhysGrabObject Tracked(int i) => PhotonView.Find(((int[])To(BossMoney.EventObjects, 2).Content)[i]).GetComponent<PhysGrabObject>();
+    static void Break(PhysGrabObject o, float lost) { o.GetComponent<PhysGrabObjectImpactDetector>().Break(lost, o.transform.position, 1); Host.Run(0.3f); }
+
+    [Fact]
+    public void BossMoneyComesFromBossObjectsThePartnerBreaksSplitByTheShare()
+    {
+        Boot(boss: 2, pact: 3);
+        Host.Run(6f);
+        int[] ids = (int[])To(BossMoney.EventObjects, 2).Content;
+        Assert.InRange(ids.Length, 2, 3);
+        Assert.Equal(new object[] { true, 0f, 0 }, To(BossMoney.EventMoney, 2).Content);
+        Assert.Equal(new object[] { false, 0f, 0 }, To(BossMoney.EventMoney, 3).Content);
+        var obj = Tracked(0);
+        P(3).physGrabber.playerAvatar = P(3);
+        obj.playerGrabbing.Add(P(3).physGrabber);
+        Host.Run(0.1f);
+        obj.playerGrabbing.Clear();
+        Break(obj, 40f);
+        Assert.Equal(new object[] { true, 40f, 0 }, To(BossMoney.EventMoney, 2).Content);
+        PhotonHost.Inject(2, BossMoney.EventShare, 50);
+        Host.Run(0.1f);
+        Break(obj, 20f);
+        Assert.Equal(new object[] { true, 50f, 50 }, To(BossMoney.EventMoney, 2).Content);
+        Assert.Equal(new object[] { false, 10f, 0 }, To(BossMoney.EventMoney, 3).Content);
+        float rest = obj.GetComponent<ValuableObject>().dollarValueCurrent;
+        obj.GetComponent<PhysGrabObjectImpactDetector>().DestroyObject(true);
+        Host.Run(0.3f);
+        Assert.Equal(new object[] { false, 10f + rest / 2f, 0 }, To(BossMoney.EventMoney, 3).Content);
+    }
+
+    [Fact]
+    public void BossSeesRedOutlinesOnHisObjects()
+    {
+        Boot();
+        Host.Run(6.5f);
+        var marked = (int[])F(BossMoney.Instance, "marked");
+        Assert.InRange(marked.Length, 2, 3);
+        foreach (int id in marked)
+            Assert.Contains(PhotonView.Find(id).GetComponentsInChildren<Transform>(), t => t.name == "SelteRel_Umriss");
+        Assert.DoesNotContain(Host.Sent(BossMoney.EventObjects), e => e.TargetActors.Contains(1));
+    }
+
+    [Fact]
+    public void ShopOffersPerAccountSellsForMoneyDeliversToTheTrayAndKeepsEquippedItems()
+    {
+        Boot(boss: 2, pact: 3);
+        var toBoss = (object[])To(BossShop.EventShop, 2).Content;
+        Assert.Equal(true, toBoss[1]);
+        Assert.Contains((Ability)toBoss[2], BossShop.All);
+        Assert.Equal(false, ((object[])To(BossShop.EventShop, 3).Content)[1]);
+        var acc = F(BossShop.Instance, "boss");
+        var roll = BossShop.Instance.GetType().GetMethod("NewOffers", Any);
+        while (!((System.Collections.Generic.List<Offer>)F(acc, "offers")).Any(o => o.id.StartsWith("I:"))) roll.Invoke(BossShop.Instance, new[] { acc, true });
+        Host.Run(0.3f);
+        var offer = (object[])To(BossShop.EventShop, 2).Content;
+        string id = ((string[])offer[3]).First(o => o.StartsWith("I:"));
+        int price = ((int[])offer[4])[Array.IndexOf((string[])offer[3], id)];
+        Assert.Equal(800, price);
+
+        PhotonHost.Inject(2, BossShop.EventShop, new object[] { (byte)1, id });
+        Host.Run(0.3f);
+        Assert.False(((bool[])((object[])To(BossShop.EventShop, 2).Content)[5]).Any(b => b));
+        BossMoney.Instance.HostGrant(true, 1000f);
+        PhotonHost.Inject(2, BossShop.EventShop, new object[] { (byte)1, id });
+        Host.Run(0.3f);
+        Assert.Equal(new object[] { true, 200f, 0 }, To(BossMoney.EventMoney, 2).Content);
+        var state = (object[])To(BossShop.EventShop, 2).Content;
+        Assert.True(((bool[])state[5])[Array.IndexOf((string[])state[3], id)]);
+        var item = EngineLoop.AllObjects.Single(g => g.name == id.Substring(2) + "(Clone)");
+        Assert.True(Vector3.Distance(item.transform.position, OutOfBodyController.TraySpot) < 0.3f);
+        Assert.StartsWith(item.name + "/", item.GetComponent<ItemAttributes>().instanceName);
+
+        item.GetComponent<ItemEquippable>().RequestEquip(1, P(2).photonView.ViewID);
+        GameHost.NextLevel();
+        Host.Run(8f);
+        var kept = EngineLoop.AllObjects.Single(g => g.name == id.Substring(2) + "(Clone)").GetComponent<ItemEquippable>();
+        Assert.True(kept.isEquipped);
+        Assert.Equal((1, P(2).photonView.ViewID), (kept.inventorySpotIndex, kept.ownerPlayerId));
+    }
+
+    [Fact]
+    public void PartnerBuffsGentleHandsAndQuietStepsFollowHisLevels()
+    {
+        Boot();
+        var acc = F(BossShop.Instance, "pact");
+        var levels = (int[])F(acc, "levels");
+        foreach (var u in new[] { Upgrade.Health, Upgrade.Strength, Upgrade.Range, Upgrade.Tumble, Upgrade.Gentle, Upgrade.Quiet }) levels[(int)u] = 1;
+        SetF(BossShop.Instance, "pactDirty", true);
+        Host.Run(3f);
+        Assert.Equal(120, P(2).playerHealth.maxHealth);
+        Assert.Equal((1.2f, 5f, 1), (P(2).physGrabber.grabStrength, P(2).physGrabber.grabRange, P(2).tumble.tumbleLaunch));
+        Assert.Equal(100, P(3).playerHealth.maxHealth);
+
+        var vase = UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).First(v => !BossMoney.Instance.HostIsBossObject(v.GetComponent<PhysGrabObject>()));
+        float before = vase.dollarValueCurrent;
+        vase.GetComponent<PhysGrabObject>().playerGrabbing.Add(P(2).physGrabber);
+        Break(vase.GetComponent<PhysGrabObject>(), 100f);
+        Assert.Equal(before - 80f, vase.dollarValueCurrent, 2);
+
+        EnemyDirector.instance.SetInvestigate(P(2).transform.position + Vector3.up, 10f, false);
+        Assert.Equal(7f, EnemyDirector.instance.investigateRadius, 3);
+        EnemyDirector.instance.SetInvestigate(P(3).transform.position + Vector3.up * 20f, 10f, false);
+        Assert.Equal(10f, EnemyDirector.instance.investigateRadius);
     }
 }

@@ -57,8 +57,13 @@ public class BossTests
     static object Prop(int actor, string key) => PhotonNetwork.CurrentRoom.Players[actor].CustomProperties[key];
     static object[] Last(byte code) => (object[])Host.Sent(code).Last().Content;
     static void From(int actor, byte code, params object[] data) { PhotonHost.Inject(actor, code, data); Host.Run(0.1f); }
-    // The shop state the master hands the local player (what a purchase would give).
-    static void Owns(bool boss, Ability a) => From(1, BossShop.EventShop, (byte)0, boss, (int)a, new string[0], new int[0], new bool[0], new int[19], new int[3]);
+    // The shop state the master hands the local player (what a purchase would give), after the level's own.
+    static void Owns(bool boss, Ability a)
+    {
+        Host.Run(1.5f);
+        From(1, BossShop.EventShop, (byte)0, boss, (int)a, new string[0], new int[0], new bool[0], new int[19], new int[3]);
+    }
+
     static int Cracks() => Host.Find("RaumRisse")?.GetComponentsInChildren<MeshRenderer>().Length ?? 0;
     static AudioSource[] RoomSounds() => Chainloader.ManagerObject.GetComponents<AudioSource>().Where(a => a.bypassListenerEffects).ToArray();
     static AudioSource VoiceOf(int actor) => GameHost.Player(actor).voiceChat.audioSource;
@@ -124,7 +129,8 @@ public class BossTests
         Assert.Equal("R", Prop(1, "bp_space"));
         Assert.NotNull(Host.Find("Paktaltar"));
         Assert.Equal(new object[] { (byte)2, 1, true }, Last(188));
-        Go(Room + Vector3.up * 0.05f, 14f);
+        Go(Room + Vector3.up * 0.05f);
+        RunCoarse(14f);
         Assert.Empty(Host.Sent(BossState.EventPact));
         Host.Run(1.5f);
         var pact = Host.Sent(BossState.EventPact).Single();
@@ -140,9 +146,11 @@ public class BossTests
         From(2, 188, (byte)3, true, 0f, 0f);
         From(2, 188, (byte)0);
         Host.Run(1f);
-        Go(Room + Vector3.up * 0.05f, 10f);
+        Go(Room + Vector3.up * 0.05f);
+        RunCoarse(10f);
         Go(Room + new Vector3(2f, 0.05f, 0f), 0.5f);
-        Go(Room + Vector3.up * 0.05f, 10f);
+        Go(Room + Vector3.up * 0.05f);
+        RunCoarse(10f);
         Assert.Empty(Host.Sent(BossState.EventPact));
         From(2, BossState.EventPact, 2);       // the boss cannot bind itself
         From(3, BossState.EventPact, 4);       // nor anyone bind another
@@ -150,7 +158,7 @@ public class BossTests
         From(3, BossState.EventPact, 3);
         From(4, BossState.EventPact, 4);
         Assert.Equal(3, S.PactedActor);
-        Host.Run(6f);
+        RunCoarse(6f);
         Assert.Empty(Host.Sent(BossState.EventPact));   // the altar no longer counts for the host
     }
 
@@ -172,7 +180,7 @@ public class BossTests
         for (int n = 1; n <= 3; n++)
         {
             if (n > 1) GameHost.NextLevel();
-            Host.Run(3f);
+            RunCoarse(5f);
             Tap(Key.B);
             int before = Cracks();
             BreakUnknownInRoom();
@@ -183,11 +191,11 @@ public class BossTests
         }
         Assert.True(S.Defeated);
         Assert.Equal(-1, S.BossActor);
-        Host.Run(4f);
+        RunCoarse(4f);
         Assert.False(OutOfBodyController.Contains(Me));   // out once the time stop is over
         GameHost.NextLevel();
         Assert.Equal(new object[] { -1 }, Last(BossState.EventBossState));
-        Host.Run(3f);
+        RunCoarse(5f);
         Assert.DoesNotContain(Object.FindObjectsOfType<SoulCrystal>(), x => x.type == SoulType.Unknown);
     }
 
@@ -343,9 +351,11 @@ public class BossTests
     [Fact]
     public void DreamSpacesEchoAndAllAreHeardOutsideALevel()
     {
-        HostBoss();
-        Join(2);
+        Start(2);
         PhotonNetwork.CurrentRoom.Players[2].SetCustomProperties(new Hashtable { { "bp_space", "D:1:2" } });
+        Host.Run(0.2f);
+        Assert.False(VoiceOf(2).mute);                      // the lobby has no spaces
+        GameHost.NextLevel();
         Host.Run(0.2f);
         Assert.True(VoiceOf(2).mute);
         // ... a dead host (ghost) hears every space, with the space's echo
@@ -355,6 +365,25 @@ public class BossTests
         Assert.True(src.GetComponent<AudioReverbFilter>().enabled);
         Assert.Equal(AudioReverbPreset.Hallway, src.GetComponent<AudioReverbFilter>().reverbPreset);
         Assert.Equal(0f, src.GetComponent<VoiceMuffle>().Cutoff);
+    }
+
+    [Fact]
+    public void TheRedRoomHearsPlayersStandingByAnOpenRift()
+    {
+        HostBoss();
+        Join(2); Join(3);
+        Plugin.RiftEarliest.Value = 0f;
+        Plugin.RiftLatest.Value = 0f;
+        GameHost.NextLevel();
+        Tap(Key.B);
+        RunCoarse(32f);
+        var rift = Host.Find("SelteRel_Riss").transform.position;
+        GameHost.Goto(GameHost.Player(2), rift + Vector3.up * 0.5f);
+        Host.Run(0.5f);
+        Assert.False(VoiceOf(2).mute);
+        Assert.Equal(0f, VoiceOf(2).spatialBlend);
+        Assert.Equal(1600f, VoiceOf(2).gameObject.GetComponent<VoiceMuffle>().Cutoff);
+        Assert.True(VoiceOf(3).mute);
     }
 
     // ── 7. Radio ──
@@ -466,7 +495,7 @@ public class BossTests
         var text = w.GetComponent<TextMeshProUGUI>();
         Assert.StartsWith("<b>Attention.", text.text);
         Assert.InRange(text.maxVisibleCharacters, 1, 26);
-        RunCoarse(60f);
+        RunCoarse(62f);
         Assert.Equal(1, PlayerPrefs.GetInt("SelteRel_IntroBoss"));
         Assert.Equal("", text.text);
         GameHost.NextLevel();
@@ -483,6 +512,9 @@ public class BossTests
         From(1, BossState.EventBossState, 2);
         Assert.Equal("", Host.Find("SelteRel_Fluestern").GetComponent<TextMeshProUGUI>().text);
         Assert.Equal(0, PlayerPrefs.GetInt("SelteRel_IntroBoss"));
+        From(1, BossState.EventPact, 1);                    // the partner's own whisper, 4 s into the pact
+        RunCoarse(11.5f);
+        Assert.StartsWith("You are bound.", Host.Find("SelteRel_Fluestern").GetComponent<TextMeshProUGUI>().text);
 
         PlayerPrefs.SetInt("SelteRel_IntroBoss", 1);
         PlayerPrefs.SetInt("SelteRel_GuideBoss", 2);

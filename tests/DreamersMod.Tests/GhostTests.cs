@@ -38,20 +38,40 @@ public class GhostTests
         Assert.Equal(SpectateCamera.instance.transform.position, Camera.main.transform.position);
     }
 
-    [Fact]
-    public void GhostLiftsASmallValuableWithTelekinesis()
+    // Dies, puts a ring on the floor below the ghost, looks down and holds Grab.
+    static GameObject GrabRingBelow()
     {
-        Host.Boot();
         var ring = EngineLoop.AllObjects.First(g => g.name == "Ring(Clone)");
         Die();
         ring.GetComponent<Rigidbody>().position = ring.transform.position = new Vector3(1f, 0.05f, -3.8f);
         Mouse(0f, -1000f);
         GameHost.SetInput(InputKey.Grab, true);
         Host.Run(0.3f);
+        return ring;
+    }
+
+    [Fact]
+    public void GhostLiftsASmallValuableWithTelekinesis()
+    {
+        Host.Boot();
+        var ring = GrabRingBelow();
         Mouse(0f, 570f);
         Assert.True(ring.transform.position.y > 1.5f, "ring at " + ring.transform.position);
         Assert.InRange(Host.Find("Fuellung").transform.localScale.x, 0.8f, 0.9f);
         Assert.Empty(Host.Sent(Poltergeist.EventGhostGrab));
+    }
+
+    [Fact]
+    public void ClientGhostSendsItsPullToTheMaster()
+    {
+        Host.Boot();
+        PhotonHost.MasterActor = 2;
+        var ring = GrabRingBelow();
+        var ev = Host.Sent(Poltergeist.EventGhostGrab).Last();
+        Assert.Equal(Photon.Realtime.ReceiverGroup.MasterClient, ev.Receivers);
+        Assert.False(ev.Reliable);
+        Assert.Equal(ring.GetComponent<PhotonView>().ViewID, ((object[])ev.Content)[0]);
+        Assert.True(ring.transform.position.y < 0.1f);
     }
 
     static void Pull(int actor, GameObject o, Vector3 to)
@@ -285,8 +305,7 @@ public class GhostTests
         {
             int before = me.health;
             hurt.PlayerHurt(GameHost.Local);
-            me.Hurt(10, false, 0, false);
-            me.HurtOther(10, 1);
+            me.Hurt(10, false, 1, false);
             Assert.Equal(expected == 0, !hurt.EnemyHurt(Enemy(1).Enemy));
             Assert.Equal(expected, before - me.health);
         }
@@ -296,6 +315,33 @@ public class GhostTests
         me.Hurt(10, false, -1, false);
         Assert.Equal(90, me.health);
         Host.Run(0.5f);
-        Hits(30);
+        Hits(20);
+    }
+
+    [Fact]
+    public void FlightControlsHeadViewAndRevive()
+    {
+        Host.Boot();
+        Die();
+        Mouse(600f, 0f);
+        Hold(InputKey.Crouch, 0.4f);
+        Hold(InputKey.Forward, 0.5f);
+        var c = Last(Poltergeist.EventGhost);
+        Assert.Equal(90f, (float)c[4], 1);
+        Assert.InRange((float)c[2], 1f, 1.3f);
+        Assert.InRange((float)c[1], 2.6f, 3f);
+
+        GameHost.TapInput(InputKey.Interact);
+        Host.Run(0.3f);
+        Assert.Equal(SpectateCamera.State.Head, SpectateCamera.instance.currentState);
+        var off = Host.Sent(Poltergeist.EventGhost).Last();
+        Assert.True(off.Reliable);
+        Assert.False((bool)((object[])off.Content)[0]);
+        Assert.False(Host.Find("SelteRel_GeistHUD").activeSelf);
+
+        GameHost.NextLevel();
+        Host.Run(0.5f);
+        Die();
+        Assert.Equal(new object[] { true, 1f, 2.5f, -4f, 0f, 0f }, Last(Poltergeist.EventGhost));
     }
 }

@@ -1,5 +1,6 @@
 // Boots the plug-in through the stand-in host the way the example does, for each test.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -46,14 +47,26 @@ internal static class Host
         if (level) GameHost.NextLevel();
     }
 
-    // The plug-in's static state back to a fresh process: defaults, then each type's initialisers again.
+    // The plug-in's static state back to how the first boot found it: fields to their first values, arrays'
+    // contents restored, collections that started empty emptied, own singletons' fields copied from a fresh instance.
+    static List<(FieldInfo f, object v, Array copy, bool clear)> initial;
     static void ResetStatics()
     {
-        foreach (var t in typeof(Plugin).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
+        initial ??= typeof(Plugin).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters)
+            .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            .Where(f => !f.IsLiteral).Select(f => (f, v: f.GetValue(null))).ToList()
+            .Select(x => (x.f, x.v, (x.v as Array)?.Clone() as Array, !(x.v is Array) && x.v?.GetType().GetProperty("Count")?.GetValue(x.v) is 0)).ToList();
+        foreach (var (f, v, copy, clear) in initial)
         {
-            foreach (var f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                if (!f.IsLiteral && !f.IsInitOnly) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
-            try { t.TypeInitializer?.Invoke(null, null); } catch (TargetInvocationException) { }
+            if (!f.IsInitOnly) f.SetValue(null, v);
+            if (copy != null) Array.Copy(copy, (Array)v, copy.Length);
+            else if (v != null && f.IsInitOnly && v.GetType().Assembly == typeof(Plugin).Assembly && !(v is UnityEngine.Object))
+            {
+                object fresh = Activator.CreateInstance(v.GetType(), true);
+                foreach (var x in v.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                    x.SetValue(v, x.GetValue(fresh));
+            }
+            if (clear) v.GetType().GetMethod("Clear", Type.EmptyTypes)?.Invoke(v, null);
         }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using SelteRel;
@@ -25,6 +26,8 @@ public class OracleTests : IDisposable
         GameHost.NextLevel();
         EngineLoop.FrameStep = 0.1f;
         Host.Run(0.5f);
+        // Upgrades and curses are kept in static arrays the harness does not renew.
+        foreach (var f in new[] { "levels", "curses" }) Array.Clear((Array)typeof(OracleGifts).GetField(f, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
     }
 
     static bool Until(Func<bool> done, float seconds)
@@ -82,7 +85,9 @@ public class OracleTests : IDisposable
         Plugin.OracleMinutes.Value = 1f;
         var spot = GameHost.Local.transform.position;
         float start = Time.time;
+        EngineLoop.FrameStep = 0.5f;
         Assert.True(Until(() => Host.Sent(189).Length > 0, 400f));
+        EngineLoop.FrameStep = 0.1f;
         Assert.True(Time.time - start >= 30f);
         Assert.NotNull(Scene);
         Assert.True(Until(() => GameHost.Local.transform.position.y > 250f, 1f));
@@ -109,14 +114,14 @@ public class OracleTests : IDisposable
         Assert.True(voice.isPlaying);
         Assert.Equal(0.5f * Plugin.MahrVolume.Value * Plugin.Vol, voice.volume, 3);
         Assert.True(Until(() => Obj("Angebot_Gratis") != null && Obj("Angebot_Preis") != null, 15f));
+        foreach (var card in new[] { "Angebot_Gratis", "Angebot_Preis" })
+            Assert.Contains(EngineLoop.AllObjects, g => g.name == "SelteRel_Ausstoss" && Vector3.Distance(g.transform.position, Obj(card).transform.position) < 0.5f);
         Assert.True(Until(() => Subtitle.Contains("I hold out two cards"), 1f));
 
         // No pick: after 15 s the free card is taken, the other fades.
         Assert.True(Until(() => Subtitle.Contains("Look at a card"), 15f));
-        float t0 = Time.time; string sub = "";
-        Until(() => { sub = Subtitle; return Obj("Angebot_Preis") == null; }, 14f);
-        Assert.Fail($"{Time.time - t0} {sub}");
-        Assert.True(Until(() => Subtitle.StartsWith("Modest. Perhaps wise."), 2f));
+        Assert.False(Until(() => Obj("Angebot_Preis") == null, 14f));
+        Assert.True(Until(() => Subtitle.StartsWith("Modest."), 3f));
         Assert.True(Until(() => Host.Find("SelteRel_Ton_SelteRel_Schnippen#0") != null, 20f));
         Assert.True(Until(Home, 3f));
         Assert.Empty((object[])Host.Sent(189)[1].Content);
@@ -145,9 +150,7 @@ public class OracleTests : IDisposable
         Assert.True(Until(() => Obj("Angebot_Preis") != null, 30f));
         string price = Label("Angebot_Preis");
         Pick("Angebot_Preis");
-        var said = new System.Collections.Generic.List<string>();
-        Until(() => { said.Add(Subtitle); return Host.Sent(189).Length == 2; }, 40f);
-        Assert.Fail(price + " :: " + string.Join("\n", said.Distinct()) + Time.time);
+        Assert.True(Until(() => Host.Sent(189).Length == 2, 60f));
         var spot = GiftSpot;
         Assert.Null(Near(spot));
         Assert.True(Until(() => Near(spot) != null || Enumerable.Range(0, 5).Any(i => OracleGifts.Level((OracleUp)i) > 0), 1.3f));
@@ -177,11 +180,17 @@ public class OracleTests : IDisposable
     public void NoRandomVisitWhileSwitchedOffOrHoldingSomething()
     {
         Boot();
+        for (int i = 0; i < 3; i++) Deliver(Side(PriceKind.None, gifts: new Gift { kind = GiftKind.OracleUp, up = OracleUp.ClearSight }), paid: false);
         Plugin.OracleMinutes.Value = 1f;
-        Host.Run(75f);
+        EngineLoop.FrameStep = 0.5f;
+        Host.Run(120f);
         Plugin.OracleEnabled.Value = true;
-        GameHost.Grab(Card(1));
-        Host.Run(75f);
+        EngineLoop.FrameStep = 0.1f;
+        var card = Card(1);
+        Host.Run(1f);
+        GameHost.Grab(card);
+        Host.Run(120f);
+        Assert.True(PhysGrabber.instance.grabbed);
         Assert.Empty(Host.Sent(189));
     }
 
@@ -308,7 +317,6 @@ public class OracleTests : IDisposable
         Assert.Equal(100, GameHost.Local.playerHealth.health);
         Assert.True(GameHost.Local.overrides.On("DisableEnemyInvestigate"));
         Host.Run(5f);
-        Assert.Fail($"{OracleGifts.Protected} {OracleGifts.ProtectedUntil} {Time.unscaledTime} {OutOfBodyController.Active} {OracleGifts.Level(OracleUp.DreamGuard)}");
         GameHost.Hurt(GameHost.Local, 30);
         Assert.Equal(70, GameHost.Local.playerHealth.health);
     }

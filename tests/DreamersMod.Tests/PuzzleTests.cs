@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -15,9 +14,8 @@ public class PuzzleTests
 {
     const int Eyes = 5;
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-    static ShadowObjects So => ShadowObjects.Instance;
-    static T Get<T>(string f) => (T)typeof(ShadowObjects).GetField(f, Any).GetValue(So);
-    static object Call(string m, params object[] a) => typeof(ShadowObjects).GetMethod(m, Any).Invoke(So, a);
+    static T Get<T>(string f) => (T)typeof(ShadowObjects).GetField(f, Any).GetValue(ShadowObjects.Instance);
+    static object Call(string m, params object[] a) => typeof(ShadowObjects).GetMethod(m, Any).Invoke(ShadowObjects.Instance, a);
     static List<ShadowData> Data => Get<List<ShadowData>>("data");
     static ShadowView View(ShadowData d) => Get<Dictionary<int, ShadowView>>("views").GetValueOrDefault(d.id);
     static object[] Rows(SentEvent e) => (object[])((object[])e.Content)[1];
@@ -44,8 +42,9 @@ public class PuzzleTests
         var d = Data[0];
         d.method = (int)m;
         Call("InitPuzzle", d);
-        foreach (var v in Get<Dictionary<int, ShadowView>>("views").Values) v.Destroy();
-        Get<Dictionary<int, ShadowView>>("views").Clear();
+        var views = Get<Dictionary<int, ShadowView>>("views");
+        foreach (var v in views.Values) v.Destroy();
+        views.Clear();
         Call("Changed");
         EngineLoop.Frame();
         return d;
@@ -54,8 +53,7 @@ public class PuzzleTests
     // Falls asleep beside the shadow, wakes in its dream room and clicks it: the puzzle starts.
     static ShadowView Enter(ShadowData d, bool click = true)
     {
-        var module = UnityEngine.Object.FindObjectsOfType<Module>().First(m => Mathf.RoundToInt(m.transform.position.x) == d.kx && Mathf.RoundToInt(m.transform.position.z) == d.kz);
-        GameHost.Goto(GameHost.Local, d.pos + (module.transform.position - d.pos).normalized * 1.5f);
+        GameHost.Goto(GameHost.Local, d.pos + (new Vector3(d.kx, d.pos.y, d.kz) - d.pos).normalized * 1.5f);
         GameHost.Face(Eyes, 100f);
         Host.Run(1.8f);
         GameHost.Face(Eyes, 0f);
@@ -65,6 +63,10 @@ public class PuzzleTests
         Host.Run(0.3f);
         return v;
     }
+
+    // The real valuable a solve brought to the shadow's spot (stand-in valuables hang from their centre, so it sinks through the floor).
+    static ValuableObject RealOf(ShadowData d) => UnityEngine.Object.FindObjectsOfType<ValuableObject>()
+        .Single(x => new Vector2(x.transform.position.x - d.pos.x, x.transform.position.z - d.pos.z).magnitude < 0.01f);
 
     static Transform Part(ShadowData d, string name) =>
         Host.Find("SelteRel_SchattenTraum_" + d.id).GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
@@ -87,7 +89,7 @@ public class PuzzleTests
 
     // Every Random.Range(int, int) answers f(min, max): the host's dice and cards fall as the test says.
     sealed class Rigged(Func<int, int, int> f) : System.Random { public override int Next(int a, int b) => f(a, b); }
-    static void Rig(Func<int, int, int> f) => typeof(UnityEngine.Random).GetField("rng", Any).SetValue(null, f == null ? new System.Random(1) : new Rigged(f));
+    static void Rig(Func<int, int, int> f) => typeof(UnityEngine.Random).GetField("rng", Any).SetValue(null, f == null ? new System.Random(1234) : new Rigged(f));
 
     static void Tear(ShadowData d, int seal)
     {
@@ -213,11 +215,8 @@ public class PuzzleTests
         Play(d, true);
         Host.Run(1f);
         Assert.Equal(1, d.status);
-        // the stand-in's valuables hang from their centre, so the real one spawned at the volume falls through the floor
-
         Assert.Contains(Rows(Host.Sent(ShadowObjects.Ev).Last()), r => (int)((object[])r)[0] == d.id && (int)((object[])r)[9] == 1);
-        var real = UnityEngine.Object.FindObjectsOfType<ValuableObject>().Single(x => new Vector2(x.transform.position.x - d.pos.x, x.transform.position.z - d.pos.z).magnitude < 0.01f);
-        Assert.Equal(d.value, real.dollarValueCurrent);
+        Assert.Equal(d.value, RealOf(d).dollarValueCurrent);
         Assert.Equal((goal, max - d.value), (Goal, RoundDirector.instance.haulGoalMax));
         Assert.Null(Host.Find("SelteRel_Schatten_" + d.id));
     }
@@ -320,8 +319,7 @@ public class PuzzleTests
         Assert.NotNull(Part(d, "Auge" + (ShadowRules.EyesReal(2) + ShadowRules.EyesFake(2) - 1)));
         Play(d, true);
         Host.Run(1f);
-        var pg = UnityEngine.Object.FindObjectsOfType<ValuableObject>().Single(x => x.dollarValueCurrent == d.value && new Vector2(x.transform.position.x - d.pos.x, x.transform.position.z - d.pos.z).magnitude < 0.01f).GetComponent<PhysGrabObject>();
-        Assert.True(BossMoney.Instance.HostIsBossObject(pg));
+        Assert.True(BossMoney.Instance.HostIsBossObject(RealOf(d).GetComponent<PhysGrabObject>()));
     }
 
     [Fact]

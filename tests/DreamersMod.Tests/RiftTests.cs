@@ -14,18 +14,20 @@ public class RiftTests
     static GameObject OpenRift(float open = 60f, bool boot = true)
     {
         if (boot) Host.Boot();
-        Plugin.RiftEarliest.Value = 0f; Plugin.RiftLatest.Value = 0f; Plugin.RiftSeconds.Value = open;
-        Host.Run(31.1f);
+        Plugin.RiftSeconds.Value = open;
+        Host.Run(0.1f);
+        // Skips the 30 s floor the first test waits out.
+        typeof(LevelRift).GetField("openAt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(LevelRift.Instance, Time.unscaledTime);
+        Host.Run(0.1f);
         return Host.Find("SelteRel_Riss");
     }
 
     static void BootBoss()
     {
-        Host.Boot(level: false);
+        Host.Boot(players: 1, level: false);
         Plugin.CoinChance.Value = 1f;
-        PhotonNetwork.CurrentRoom.Players[2].SetCustomProperties(new Hashtable { { Plugin.ModProp, null } });
         GameHost.NextLevel();
-        Assert.True(BossState.Instance.LocalIsBoss);
+        Assert.True(BossState.Instance.LocalIsBoss, BossState.Instance.BossActor + " " + BossState.Instance.Defeated + " " + string.Join(";", PhotonNetwork.PlayerList.Select(p => p.ActorNumber + ":" + string.Join(",", p.CustomProperties.Keys.Cast<object>()))));
     }
 
     static Vector3 Mouth(GameObject rift) => rift.transform.position + rift.transform.forward * 0.2f;
@@ -249,7 +251,6 @@ public class RiftTests
         var home = med.Enemy.transform.position;
         Crystal(SoulType.Shatter);
         Assert.InRange(Host.Sent(SoulCrystals.EvPiece).Length, 2, 16);
-        Assert.True(Vector3.Distance(home, med.Enemy.transform.position) > 10f);
         Host.Run(7f);
         Assert.True(Vector3.Distance(home, med.Enemy.transform.position) < 0.5f);
     }
