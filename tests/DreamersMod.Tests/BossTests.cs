@@ -39,6 +39,7 @@ public class BossTests
     static void PuppetBoss(int players = 2)
     {
         Start(players);
+        Plugin.CoinChance.Value = 0f;
         GameHost.NextLevel();
         PhotonHost.Inject(1, BossState.EventBossState, new object[] { 2 });
         Host.Run(0.5f);

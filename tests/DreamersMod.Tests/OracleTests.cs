@@ -13,7 +13,13 @@ namespace DreamersMod.Tests;
 public class OracleTests : IDisposable
 {
     // The scene's many objects make 60 frames a second slow; 10 a second play it the same way.
-    public void Dispose() => EngineLoop.FrameStep = 1f / 60f;
+    public void Dispose() { EngineLoop.FrameStep = 1f / 60f; ClearUps(); }
+
+    // Upgrades and curses are kept in static arrays the harness does not renew.
+    static void ClearUps()
+    {
+        foreach (var f in new[] { "levels", "curses" }) Array.Clear((Array)typeof(OracleGifts).GetField(f, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+    }
 
     // A level with no boss, no random sleep, no rift and (unless asked) no random visit.
     static void Boot(bool visits = false, int players = 2)
@@ -26,8 +32,7 @@ public class OracleTests : IDisposable
         GameHost.NextLevel();
         EngineLoop.FrameStep = 0.1f;
         Host.Run(0.5f);
-        // Upgrades and curses are kept in static arrays the harness does not renew.
-        foreach (var f in new[] { "levels", "curses" }) Array.Clear((Array)typeof(OracleGifts).GetField(f, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+        ClearUps();
     }
 
     static bool Until(Func<bool> done, float seconds)
@@ -142,7 +147,19 @@ public class OracleTests : IDisposable
     }
 
     [Fact]
-    public void ChosenGiftAndPriceAreDeliveredAfterTheReturn()
+    public void ChosenGiftIsDeliveredInFrontOfThePlayerAfterTheReturn()
+    {
+        Boot();
+        Visit(2);
+        Pick("Angebot_Gratis");
+        Assert.True(Until(() => Host.Sent(189).Length == 2, 60f));
+        var spot = GiftSpot;
+        Assert.Null(Near(spot));
+        Assert.True(Until(() => Near(spot) != null, 1.3f));
+    }
+
+    [Fact]
+    public void PaidCardsPriceIsPaidAfterTheReturn()
     {
         Boot();
         int goal = RoundDirector.instance.haulGoal;
@@ -151,13 +168,10 @@ public class OracleTests : IDisposable
         string price = Label("Angebot_Preis");
         Pick("Angebot_Preis");
         Assert.True(Until(() => Host.Sent(189).Length == 2, 60f));
-        var spot = GiftSpot;
-        Assert.Null(Near(spot));
-        Assert.True(Until(() => Near(spot) != null || Enumerable.Range(0, 5).Any(i => OracleGifts.Level((OracleUp)i) > 0), 1.3f));
-        var lp = PhotonNetwork.LocalPlayer.CustomProperties;
+        Host.Run(1.3f);
         if (price.Contains("health")) Assert.True(GameHost.Local.playerHealth.health < 100);
         else if (price.Contains("goal")) Assert.True(RoundDirector.instance.haulGoal > goal);
-        else if (price.Contains("voice")) Assert.True(lp.ContainsKey("BP_Mute"));
+        else if (price.Contains("voice")) Assert.True(PhotonNetwork.LocalPlayer.CustomProperties.ContainsKey("BP_Mute"));
         else Assert.True(OracleGifts.Cursed(Curse.Heavy) || OracleGifts.Cursed(Curse.Tired) || OracleGifts.Cursed(Curse.Hunted));
     }
 
@@ -339,21 +353,23 @@ public class OracleTests : IDisposable
     [Fact]
     public void CardReaderRaisesTheTarotDropChance()
     {
-        Boot();
+        Boot(players: 4);
         Plugin.TarotChance.Value = 0.2f;
         // The master's roll comes next from the host's seeded random: one between 0.25 and 0.4.
         int seed = Enumerable.Range(0, 1000).First(i => new System.Random(i).NextDouble() is > 0.25 and < 0.4);
         UnityEngine.Random.InitState(seed);
         GameHost.KillEnemy(0);
         Assert.Empty(Host.Sent(174));
-        PhotonNetwork.CurrentRoom.Players[2].SetCustomProperties(new Hashtable { { "BP_OU", new[] { 0, 0, 3, 0, 0 } } });
+        // Team-wide: the own level and each puppet's published one add up to 4, so 0.4.
+        Deliver(Side(PriceKind.None, gifts: new Gift { kind = GiftKind.OracleUp, up = OracleUp.CardReader }), paid: false);
+        for (int a = 2; a <= 4; a++) PhotonNetwork.CurrentRoom.Players[a].SetCustomProperties(new Hashtable { { "BP_OU", new[] { 0, 0, 1, 0, 0 } } });
         UnityEngine.Random.InitState(seed);
         GameHost.KillEnemy(1);
         Assert.Single(Host.Sent(174));
     }
 
     [Fact]
-    public void TarotCardIsNotUsedWhileInputIsDisabled()
+    public void TarotCardIsOnlyUsedWhenHeldAndInputIsFree()
     {
         Boot();
         var card = Card(1);
@@ -366,6 +382,18 @@ public class OracleTests : IDisposable
         Host.Run(0.3f);
         Assert.False(OutOfBodyController.Active || OutOfBodyController.Busy);
         Assert.True(card != null);
+    }
+
+    [Fact]
+    public void ACardUsedByAClientIsDestroyedByTheMaster()
+    {
+        Boot();
+        var card = Card(2);
+        EngineLoop.Frame();
+        PhotonHost.Inject(2, 174, new object[] { 1, card.GetComponent<PhotonView>().ViewID });
+        Host.Run(0.2f);
+        Assert.True(card == null);
+        Assert.False(OutOfBodyController.Active);
     }
 
     [Fact]

@@ -243,12 +243,12 @@ public class RiftTests
         Host.Boot();
         Plugin.SoulSeconds.Value = 4f;
         var med = Enemy(EnemyParent.Difficulty.Medium);
+        var home = med.Enemy.transform.position;
         Crystal(SoulType.Chain);
         Assert.Equal((int)SoulType.Chain, (int)Effect()[0]);
         Assert.InRange(med.Enemy.freezeTimer, 3f, 4f);
         Host.Run(4f);
 
-        var home = med.Enemy.transform.position;
         Crystal(SoulType.Shatter);
         Assert.InRange(Host.Sent(SoulCrystals.EvPiece).Length, 2, 16);
         Host.Run(7f);
