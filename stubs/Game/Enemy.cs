@@ -105,6 +105,9 @@ public class Enemy : MonoBehaviour
         if (disableChaseTimer <= 0f)
             foreach (var p in SemiFunc.PlayerGetList())
                 near |= !p.isDisabled && Vector3.Distance(p.transform.position, transform.position) < 6f;
+        // Enemy vision also asks the game where the local view is and how far it sees.
+        if (disableChaseTimer <= 0f && SemiFunc.PlayerCameraLocalViewGet(out Vector3 view, out float seen))
+            near |= Vector3.Distance(view, transform.position) < Mathf.Min(6f, seen);
         if (near) { CurrentState = EnemyState.Targeting; ChaseTimer += dt; }
         else if (CurrentState == EnemyState.Targeting || CurrentState == EnemyState.Spawn) { CurrentState = EnemyState.Roaming; ChaseTimer = 0f; }
     }

@@ -201,7 +201,10 @@ public class HurtCollider : MonoBehaviour
     public void PlayerHurt(PlayerAvatar _player)
     {
         int index = EnemyDirector.instance != null ? EnemyDirector.instance.enemiesSpawned.IndexOf(enemyHost) : -1;
-        _player.playerHealth.Hurt(playerKill ? 999 : playerDamage, false, index, false);
+        int damage = playerKill ? 999 : playerDamage;
+        // Another player's damage goes through HurtOther, the local player's through Hurt.
+        if (_player == PlayerAvatar.instance) _player.playerHealth.Hurt(damage, false, index, false);
+        else _player.playerHealth.HurtOther(damage, index);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
