@@ -220,14 +220,7 @@ public class AbilityTests : IDisposable
     [Fact]
     public void PartnerCutsTheEavesdropperOncePerLevel()
     {
-        Boot(boss: 2, pact: 0);
-        PhotonHost.Inject(2, 188, new object[] { (byte)3, true, 0f, 0f });
-        PhotonHost.Inject(2, 188, new object[] { (byte)0 });
-        Host.Run(1.5f);
-        Assert.True(OutOfBodyController.GuestPulled);
-        GameHost.Goto(GameHost.Local, OutOfBodyController.RoomCenter + Vector3.up * 0.05f);
-        Host.Run(16f);
-        Assert.Equal(new object[] { 1 }, Last(BossState.EventPact));
+        Boot(boss: 2, pact: 1);
         Own(Ability.Block, boss: false);
         Use("Cut the eavesdropper");
         var e = Host.Sent(BossShop.EventShop).Last();
@@ -422,7 +415,7 @@ public class AbilityTests : IDisposable
 
         PhotonHost.Inject(2, BossShop.EventShop, new object[] { (byte)1, id });
         Host.Run(0.3f);
-        Assert.False(((bool[])((object[])To(BossShop.EventShop, 2).Content)[5]).Any(b => b));
+        Assert.DoesNotContain(true, (bool[])((object[])To(BossShop.EventShop, 2).Content)[5]);
         BossMoney.Instance.HostGrant(true, 1000f);
         PhotonHost.Inject(2, BossShop.EventShop, new object[] { (byte)1, id });
         Host.Run(0.3f);

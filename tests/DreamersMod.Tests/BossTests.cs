@@ -19,17 +19,10 @@ public class BossTests
     static BossState S => BossState.Instance;
     static Vector3 Me => GameHost.Local.transform.position;
 
-    // Host.Boot leaves BossState.Instance (static readonly) as the last test left it.
-    static void Start(int players)
-    {
-        Host.Boot(players, level: false);
-        S.ResetAll();
-    }
-
     // Only the host carries "dm" and the toss always crowns: the host is boss.
     static void HostBoss()
     {
-        Start(1);
+        Host.Boot(1, level: false);
         Plugin.CoinChance.Value = 1f;
         GameHost.NextLevel();
         EngineLoop.Frame();
@@ -38,7 +31,7 @@ public class BossTests
     // Puppet 2 is crowned by the master's announcement; the host is a plain player.
     static void PuppetBoss(int players = 2)
     {
-        Start(players);
+        Host.Boot(players, level: false);
         Plugin.CoinChance.Value = 0f;
         GameHost.NextLevel();
         PhotonHost.Inject(1, BossState.EventBossState, new object[] { 2 });
@@ -96,7 +89,7 @@ public class BossTests
     [Fact]
     public void CrownRulesTossModCarriersOnlyAndClearOnLeaving()
     {
-        Start(3);
+        Host.Boot(3, level: false);
         Plugin.CoinChance.Value = 0f;
         GameHost.NextLevel();
         Assert.Equal(new object[] { -1 }, Last(BossState.EventBossState));
@@ -189,7 +182,9 @@ public class BossTests
             Assert.Equal(ReceiverGroup.All, Host.Sent(BossState.EventCrystal).Last().Receivers);
             Assert.Equal(n, S.CrystalBreaks);
             Assert.True(Cracks() > before);
+            Assert.Equal(n == 3, RoomFractures.HoldUntil > Time.unscaledTime);   // the third stops time
         }
+        Assert.True(PostProcessing.Instance.overrides.Until.ContainsKey("LensDistortion"));
         Assert.True(S.Defeated);
         Assert.Equal(-1, S.BossActor);
         RunCoarse(4f);
@@ -286,12 +281,12 @@ public class BossTests
     // ── 5. Pulling in and fetching ──
 
     [Fact]
-    public void BossPullsAStrangerAndFetchesThePartner()
+    public void BossPullsAStrangerFromTheRoomWithACooldownButNotThePartner()
     {
         HostBoss();
         Join(2); Join(3);
         From(2, BossState.EventPact, 2);
-        Owns(true, Ability.Drag | Ability.Fetch);
+        Owns(true, Ability.Drag);
         var ooc = OutOfBodyController.Instance;
         ooc.PullIn(GameHost.Player(3));
         Assert.Empty(Host.Sent(188));                      // only from inside the room
@@ -308,9 +303,6 @@ public class BossTests
         Assert.Equal(2, Host.Sent(188).Length);
         From(3, 188, (byte)2, 3, true);
         Assert.Equal(3, OutOfBodyController.BossGuest);
-        PactPowers.Instance.Use(Ability.Fetch);
-        Assert.Equal(new[] { 2 }, Host.Sent(188).Last().TargetActors);
-        Assert.Equal(new object[] { (byte)1 }, Last(188));
     }
 
     [Fact]
@@ -352,7 +344,7 @@ public class BossTests
     [Fact]
     public void DreamSpacesEchoAndAllAreHeardOutsideALevel()
     {
-        Start(2);
+        Host.Boot(2, level: false);
         PhotonNetwork.CurrentRoom.Players[2].SetCustomProperties(new Hashtable { { "bp_space", "D:1:2" } });
         Host.Run(0.2f);
         Assert.False(VoiceOf(2).mute);                      // the lobby has no spaces
@@ -437,7 +429,7 @@ public class BossTests
     [Fact]
     public void KeyHudListsTheBossKeysUnderTheEnergyBar()
     {
-        Start(1);
+        Host.Boot(1, level: false);
         PlayerPrefs.SetInt("SelteRel_IntroBoss", 1);
         Plugin.CoinChance.Value = 1f;
         Plugin.HudOffsetX.Value = 30f;

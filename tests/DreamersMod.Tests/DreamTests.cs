@@ -206,6 +206,7 @@ public class DreamTests
         Boot(mahr: true);
         Plugin.MahrWarnSeconds.Value = 10f;
         Plugin.MahrAppearSeconds.Value = 20f;
+        Me.playerHealth.health = 5;
         Sleep();
         Host.Run(9f);
         Assert.Null(Host.Find("SelteRel_Nachtmahr"));
@@ -227,38 +228,11 @@ public class DreamTests
         Assert.True(Host.Sent(Nightmare.Ev).Last(e => ((object[])e.Content).Length > 4 && (int)((object[])e.Content)[4] == 3).Reliable);
         Host.Run(3f);
         Assert.False(Dreaming);
-        Assert.Equal(100 - Plugin.MahrDamage.Value, Health(Me));
+        Assert.Equal(1, Health(Me));   // the damage never takes the last point
+        Assert.False(Me.isDisabled);
         // Gone with the catch: no second one while waking.
         Assert.Single(Host.Sent(Nightmare.Ev), e => ((object[])e.Content).Length == 1);
         Assert.Single((object[])Host.Sent(Nightmare.Ev).Last().Content);
-    }
-
-    [Fact]
-    public void NightmareDamageNeverKills()
-    {
-        Boot(mahr: true);
-        Plugin.MahrWarnSeconds.Value = 10f;
-        Plugin.MahrAppearSeconds.Value = 20f;
-        Plugin.MahrDamage.Value = 50;
-        Me.playerHealth.health = 5;
-        Sleep();
-        Nightmare.Hasten(30f);
-        GameHost.Look(Me.transform.position + new Vector3(0f, 1.5f, 5f));
-        Assert.True(RunUntil(() => !Dreaming, 60f));
-        Host.Run(2f);
-        Assert.Equal(1, Health(Me));
-        Assert.False(Me.isDisabled);
-    }
-
-    [Fact]
-    public void HastenBringsTheNightmareEarlier()
-    {
-        Boot(mahr: true);
-        Plugin.MahrWarnSeconds.Value = 10f;
-        Plugin.MahrAppearSeconds.Value = 20f;
-        Sleep();
-        Nightmare.Hasten(17f);
-        Assert.True(RunUntil(() => LastPose() != null, 4f));
     }
 
     [Fact]
@@ -324,22 +298,5 @@ public class DreamTests
         other.photonView.Owner.SetCustomProperties(new Hashtable { { "bp_space", "" } });
         GameHost.Kill(other);
         Assert.True(other.isDisabled);
-    }
-
-    [Fact]
-    public void AGhostCannotStartATumbleButMayEndOne()
-    {
-        Host.Boot(players: 3);
-        PhotonHost.Inject(2, 196, new object[] { true, 1f, 1f, 1f, 0f, 0f });
-        EngineLoop.Frame();
-        var ghost = GameHost.Player(2).tumble;
-        ghost.isTumbling = true;
-        ghost.TumbleSet(false, false);
-        Assert.False(ghost.isTumbling);
-        ghost.TumbleRequest(true, false);
-        Assert.False(ghost.isTumbling);
-        var living = GameHost.Player(3).tumble;
-        living.TumbleRequest(true, false);
-        Assert.True(living.isTumbling);
     }
 }

@@ -180,11 +180,14 @@ public class GhostTests
     }
 
     [Fact]
-    public void LivingPlayerReportingAsGhostNeitherTumblesNorDies()
+    public void PlayerReportingAsGhostNeitherStartsATumbleNorDiesButMayEndOne()
     {
         Host.Boot();
         var p2 = GameHost.Player(2);
         Report(2, true, new Vector3(2f, 1.5f, 0f), 0.3f);
+        p2.tumble.isTumbling = true;
+        p2.tumble.TumbleSet(false, false);
+        Assert.False(p2.tumble.isTumbling);
         p2.tumble.TumbleRequest(true, false);
         Assert.False(p2.tumble.isTumbling);
         GameHost.Kill(p2);

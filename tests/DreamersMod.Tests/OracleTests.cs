@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using SelteRel;
@@ -13,13 +12,7 @@ namespace DreamersMod.Tests;
 public class OracleTests : IDisposable
 {
     // The scene's many objects make 60 frames a second slow; 10 a second play it the same way.
-    public void Dispose() { EngineLoop.FrameStep = 1f / 60f; ClearUps(); }
-
-    // Upgrades and curses are kept in static arrays the harness does not renew.
-    static void ClearUps()
-    {
-        foreach (var f in new[] { "levels", "curses" }) Array.Clear((Array)typeof(OracleGifts).GetField(f, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
-    }
+    public void Dispose() => EngineLoop.FrameStep = 1f / 60f;
 
     // A level with no boss, no random sleep, no rift and (unless asked) no random visit.
     static void Boot(bool visits = false, int players = 2)
@@ -32,7 +25,6 @@ public class OracleTests : IDisposable
         GameHost.NextLevel();
         EngineLoop.FrameStep = 0.1f;
         Host.Run(0.5f);
-        ClearUps();
     }
 
     static bool Until(Func<bool> done, float seconds)
@@ -135,18 +127,6 @@ public class OracleTests : IDisposable
     }
 
     [Fact]
-    public void GiftOfferFollowsTheRankAndTheLookedAtCardIsChosen()
-    {
-        Boot();
-        Visit(3);
-        Pick("Angebot_Preis");
-        Assert.True(Until(() => Obj("Angebot_Gratis") == null, 1f));
-        Assert.NotNull(Obj("Angebot_Preis"));
-        Assert.True(Until(() => Subtitle.Length > 8, 2f));
-        Assert.DoesNotContain("Modest", Subtitle);
-    }
-
-    [Fact]
     public void ChosenGiftIsDeliveredInFrontOfThePlayerAfterTheReturn()
     {
         Boot();
@@ -167,6 +147,10 @@ public class OracleTests : IDisposable
         Assert.True(Until(() => Obj("Angebot_Preis") != null, 30f));
         string price = Label("Angebot_Preis");
         Pick("Angebot_Preis");
+        Assert.True(Until(() => Obj("Angebot_Gratis") == null, 1f));   // the looked-at card is chosen
+        Assert.NotNull(Obj("Angebot_Preis"));
+        Assert.True(Until(() => Subtitle.Length > 8, 2f));
+        Assert.DoesNotContain("Modest", Subtitle);
         Assert.True(Until(() => Host.Sent(189).Length == 2, 60f));
         Host.Run(1.3f);
         if (price.Contains("health")) Assert.True(GameHost.Local.playerHealth.health < 100);
@@ -382,18 +366,6 @@ public class OracleTests : IDisposable
         Host.Run(0.3f);
         Assert.False(OutOfBodyController.Active || OutOfBodyController.Busy);
         Assert.True(card != null);
-    }
-
-    [Fact]
-    public void ACardUsedByAClientIsDestroyedByTheMaster()
-    {
-        Boot();
-        var card = Card(2);
-        EngineLoop.Frame();
-        PhotonHost.Inject(2, 174, new object[] { 1, card.GetComponent<PhotonView>().ViewID });
-        Host.Run(0.2f);
-        Assert.True(card == null);
-        Assert.False(OutOfBodyController.Active);
     }
 
     [Fact]

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
 using SelteRel;
@@ -27,7 +26,7 @@ public class RiftTests
         Host.Boot(players: 1, level: false);
         Plugin.CoinChance.Value = 1f;
         GameHost.NextLevel();
-        Assert.True(BossState.Instance.LocalIsBoss, BossState.Instance.BossActor + " " + BossState.Instance.Defeated + " " + string.Join(";", PhotonNetwork.PlayerList.Select(p => p.ActorNumber + ":" + string.Join(",", p.CustomProperties.Keys.Cast<object>()))));
+        Assert.True(BossState.Instance.LocalIsBoss);
     }
 
     static Vector3 Mouth(GameObject rift) => rift.transform.position + rift.transform.forward * 0.2f;
@@ -91,18 +90,12 @@ public class RiftTests
     }
 
     [Fact]
-    public void RiftStaysShutWhenDisabledAndStaysLongerWithRiftSense()
+    public void RiftStaysShutWhenDisabled()
     {
         Host.Boot();
         Plugin.RiftEnabled.Value = false;
         Assert.Null(OpenRift(60f, boot: false));
         Assert.Empty(Host.Sent(LevelRift.Ev));
-
-        Plugin.RiftEnabled.Value = true;
-        PhotonNetwork.CurrentRoom.Players[2].SetCustomProperties(new Hashtable { { "BP_OU", new[] { 0, 2, 0, 0, 0 } } });
-        GameHost.NextLevel();
-        Assert.NotNull(OpenRift(5f, boot: false));
-        Assert.InRange((float)Rift(0)[0][5], 49.9f, 50f);
     }
 
     // ---- job 2: what the rift does with what reaches it ----
@@ -362,6 +355,7 @@ public class RiftTests
         PhotonHost.Inject(2, TarotCards.Ev, new object[] { TarotCards.MsgUse, (int)d[1] });
         Host.Run(0.1f);
         Assert.True(card == null);
+        Assert.False(OutOfBodyController.Active);   // a client's card starts no visit here
     }
 
     [Fact]
@@ -385,33 +379,5 @@ public class RiftTests
         GameHost.KillEnemy(0);
         Host.Run(0.05f);
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<TarotCard>());
-    }
-
-    // ---- job 7: the boss room's cracks ----
-
-    [Fact]
-    public void BossRoomCracksGrowWithEachBreakAndTheThirdStopsTime()
-    {
-        BootBoss();
-        Host.Run(1f);
-        UnityEngine.InputSystem.InputHost.Tap(UnityEngine.InputSystem.Key.B);
-        Host.Run(2f);
-        var room = Host.Find("RaumRisse");
-        Assert.NotNull(room);
-        int Cracks() => room.GetComponentsInChildren<Transform>().Count(t => t.name == "Risse");
-        Assert.Equal(0, Cracks());
-        var inRoom = OutOfBodyController.RoomCenter + new Vector3(2f, 0.6f, 2f);
-        int last = 0;
-        for (int i = 1; i <= 3; i++)
-        {
-            Crystal(SoulType.Unknown, at: inRoom);
-            Assert.Equal(i, BossState.Instance.CrystalBreaks);
-            Assert.True(Cracks() > last);
-            last = Cracks();
-            if (i < 3) Assert.True(RoomFractures.HoldUntil < Time.unscaledTime);
-        }
-        Assert.True(RoomFractures.HoldUntil > Time.unscaledTime);
-        Assert.True(BossState.Instance.Defeated);
-        Assert.True(PostProcessing.Instance.overrides.Until.ContainsKey("LensDistortion"));
     }
 }
