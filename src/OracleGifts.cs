@@ -24,6 +24,7 @@ namespace SelteRel
         static int lastLevels;
         public static int VisitRank;
         static OfferSide chosen;
+        public static bool GiftDue => chosen != null;
         static readonly bool[] curses = new bool[3];
         static int curseLevel;
         public static float ProtectedUntil;

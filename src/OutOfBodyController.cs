@@ -18,7 +18,7 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
 {
     public static OutOfBodyController Instance;
 
-    // ── gemeinsamer Zustand ──
+    // --- gemeinsamer Zustand ---
     public static bool Active, Busy, BlueActive, OracleActive, BossDoorLocked, GuestPulled, EyesForced, Placing;
     public static int BossGuest = -1;
     public static string SpaceKey = "";
@@ -72,9 +72,9 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
 
     void OnDestroy() => PhotonNetwork.RemoveCallbackTarget(this);
 
-    // ════════════════════════════════════════════════════════════════
+    // ----------------------------------------------------------------
     // Frame
-    // ════════════════════════════════════════════════════════════════
+    // ----------------------------------------------------------------
 
     void Update()
     {
@@ -92,7 +92,7 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
         PlayerAvatar me = PlayerAvatar.instance;
         if (id == 0 || me == null) return;
         var kb = Keyboard.current;
-        if (kb != null && KeysFree())
+        if (kb != null && Poltergeist.InputFree())
         {
             if (!Active && kb[Plugin.OutOfBodyKey.Value].wasPressedThisFrame) RequestRoom();
             if (kb[Plugin.RedRoomLockKey.Value].wasPressedThisFrame) RequestDoor();
@@ -122,19 +122,13 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
         if (fade > 0f) VanillaLook.Filter(Color.black, fade);
     }
 
-    static bool KeysFree()
-    {
-        if (ChatManager.instance != null && !ChatManager.instance.StateIsInactive()) return false;
-        return MenuManager.instance == null || Acc.Get<UnityEngine.Object>(MenuManager.instance, "currentMenuPage", null) == null;
-    }
-
     static bool Alive(PlayerAvatar p) => p != null && !Acc.Get(p, "isDisabled", false);
 
     static int LocalActor => PhotonNetwork.InRoom ? PhotonNetwork.LocalPlayer.ActorNumber : 0;
 
-    // ════════════════════════════════════════════════════════════════
+    // ----------------------------------------------------------------
     // Übergänge: abblenden, springen, Zustand im selben Frame setzen, aufblenden
-    // ════════════════════════════════════════════════════════════════
+    // ----------------------------------------------------------------
 
     void Enter(Vector3 spawn, string key, Action arrived)
     {
@@ -261,9 +255,9 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
         if (PhotonNetwork.InRoom) PhotonNetwork.RaiseEvent(code, data, o, SendOptions.SendReliable);
     }
 
-    // ════════════════════════════════════════════════════════════════
+    // ----------------------------------------------------------------
     // Der rote Raum
-    // ════════════════════════════════════════════════════════════════
+    // ----------------------------------------------------------------
 
     // Taste B / Rad: Boss und Gepakter öffnen den Raum. Hinaus geht es nur durch die Tür.
     public static void RequestRoom()
@@ -372,7 +366,7 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
         return g;
     }
 
-    // ── Altar ──
+    // --- Altar ---
 
     void BuildAltar()
     {
@@ -432,7 +426,7 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
         }
     }
 
-    // ── Gäste: reinziehen (Fremde) und holen (Gepakter) ──
+    // --- Gäste: reinziehen (Fremde) und holen (Gepakter) ---
 
     public static bool CanPull(PlayerAvatar p)
     {
@@ -463,7 +457,8 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
             && Alive(me) && !Poltergeist.IsGhost(me) && !Poltergeist.DebugActive && !Active && !Busy;
         if (!ok)
         {
-            Send(EventRoom, new object[] { MsgGuest, LocalActor, false }, ReceiverGroup.All);
+            // Wer schon Gast ist, bleibt es: keine Absage, die seinen Platz leert.
+            if (!GuestPulled) Send(EventRoom, new object[] { MsgGuest, LocalActor, false }, ReceiverGroup.All);
             return;
         }
         GuestPulled = true;
@@ -496,7 +491,7 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
         }
     }
 
-    // ── Schlafende Figuren der anderen ──
+    // --- Schlafende Figuren der anderen ---
 
     void Body(int actor, object[] d)
     {
@@ -553,9 +548,9 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
         return copy;
     }
 
-    // ════════════════════════════════════════════════════════════════
+    // ----------------------------------------------------------------
     // Augen zu
-    // ════════════════════════════════════════════════════════════════
+    // ----------------------------------------------------------------
 
     // Index der Augen-zu-Mimik: fest eingestellt oder per Schlüsselwort im Namen; -1 = keine.
     public static int EyesClosedIndex(PlayerAvatar a)
@@ -584,9 +579,9 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
         return eyesCache;
     }
 
-    // ════════════════════════════════════════════════════════════════
+    // ----------------------------------------------------------------
     // Traum
-    // ════════════════════════════════════════════════════════════════
+    // ----------------------------------------------------------------
 
     bool CanLeaveBody(PlayerAvatar me) => SemiFunc.RunIsLevel() && Alive(me) && !Poltergeist.DebugActive && !Active && !Busy;
 
@@ -734,14 +729,15 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
     // Bewegliches (Wertsachen, Türen), Spieler und fremde Trugbilder werden nicht kopiert.
     static bool Dynamic(Component c) => c.GetComponentInParent<PhysGrabObject>() != null || Compat.IsPhantom(c);
 
-    // ════════════════════════════════════════════════════════════════
+    // ----------------------------------------------------------------
     // Orakel
-    // ════════════════════════════════════════════════════════════════
+    // ----------------------------------------------------------------
 
     public bool StartOracle(int rank = 0)
     {
         PlayerAvatar me = PlayerAvatar.instance;
-        if (!CanLeaveBody(me)) return false;
+        // Erst wenn die Gabe des letzten Besuchs übergeben ist, sonst löscht das neue Angebot sie.
+        if (!CanLeaveBody(me) || OracleGifts.GiftDue) return false;
         OracleGifts.VisitRank = Mathf.Clamp(rank, 0, 3);
         Transform view = Camera.main != null ? Camera.main.transform : me.transform;
         Vector3 look = Vector3.ProjectOnPlane(view.forward, Vector3.up);

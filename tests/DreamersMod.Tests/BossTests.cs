@@ -321,6 +321,17 @@ public class BossTests
         Assert.True(OutOfBodyController.GuestPulled);
     }
 
+    [Fact]
+    public void APullRefusedByTheGuestInsideKeepsHisPlace()
+    {
+        PuppetBoss();
+        From(2, 188, (byte)0);
+        Host.Run(1f);
+        From(2, 188, (byte)0);
+        Assert.Equal(new object[] { (byte)2, 1, true }, Last(188));
+        Assert.Equal(1, OutOfBodyController.BossGuest);
+    }
+
     // ── 6. Voice spaces ──
 
     [Fact]

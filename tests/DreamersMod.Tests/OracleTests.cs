@@ -127,15 +127,24 @@ public class OracleTests : IDisposable
     }
 
     [Fact]
-    public void ChosenGiftIsDeliveredInFrontOfThePlayerAfterTheReturn()
+    public void ChosenGiftIsDeliveredInFrontOfThePlayerAfterTheReturnBeforeACardStartsTheNextVisit()
     {
         Boot();
+        var card = Card(1);
+        Host.Run(1f);
         Visit(2);
         Pick("Angebot_Gratis");
-        Assert.True(Until(() => Host.Sent(189).Length == 2, 60f));
+        Assert.True(Until(Home, 60f));
+        GameHost.Grab(card);
+        EngineLoop.Frame();
+        GameHost.TapInput(InputKey.Interact);
         var spot = GiftSpot;
         Assert.Null(Near(spot));
         Assert.True(Until(() => Near(spot) != null, 1.3f));
+        Assert.True(card != null && Home());
+        Host.Run(1f);
+        GameHost.TapInput(InputKey.Interact);
+        Assert.True(Until(() => OutOfBodyController.OracleActive, 2f));
     }
 
     [Fact]
