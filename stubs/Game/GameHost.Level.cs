@@ -81,13 +81,14 @@ public static partial class GameHost
             var a = g.AddComponent<ItemAttributes>();
             a.item = it;
             a.itemName = a.cachedItemName = it.itemName;
+            g.AddComponent<ItemEquippable>();
             if (type == SemiFunc.itemType.power_crystal)
             {
                 var l = Part(g.transform, "Glow", Vector3.zero).AddComponent<Light>();
                 l.type = LightType.Point;
                 l.color = new Color(0.6f, 0.3f, 1f);
             }
-            else { g.AddComponent<ItemEquippable>(); g.AddComponent<ItemBattery>(); }
+            else g.AddComponent<ItemBattery>();
             if (type == SemiFunc.itemType.drone_zero_gravity)
             {
                 var orb = g.AddComponent<ItemOrb>();

@@ -11,7 +11,7 @@ public static partial class GameHost
 {
     public static PlayerAvatar Local;
     public static readonly SortedDictionary<int, PlayerAvatar> Players = new SortedDictionary<int, PlayerAvatar>();
-    public static readonly List<string> Calls = new List<string>();   // one-shot effects the game was asked for (glitch, shake, menu sounds)
+    public static readonly List<string> Calls = new List<string>();   // one-shot effects the game was asked for (glitch, shake, menu sounds, sounds)
 
     public static PlayerAvatar Player(int actor) => Players.TryGetValue(actor, out var p) && p != null ? p : null;
 
@@ -190,6 +190,16 @@ public static partial class GameHost
         var pgo = g.Held;
         Drop();
         if (pgo != null && pgo.rb != null) pgo.rb.linearVelocity = CameraAim.Instance.transform.forward * speed;
+    }
+
+    // The local player puts an item into inventory slot `spot`, or takes the one in a slot out again.
+    public static void Equip(ItemEquippable item, int spot) => item.RequestEquip(spot, PhotonNetwork.InRoom ? Local.photonView.ViewID : -1);
+
+    public static ItemEquippable Unequip(int spot)
+    {
+        var item = Inventory.instance.spots[spot].CurrentItem;
+        if (item != null) item.RequestUnequip();
+        return item;
     }
 
     static GameObject Root(string name)

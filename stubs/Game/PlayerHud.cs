@@ -125,6 +125,7 @@ public class Sound
     public void Play(Vector3 position, float volumeMultiplier = 1f, float falloffMultiplier = 1f, float offscreenVolumeMultiplier = 1f, float offscreenFalloffMultiplier = 1f)
     {
         Plays++;
+        GameHost.Calls.Add("Sound.Play at " + position);
         LastPosition = position;
         LastVolume = Volume * volumeMultiplier;
     }

@@ -145,7 +145,8 @@ public class ItemAttributes : MonoBehaviour
     }
 }
 
-// Equipping records the slot and owner (the owner's avatar view id), parks the body and fills the local inventory.
+// Equipping records the slot and owner (the owner's avatar view id, -1 the local player), parks the body with the
+// owner (it goes wherever he goes) and fills the local inventory; unequipping puts it back in front of him.
 public class ItemEquippable : MonoBehaviour
 {
     public bool isEquipped;
@@ -154,6 +155,19 @@ public class ItemEquippable : MonoBehaviour
     public LayerMask ObstructionLayers;
 
     public bool IsEquipped() => isEquipped;
+
+    PlayerAvatar Owner()
+    {
+        if (ownerPlayerId < 0) return PlayerAvatar.instance;
+        var view = PhotonView.Find(ownerPlayerId);
+        return view != null ? view.GetComponent<PlayerAvatar>() : null;
+    }
+
+    void LateUpdate()
+    {
+        var owner = isEquipped ? Owner() : null;
+        if (owner != null) transform.position = owner.transform.position + Vector3.up;
+    }
 
     public void RequestEquip(int _spot, int _requestingPlayerId)
     {
@@ -170,6 +184,8 @@ public class ItemEquippable : MonoBehaviour
 
     public void RequestUnequip()
     {
+        var owner = isEquipped ? Owner() : null;
+        if (owner != null) transform.position = owner.transform.position + owner.transform.rotation * new Vector3(0f, 1f, 0.8f);
         isEquipped = false;
         inventorySpotIndex = ownerPlayerId = -1;
         var rb = GetComponent<Rigidbody>();
