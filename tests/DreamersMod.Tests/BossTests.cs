@@ -158,12 +158,30 @@ public class BossTests
 
     // ── 3. Crystal weakness ──
 
-    static void BreakUnknownInRoom()
+    static void Blink(float weight) { GameHost.Face(5, weight); Host.Run(2f); }
+
+    // The ??? crystal is taken from its dream room into the inventory and carried into the red room.
+    static SoulCrystal CarryUnknownIntoRoom()
     {
+        Plugin.DreamFallSeconds.Value = 1f;
+        Blink(100f);
         var c = Object.FindObjectsOfType<SoulCrystal>().Single(x => x.type == SoulType.Unknown);
-        var rb = c.GetComponent<Rigidbody>();
-        c.transform.position = rb.position = Room + new Vector3(2f, 1.5f, 0f);
-        rb.linearVelocity = Vector3.down * 8f;
+        Assert.True(c.transform.position.y > 400f);   // in the dream
+        GameHost.Equip(c.GetComponent<ItemEquippable>(), 0);
+        Blink(0f);
+        Blink(100f);                                   // awake again
+        Blink(0f);
+        Tap(Key.B);
+        Assert.True(OutOfBodyController.Contains(c.transform.position));
+        return c;
+    }
+
+    static void ThrowDown(SoulCrystal c)
+    {
+        GameHost.Unequip(0);
+        GameHost.Grab(c.gameObject);
+        GameHost.Look(Me + new Vector3(0f, 0f, -1.5f));
+        GameHost.Throw(10f);
         Host.Run(0.5f);
     }
 
@@ -175,9 +193,9 @@ public class BossTests
         {
             if (n > 1) GameHost.NextLevel();
             RunCoarse(5f);
-            Tap(Key.B);
+            var c = CarryUnknownIntoRoom();
             int before = Cracks();
-            BreakUnknownInRoom();
+            ThrowDown(c);
             Assert.Equal(new object[] { n }, Last(BossState.EventCrystal));
             Assert.Equal(ReceiverGroup.All, Host.Sent(BossState.EventCrystal).Last().Receivers);
             Assert.Equal(n, S.CrystalBreaks);

@@ -200,11 +200,12 @@ public class RiftTests
         Assert.DoesNotContain(unknown.GetComponent<PhysGrabObject>(), ItemManager.instance.powerCrystals);
 
         var boot = StatsManager.instance.itemDictionary["Item Orb Battery"].prefab.Prefab.GetComponent<ItemOrb>().soundOrbBoot;
-        unknown.GetComponent<ItemEquippable>().isEquipped = true;
+        GameHost.Equip(unknown.GetComponent<ItemEquippable>(), 0);
         Host.Run(0.1f);
         Assert.Equal(1, boot.Plays);
 
-        unknown.GetComponent<ItemEquippable>().isEquipped = false;
+        GameHost.Unequip(0);
+        Host.Run(1f);
         var rb = unknown.GetComponent<Rigidbody>();
         rb.linearVelocity = Vector3.down * 3f;
         Host.Run(0.5f);
