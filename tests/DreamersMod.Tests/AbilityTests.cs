@@ -19,7 +19,6 @@ public class AbilityTests : IDisposable
     static PlayerAvatar P(int actor) => GameHost.Player(actor);
     static object[] Last(byte code) => (object[])Host.Sent(code).Last().Content;
     static object F(object o, string f) => o.GetType().GetField(f, Any).GetValue(o);
-    static void SetF(object o, string f, object v) => o.GetType().GetField(f, Any).SetValue(o, v);
 
     // A level with the crown on `boss` (1 = the host) and, if pact > 0, that puppet as its partner; no rift, dreams or oracle.
     static void Boot(int players = 3, int boss = 1, int pact = 2)
@@ -38,15 +37,6 @@ public class AbilityTests : IDisposable
         Host.Run(0.5f);
         Assert.Equal(boss, BossState.Instance.BossActor);
         Assert.Equal(pact > 0 ? pact : -1, BossState.Instance.PactedActor);
-    }
-
-    // The host's account of the boss (or partner) owns exactly these abilities.
-    static void Own(Ability a, bool boss = true)
-    {
-        var acc = F(BossShop.Instance, boss ? "boss" : "pact");
-        SetF(acc, "owned", a);
-        SetF(acc, "dirty", true);
-        Host.Run(0.3f);
     }
 
     static GameObject Wheel => Host.Find("SelteRel_Rad");
@@ -76,12 +66,11 @@ public class AbilityTests : IDisposable
     public void WheelOpensOnZPicksByMouseAndTurnsToSabotage()
     {
         Boot();
-        Own(Ability.Listen);
         GameHost.Calls.Clear();
         Open();
         Assert.True(Wheel.activeInHierarchy);
         Assert.Equal("Expression Wheel", Wheel.transform.parent.name);
-        Assert.Equal(new[] { "Listen", "Boss room" }, Labels);
+        Assert.Equal(new[] { BossShop.Title(BossShop.Instance.Owned), "Boss room" }, Labels);   // the new boss's one ability
         Assert.Contains(GameHost.Calls, c => c.StartsWith("MenuManager.MenuEffectMove"));
 
         InputHost.Scroll(1f);
@@ -90,11 +79,11 @@ public class AbilityTests : IDisposable
         Assert.Equal("no charges", Text("Name"));
         InputHost.Scroll(-1f);
         Host.Run(0.2f);
-        Pick(0, 2);
-        Assert.Equal(new object[] { true }, Last(BossState.EventListening));
+        Pick(1, 2);
         Assert.Contains("MenuManager.MenuEffectClick(UIback, -1)", GameHost.Calls);
         Host.Run(1f);
         Assert.False(Wheel.activeSelf);
+        Assert.Equal("R", PhotonNetwork.LocalPlayer.CustomProperties["bp_space"]);
     }
 
     static bool Until(Func<bool> done, float seconds)
@@ -109,7 +98,7 @@ public class AbilityTests : IDisposable
     public void ListenAndWatchUseThePartnersEyeForLimitedTime()
     {
         Boot();
-        Own(Ability.Listen | Ability.Watch);
+        Host.Buy(1, 2, Ability.Listen, Ability.Watch);
         var eye = P(2).PlayerVisionTarget.VisionTransform;
         Use("Listen");
         Assert.Equal(new object[] { true }, Last(BossState.EventListening));
@@ -139,7 +128,7 @@ public class AbilityTests : IDisposable
     public void SwapAndDeathCurseReachThePartner()
     {
         Boot();
-        Own(Ability.Swap | Ability.Curse);
+        Host.Buy(1, 2, Ability.Swap, Ability.Curse);
         GameHost.Goto(P(2), new Vector3(3f, 0f, 4f));
         Vector3 mine = GameHost.Local.transform.position;
         Use("Swap places");
@@ -160,7 +149,7 @@ public class AbilityTests : IDisposable
     public void FetchCallsThePartnerIntoTheBossRoom()
     {
         Boot();
-        Own(Ability.Fetch);
+        Host.Buy(1, 2, Ability.Fetch);
         Use("Fetch pact");
         var e = Host.Sent(188).Last();
         Assert.Equal(new object[] { (byte)1 }, e.Content);
@@ -177,7 +166,6 @@ public class AbilityTests : IDisposable
     public void BossRoomLockDoorAndAltarFromTheWheel()
     {
         Boot();
-        Own(Ability.None);
         Use("Boss room");
         Host.Run(1f);
         var props = PhotonNetwork.LocalPlayer.CustomProperties;
@@ -202,7 +190,7 @@ public class AbilityTests : IDisposable
     public void PullInPicksAStrangerByName()
     {
         Boot();
-        Own(Ability.Drag);
+        Host.Buy(1, 2, Ability.Drag);
         Use("Boss room");
         Host.Run(1f);
         Use("Pull in");
@@ -221,7 +209,8 @@ public class AbilityTests : IDisposable
     public void PartnerCutsTheEavesdropperOncePerLevel()
     {
         Boot(boss: 2, pact: 1);
-        Own(Ability.Block, boss: false);
+        PhotonHost.Inject(2, BossMoney.EventShare, 100);
+        Host.Buy(1, 1, Ability.Block);
         Use("Cut the eavesdropper");
         var e = Host.Sent(BossShop.EventShop).Last();
         Assert.Equal(new object[] { (byte)6 }, e.Content);
@@ -235,7 +224,7 @@ public class AbilityTests : IDisposable
     public void BlockFromThePartnerJamsTheBossLinkFor30Seconds()
     {
         Boot();
-        Own(Ability.Listen);
+        Host.Buy(1, 2, Ability.Listen);
         Use("Listen");
         PhotonHost.Inject(2, BossShop.EventShop, new object[] { (byte)6 });
         Host.Run(0.2f);
@@ -250,8 +239,6 @@ public class AbilityTests : IDisposable
         Host.Run(0.2f);
         Assert.Equal(new object[] { true }, Last(BossState.EventListening));
     }
-
-    static void Charges(params int[] n) { var acc = F(BossShop.Instance, "boss"); SetF(acc, "charges", n); SetF(acc, "dirty", true); Host.Run(0.3f); }
 
     // Loads sabotage `kind` from the wheel's second page and fires it with the middle button at `target`.
     static void Sabotage(int kind, PlayerAvatar target)
@@ -270,7 +257,7 @@ public class AbilityTests : IDisposable
     public void SabotageLuresSlamsDoorsAndChopsTheVoiceOfTheLookedAtPlayer()
     {
         Boot();
-        Charges(1, 1, 1);
+        Host.Buy(1, 2, Sabo.Lure, Sabo.Doors, Sabo.Voice);
         var hinge = UnityEngine.Object.FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None).First();
         Vector3 room = hinge.transform.parent.position;
         GameHost.Goto(GameHost.Local, room + new Vector3(-2f, 0f, -2f));
@@ -302,15 +289,9 @@ public class AbilityTests : IDisposable
         Assert.Equal("no charges", Text("Name"));
     }
 
-    static string Screen => Host.Find("Supercomputer").transform.Find("Text").GetComponent<TextMeshPro>().text;
-    static void Press(string key)
-    {
-        var cap = Host.Find("Knopf_" + key);
-        GameHost.Look(cap.GetComponent<Collider>().bounds.center);
-        GameHost.TapInput(InputKey.Use);
-        Host.Run(0.3f);
-    }
-    static void AtDesk() { GameHost.Goto(GameHost.Local, OutOfBodyController.RoomCenter + new Vector3(0f, 0.05f, -2.4f)); Host.Run(0.2f); }
+    static string Screen => Host.Screen;
+    static void Press(string key) => Host.Press(key);
+    static void AtDesk() => Host.AtDesk();
 
     [Fact]
     public void BossComputerShowsFundsShareShopAndHandbook()
@@ -404,22 +385,8 @@ public class AbilityTests : IDisposable
         Assert.Equal(true, toBoss[1]);
         Assert.Contains((Ability)toBoss[2], BossShop.All);
         Assert.Equal(false, ((object[])To(BossShop.EventShop, 3).Content)[1]);
-        var acc = F(BossShop.Instance, "boss");
-        var roll = BossShop.Instance.GetType().GetMethod("NewOffers", Any);
-        while (!((System.Collections.Generic.List<Offer>)F(acc, "offers")).Any(o => o.id.StartsWith("I:"))) roll.Invoke(BossShop.Instance, new[] { acc, true });
-        Host.Run(0.3f);
-        var offer = (object[])To(BossShop.EventShop, 2).Content;
-        string id = ((string[])offer[3]).First(o => o.StartsWith("I:"));
-        int price = ((int[])offer[4])[Array.IndexOf((string[])offer[3], id)];
-        Assert.Equal(800, price);
-
-        PhotonHost.Inject(2, BossShop.EventShop, new object[] { (byte)1, id });
-        Host.Run(0.3f);
-        Assert.DoesNotContain(true, (bool[])((object[])To(BossShop.EventShop, 2).Content)[5]);
-        BossMoney.Instance.HostGrant(true, 1000f);
-        PhotonHost.Inject(2, BossShop.EventShop, new object[] { (byte)1, id });
-        Host.Run(0.3f);
-        Assert.Equal(new object[] { true, 200f, 0 }, To(BossMoney.EventMoney, 2).Content);
+        const string id = "I:Item Gun Handgun";
+        Host.Buy(2, 3, id);
         var state = (object[])To(BossShop.EventShop, 2).Content;
         Assert.True(((bool[])state[5])[Array.IndexOf((string[])state[3], id)]);
         var item = EngineLoop.AllObjects.Single(g => g.name == id.Substring(2) + "(Clone)");
@@ -435,27 +402,60 @@ public class AbilityTests : IDisposable
     }
 
     [Fact]
+    public void ShopRefusesWithoutMoneyOffTheListWithoutAccountBoughtOnceAndOverTheShadowCap()
+    {
+        Boot(players: 4, boss: 2, pact: 3);
+        PhotonHost.Inject(2, BossMoney.EventShare, 50);
+        object[] State(int a) => (object[])To(BossShop.EventShop, a).Content;
+        void Try(int actor, string id) { PhotonHost.Inject(actor, BossShop.EventShop, new object[] { (byte)1, id }); Host.Run(0.3f); }
+        var first = State(2);
+        string offer = ((string[])first[3])[0];
+        Try(2, offer);                                  // no money yet
+        Try(4, offer);                                  // no account
+        Try(2, "A:" + (int)Ability.Radio);              // the partner's, not on the boss's list
+        Assert.Equal(first, State(2));
+
+        string mark = "U:" + (int)Upgrade.ShadowMark;
+        bool Ready(int a) { var s = Host.Shop(a); int i = Array.IndexOf(s.ids, mark); return i >= 0 && s.prices[i] <= s.pool; }
+        for (int n = 0; !Ready(2) || !Ready(3); n++)
+        {
+            Assert.True(n < 300);
+            GameHost.NextLevel();
+            Host.Run(6.5f);
+            Host.BreakBossObjects(3);
+        }
+        float boss = Host.Shop(2).pool, pact = Host.Shop(3).pool;
+        Try(3, mark);
+        Try(3, mark);                                   // bought once
+        Try(2, mark);                                   // ShadowMark stops at 1 for both together
+        Assert.Equal(1, ((int[])State(3)[6])[(int)Upgrade.ShadowMark]);
+        Assert.Equal(0, ((int[])State(2)[6])[(int)Upgrade.ShadowMark]);
+        Assert.Equal((boss, pact - Host.Shop(3).prices[Array.IndexOf(Host.Shop(3).ids, mark)]), (Host.Shop(2).pool, Host.Shop(3).pool));
+    }
+
+    [Fact]
     public void PartnerBuffsGentleHandsAndQuietStepsFollowHisLevels()
     {
-        Boot();
-        var acc = F(BossShop.Instance, "pact");
-        var levels = (int[])F(acc, "levels");
-        foreach (var u in new[] { Upgrade.Health, Upgrade.Strength, Upgrade.Range, Upgrade.Tumble, Upgrade.Gentle, Upgrade.Quiet }) levels[(int)u] = 1;
-        SetF(BossShop.Instance, "pactDirty", true);
-        Host.Run(3f);
-        Assert.Equal(120, P(2).playerHealth.maxHealth);
-        Assert.Equal((1.2f, 5f, 1), (P(2).physGrabber.grabStrength, P(2).physGrabber.grabRange, P(2).tumble.tumbleLaunch));
-        Assert.Equal(100, P(3).playerHealth.maxHealth);
+        Boot(boss: 2, pact: 3);
+        PhotonHost.Inject(2, BossMoney.EventShare, 100);
+        Host.Buy(3, 3, Upgrade.Health, Upgrade.Strength, Upgrade.Range, Upgrade.Tumble, Upgrade.Gentle, Upgrade.Quiet);
+        GameHost.NextLevel();
+        (int, float, float, int) Stats(PlayerAvatar p) => (p.playerHealth.maxHealth, p.physGrabber.grabStrength, p.physGrabber.grabRange, p.tumble.tumbleLaunch);
+        var (health, strength, range, tumble) = Stats(P(3));
+        int other = P(1).playerHealth.maxHealth;
+        Host.Run(3.5f);
+        Assert.Equal((health + 20, strength + 0.2f, range + 1f, tumble + 1), Stats(P(3)));
+        Assert.Equal(other, P(1).playerHealth.maxHealth);
 
         var vase = UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).First(v => !BossMoney.Instance.HostIsBossObject(v.GetComponent<PhysGrabObject>()));
         float before = vase.dollarValueCurrent;
-        vase.GetComponent<PhysGrabObject>().playerGrabbing.Add(P(2).physGrabber);
+        vase.GetComponent<PhysGrabObject>().playerGrabbing.Add(P(3).physGrabber);
         Break(vase.GetComponent<PhysGrabObject>(), 100f);
         Assert.Equal(before - 80f, vase.dollarValueCurrent, 2);
 
-        EnemyDirector.instance.SetInvestigate(P(2).transform.position + Vector3.up, 10f, false);
+        EnemyDirector.instance.SetInvestigate(P(3).transform.position + Vector3.up, 10f, false);
         Assert.Equal(7f, EnemyDirector.instance.investigateRadius, 3);
-        EnemyDirector.instance.SetInvestigate(P(3).transform.position + Vector3.up * 20f, 10f, false);
+        EnemyDirector.instance.SetInvestigate(P(1).transform.position + Vector3.up * 20f, 10f, false);
         Assert.Equal(10f, EnemyDirector.instance.investigateRadius);
     }
 }
