@@ -348,7 +348,6 @@ public class AbilityTests : IDisposable
         Assert.Equal(new object[] { true, 0f, 0 }, To(BossMoney.EventMoney, 2).Content);
         Assert.Equal(new object[] { false, 0f, 0 }, To(BossMoney.EventMoney, 3).Content);
         var obj = Tracked(0);
-        P(3).physGrabber.playerAvatar = P(3);
         obj.playerGrabbing.Add(P(3).physGrabber);
         Host.Run(0.1f);
         obj.playerGrabbing.Clear();

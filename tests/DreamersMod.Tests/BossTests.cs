@@ -51,11 +51,11 @@ public class BossTests
     static object Prop(int actor, string key) => PhotonNetwork.CurrentRoom.Players[actor].CustomProperties[key];
     static object[] Last(byte code) => (object[])Host.Sent(code).Last().Content;
     static void From(int actor, byte code, params object[] data) { PhotonHost.Inject(actor, code, data); Host.Run(0.1f); }
-    // The shop state the master hands the local player (what a purchase would give), after the level's own.
-    static void Owns(bool boss, Ability a)
+    // The partner (the host) buys the radio at the desk with the money the boss (2) leaves him all of.
+    static void BuyRadio()
     {
-        Host.Run(1.5f);
-        From(1, BossShop.EventShop, (byte)0, boss, (int)a, new string[0], new int[0], new bool[0], new int[19], new int[3]);
+        PhotonHost.Inject(2, BossMoney.EventShare, 100);
+        Host.Buy(1, 1, Ability.Radio);
     }
 
     static int Cracks() => Host.Find("RaumRisse")?.GetComponentsInChildren<MeshRenderer>().Length ?? 0;
@@ -286,7 +286,7 @@ public class BossTests
         HostBoss();
         Join(2); Join(3);
         From(2, BossState.EventPact, 2);
-        Owns(true, Ability.Drag);
+        Host.Buy(1, 2, Ability.Drag);
         var ooc = OutOfBodyController.Instance;
         ooc.PullIn(GameHost.Player(3));
         Assert.Empty(Host.Sent(188));                      // only from inside the room
@@ -386,7 +386,7 @@ public class BossTests
     {
         PuppetBoss();
         From(1, BossState.EventPact, 1);
-        Owns(false, Ability.Radio);
+        BuyRadio();
         InputHost.Hold(Key.H);
         Host.Run(0.2f);
         Assert.Equal(true, Prop(1, "bp_radio"));
@@ -462,7 +462,7 @@ public class BossTests
         Host.Run(0.2f);
         Assert.Null(Host.Find("SelteRel_Tasten"));
         From(1, BossState.EventPact, 1);
-        Owns(false, Ability.Radio);
+        BuyRadio();
         Plugin.WheelKey.Value = "y";
         Host.Run(0.2f);
         var text = Host.Find("SelteRel_Tasten").GetComponent<TextMeshProUGUI>();

@@ -91,7 +91,6 @@ internal static class Host
     internal static void BreakBossObjects(int partner)
     {
         var p = GameHost.Player(partner);
-        p.physGrabber.playerAvatar = p;
         var objs = UnityEngine.Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None).Where(BossMoney.Instance.HostIsBossObject).ToList();
         foreach (var o in objs) o.playerGrabbing.Add(p.physGrabber);
         EngineLoop.Frame();

@@ -22,7 +22,8 @@ public class PuzzleTests
     static int Goal => RoundDirector.instance.haulGoal;
 
     // A level whose shadows stand (dream world 2 s + settle 2 s), falling asleep takes 1 s; `boss` alone carries "dm".
-    static void Boot(int players = 2, int boss = 0, params (Upgrade u, int n)[] shop)
+    // The host as boss buys the `shop` upgrades first (puppet 2 his partner for the money); their level comes next.
+    static void Boot(int players = 2, int boss = 0, params Upgrade[] shop)
     {
         Host.Boot(players, level: false);
         Plugin.DreamFallSeconds.Value = 1f;
@@ -31,8 +32,12 @@ public class PuzzleTests
         for (int a = 1; a <= players && boss > 0; a++)
             PhotonNetwork.CurrentRoom.Players[a].SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { Plugin.ModProp, a == boss ? 1 : null } });
         GameHost.NextLevel();
-        var acc = typeof(BossShop).GetField("boss", Any).GetValue(BossShop.Instance);
-        foreach (var (u, n) in shop) ((int[])acc.GetType().GetField("levels").GetValue(acc))[(int)u] = n;
+        if (shop.Length > 0)
+        {
+            PhotonHost.Inject(2, BossState.EventPact, new object[] { 2 });
+            Host.Buy(1, 2, shop.Cast<object>().ToArray());
+            GameHost.NextLevel();
+        }
         Host.Run(4.5f);
     }
 
@@ -306,7 +311,7 @@ public class PuzzleTests
     [Fact]
     public void ShadowPactUpgradesShapeTheLevelsShadows()
     {
-        Boot(boss: 1, shop: new[] { (Upgrade.MoreShadows, 1), (Upgrade.DeepPuzzles, 2), (Upgrade.Brittle, 1), (Upgrade.Veiled, 3), (Upgrade.ShadowMark, 1) });
+        Boot(boss: 1, shop: new[] { Upgrade.MoreShadows, Upgrade.DeepPuzzles, Upgrade.DeepPuzzles, Upgrade.Brittle, Upgrade.Veiled, Upgrade.Veiled, Upgrade.Veiled, Upgrade.ShadowMark });
         Assert.Equal(3, Data.Count);
         Assert.All(Data, d => Assert.Equal((2, 2, 2), (d.depth, d.integrity, d.maxIntegrity)));
         Assert.Equal(new[] { 1, 2, 1, 0, 0, 3, 1 }, (int[])((object[])Host.Sent(ShadowObjects.Ev).Last().Content)[2]);
@@ -325,7 +330,7 @@ public class PuzzleTests
     [Fact]
     public void HeavySleepSlowsFallingAsleepAndAHungryMahrComesSooner()
     {
-        Boot(boss: 1, shop: new[] { (Upgrade.HeavySleep, 1), (Upgrade.HungryMahr, 1) });
+        Boot(boss: 1, shop: new[] { Upgrade.HeavySleep, Upgrade.HungryMahr });
         Plugin.MahrEnabled.Value = true;
         Plugin.MahrWarnSeconds.Value = 10f;
         Plugin.MahrAppearSeconds.Value = 35f;
