@@ -116,16 +116,24 @@ public static partial class GameHost
     }
 
     // A grabbable prefab: mesh, box or sphere collider marked for grabbing, rigidbody, view, impact detector.
-    static GameObject Grabbable(string path, PrimitiveType shape, Vector3 size, Color color, float mass)
+    // With bodyAsChild the root stays unscaled with its pivot at the bottom and the shaped body is its child.
+    static GameObject Grabbable(string path, PrimitiveType shape, Vector3 size, Color color, float mass, bool bodyAsChild = false)
     {
-        var g = GameObject.CreatePrimitive(shape);
+        var body = GameObject.CreatePrimitive(shape);
+        var g = bodyAsChild ? new GameObject() : body;
         g.name = path.Substring(path.LastIndexOf('/') + 1);
         Resources.Register(path, g);
-        g.transform.localScale = size;
-        g.GetComponent<MeshRenderer>().sharedMaterial = Mat(color);
-        g.layer = LayerMask.NameToLayer("PhysGrabObject");
-        g.tag = "Phys Grab Object";
-        g.AddComponent<PhysGrabObjectCollider>();
+        if (bodyAsChild)
+        {
+            body.name = "Body";
+            body.transform.SetParent(g.transform, false);
+            body.transform.localPosition = Vector3.up * size.y / 2f;
+        }
+        body.transform.localScale = size;
+        body.GetComponent<MeshRenderer>().sharedMaterial = Mat(color);
+        g.layer = body.layer = LayerMask.NameToLayer("PhysGrabObject");
+        g.tag = body.tag = "Phys Grab Object";
+        body.AddComponent<PhysGrabObjectCollider>();
         g.AddComponent<Rigidbody>().mass = mass;
         g.AddComponent<PhotonView>();
         g.AddComponent<PhysGrabObject>();
@@ -135,7 +143,7 @@ public static partial class GameHost
 
     static GameObject Valuable(string path, PrimitiveType shape, Vector3 size, Color color, ValuableVolume.Type type, float min, float max)
     {
-        var g = Grabbable(path, shape, size, color, 0.5f + 20f * size.x * size.y * size.z);
+        var g = Grabbable(path, shape, size, color, 0.5f + 20f * size.x * size.y * size.z, true);
         var v = g.AddComponent<ValuableObject>();
         v.volumeType = type;
         v.valuePreset = Preset(min, max);

@@ -1,7 +1,8 @@
 // Stand-in for the game's LevelGenerator: a new one per level (RunManager.ChangeLevel makes it). It builds the
 // small example level — four 10 × 10 m modules on a grid (the start room is the Exit module with the truck and
 // the extraction point), floors, walls with doorways, ceilings at 3 m, lamps, doors, room volumes, level
-// points, valuable volumes with valuables and two enemies — then sets the haul goal and Generated.
+// points, valuable volumes with valuables (each at its volume's point) and two enemies — then sets the haul goal,
+// brings the players to the start with a new avatar's stats and sets Generated.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,7 +45,7 @@ public class LevelGenerator : MonoBehaviour
             var list = vd.List(v.VolumeType);
             if (list.Count == 0) list = vd.tallValuables;
             var pr = list[Random.Range(0, list.Count)];
-            GameHost.SpawnPrefab(pr.ResourcePath, v.transform.position + Vector3.up * (pr.Prefab.transform.localScale.y / 2f + 0.02f), v.transform.rotation);
+            GameHost.SpawnPrefab(pr.ResourcePath, v.transform.position, v.transform.rotation);
         }
         BuildEnemy(ed, "Hunter", EnemyParent.Difficulty.Medium, Centers[2] + new Vector3(2f, 0f, 2f), new Color(0.5f, 0.1f, 0.1f));
         BuildEnemy(ed, "Trudge", EnemyParent.Difficulty.Big, Centers[3] + new Vector3(2f, 0f, 2f), new Color(0.2f, 0.25f, 0.1f));
@@ -64,9 +65,25 @@ public class LevelGenerator : MonoBehaviour
         foreach (var p in SemiFunc.PlayerGetList())
         {
             if (p.isDisabled) p.Revive(false);
+            BaseStats(p);
             GameHost.Goto(p, Centers[0] + new Vector3(1f + 0.8f * n++, 0f, -2f));
         }
         Generated = true;
+    }
+
+    // The game gives each level new avatars: the stats that upgrades change start again at a new avatar's values.
+    static void BaseStats(PlayerAvatar p)
+    {
+        p.playerHealth.maxHealth = 100;
+        p.physGrabber.grabStrength = 1f;
+        p.physGrabber.grabRange = 4f;
+        p.tumble.tumbleLaunch = 0;
+        var pc = p.GetComponent<PlayerController>();
+        if (pc == null) return;
+        pc.EnergyStart = pc.EnergyCurrent = 40f;
+        pc.SprintSpeed = pc.playerOriginalSprintSpeed = 5f;
+        pc.SprintSpeedUpgrades = 0f;
+        pc.JumpExtra = 0;
     }
 
     void BuildModule(int i, List<ValuableVolume> volumes)

@@ -520,4 +520,27 @@ public class BossTests
         Assert.False(PlayerPrefs.HasKey("SelteRel_GuideBoss"));
         Assert.Contains("EinfuehrungZuruecksetzen = false", File.ReadAllText(Path.Combine(Chainloader.ConfigDir, Plugin.Guid + ".cfg")));
     }
+
+    [Fact]
+    public void PartnerBuffsStartFromANewAvatarEachLevel()
+    {
+        PuppetBoss();
+        PhotonHost.MasterActor = 2;
+        From(1, BossState.EventPact, 1);
+        var levels = new int[19];
+        levels[(int)Upgrade.Health] = 2;
+        levels[(int)Upgrade.Stamina] = 1;
+        From(2, BossShop.EventShop, (byte)3, 1, levels);   // the master hands out the partner's upgrades
+        var me = GameHost.Local;
+        for (int i = 0; i < 2; i++)
+        {
+            if (i > 0) GameHost.NextLevel();
+            RunCoarse(3.5f);
+            Assert.Equal((140, 50f), (me.playerHealth.maxHealth, PlayerController.instance.EnergyStart));
+        }
+        PhotonHost.Inject(2, BossState.EventBossState, new object[] { -1 });   // the crown and the pact end with the level
+        GameHost.NextLevel();
+        RunCoarse(3.5f);
+        Assert.Equal((100, 40f), (me.playerHealth.maxHealth, PlayerController.instance.EnergyStart));
+    }
 }

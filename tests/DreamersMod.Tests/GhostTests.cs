@@ -273,7 +273,7 @@ public class GhostTests
         Assert.Contains(GameHost.Local.physGrabber, pgo.playerGrabbing);
         GameHost.Drop();
 
-        Object.DestroyImmediate(ring.GetComponent<PhysGrabObjectCollider>());
+        Object.DestroyImmediate(ring.GetComponentInChildren<PhysGrabObjectCollider>());
         GameHost.Grab(stray);
         Assert.False(GameHost.Local.physGrabber.grabbed);
         Assert.Empty(pgo.playerGrabbing);
@@ -288,7 +288,7 @@ public class GhostTests
         pgo.colliders.Add(bare);
         pgo.colliders.Add(null);
         EngineLoop.Frame();
-        Assert.Equal(new[] { pgo.transform }, pgo.colliders);
+        Assert.Equal(new[] { pgo.transform.Find("Body") }, pgo.colliders);
     }
 
     [Fact]

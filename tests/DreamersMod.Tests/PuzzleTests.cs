@@ -64,7 +64,7 @@ public class PuzzleTests
         return v;
     }
 
-    // The real valuable a solve brought to the shadow's spot (stand-in valuables hang from their centre, so it sinks through the floor).
+    // The real valuable a solve brought to the shadow's spot.
     static ValuableObject RealOf(ShadowData d) => UnityEngine.Object.FindObjectsOfType<ValuableObject>()
         .Single(x => new Vector2(x.transform.position.x - d.pos.x, x.transform.position.z - d.pos.z).magnitude < 0.01f);
 
@@ -217,6 +217,7 @@ public class PuzzleTests
         Assert.Equal(1, d.status);
         Assert.Contains(Rows(Host.Sent(ShadowObjects.Ev).Last()), r => (int)((object[])r)[0] == d.id && (int)((object[])r)[9] == 1);
         Assert.Equal(d.value, RealOf(d).dollarValueCurrent);
+        Assert.True(RealOf(d).GetComponentInChildren<Collider>().bounds.max.y > 0f);   // on the floor, not through it
         Assert.Equal((goal, max - d.value), (Goal, RoundDirector.instance.haulGoalMax));
         Assert.Null(Host.Find("SelteRel_Schatten_" + d.id));
     }
@@ -238,12 +239,14 @@ public class PuzzleTests
             goal += Mathf.RoundToInt(d.value * Mathf.Clamp(goal / (float)rd.haulGoalMax, 0.2f, 1f));
             var real = Host.Find("SelteRel_Schatten_" + d.id);
             Assert.Equal(d.pos, real.transform.position);
-            Assert.NotNull(real.GetComponent<BoxCollider>());
+            var col = real.GetComponent<BoxCollider>();
+            var body = Resources.Load<GameObject>(d.path).GetComponentInChildren<MeshRenderer>();
+            Assert.Equal((body.bounds.center, body.bounds.size), (col.center, col.size));   // the valuable's own size, standing on its spot
             Assert.All(real.transform.Find("Koerper").GetComponentsInChildren<MeshRenderer>().Where(r => r.name != "SelteRel_Umriss"), r => Assert.Same(ShadowArt.Silhouette, r.sharedMaterial));
             var dream = Host.Find("SelteRel_SchattenTraum_" + d.id);
             Assert.Equal(d.pos + View(d).Room.offset, dream.transform.position);
             Assert.False(dream.activeSelf);
-            Assert.Equal(Resources.Load<GameObject>(d.path).GetComponent<MeshRenderer>().sharedMaterial.color, dream.transform.Find("Koerper").GetComponentInChildren<MeshRenderer>(true).sharedMaterial.color);
+            Assert.Equal(body.sharedMaterial.color, dream.transform.Find("Koerper").GetComponentInChildren<MeshRenderer>(true).sharedMaterial.color);
         }
         Assert.Equal(goal, Goal);
         var sent = Host.Sent(ShadowObjects.Ev);
