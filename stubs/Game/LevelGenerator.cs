@@ -75,6 +75,7 @@ public class LevelGenerator : MonoBehaviour
     static void BaseStats(PlayerAvatar p)
     {
         p.playerHealth.maxHealth = 100;
+        p.playerHealth.health = Mathf.Min(p.playerHealth.health, 100);
         p.physGrabber.grabStrength = 1f;
         p.physGrabber.grabRange = 4f;
         p.tumble.tumbleLaunch = 0;
