@@ -15,7 +15,6 @@ public class PuzzleTests
     const int Eyes = 5;
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     static T Get<T>(string f) => (T)typeof(ShadowObjects).GetField(f, Any).GetValue(ShadowObjects.Instance);
-    static object Call(string m, params object[] a) => typeof(ShadowObjects).GetMethod(m, Any).Invoke(ShadowObjects.Instance, a);
     static List<ShadowData> Data => Get<List<ShadowData>>("data");
     static ShadowView View(ShadowData d) => Get<Dictionary<int, ShadowView>>("views").GetValueOrDefault(d.id);
     static object[] Rows(SentEvent e) => (object[])((object[])e.Content)[1];
@@ -41,18 +40,11 @@ public class PuzzleTests
         Host.Run(4.5f);
     }
 
-    // The first shadow gets the given puzzle (placement draws them at random); its views are built anew.
+    // Plays levels until the placement draws the given puzzle for one of their shadows.
     static ShadowData Force(ShadowMethod m)
     {
-        var d = Data[0];
-        d.method = (int)m;
-        Call("InitPuzzle", d);
-        var views = Get<Dictionary<int, ShadowView>>("views");
-        foreach (var v in views.Values) v.Destroy();
-        views.Clear();
-        Call("Changed");
-        EngineLoop.Frame();
-        return d;
+        while (!Data.Any(d => d.method == (int)m)) { GameHost.NextLevel(); Host.Run(4.5f); }
+        return Data.First(d => d.method == (int)m);
     }
 
     // Falls asleep beside the shadow, wakes in its dream room and clicks it: the puzzle starts.
@@ -278,8 +270,8 @@ public class PuzzleTests
     public void ThirdErrorShattersAndTheBossTakesTheTollUnlessBossOrPactErred(int actor, bool toll)
     {
         Boot(players: 4, boss: 2);
-        PhotonHost.Inject(3, BossState.EventPact, new object[] { 3 });
         var d = Force(ShadowMethod.Eyes);
+        PhotonHost.Inject(3, BossState.EventPact, new object[] { 3 });
         int real = ShadowRules.EyesReal(d.depth);
         PhotonHost.Inject(actor, ShadowObjects.Ev, new object[] { 1, d.id, ShadowObjects.ActStart, 0, 0 });
         for (int i = 0; i < 3; i++) { PhotonHost.Inject(actor, ShadowObjects.Ev, new object[] { 1, d.id, ShadowObjects.ActPick, real + i, ShadowObjects.Stamp(d) }); EngineLoop.Frame(); }
