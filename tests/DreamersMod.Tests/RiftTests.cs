@@ -10,14 +10,12 @@ namespace DreamersMod.Tests;
 
 public class RiftTests
 {
+    // The earliest a rift opens: 30 to 31 s into the level.
     static GameObject OpenRift(float open = 60f, bool boot = true)
     {
         if (boot) Host.Boot();
-        Plugin.RiftSeconds.Value = open;
-        Host.Run(0.1f);
-        // Skips the 30 s floor the first test waits out.
-        typeof(LevelRift).GetField("openAt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(LevelRift.Instance, Time.unscaledTime);
-        Host.Run(0.1f);
+        Plugin.RiftEarliest.Value = 0f; Plugin.RiftLatest.Value = 0f; Plugin.RiftSeconds.Value = open;
+        Host.Run(31.1f);
         return Host.Find("SelteRel_Riss");
     }
 
