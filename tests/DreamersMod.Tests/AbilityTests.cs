@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using SelteRel;
@@ -13,12 +12,10 @@ namespace DreamersMod.Tests;
 
 public class AbilityTests : IDisposable
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
     public void Dispose() => EngineLoop.FrameStep = 1f / 60f;
 
     static PlayerAvatar P(int actor) => GameHost.Player(actor);
     static object[] Last(byte code) => (object[])Host.Sent(code).Last().Content;
-    static object F(object o, string f) => o.GetType().GetField(f, Any).GetValue(o);
 
     // A level with the crown on `boss` (1 = the host) and, if pact > 0, that puppet as its partner; no rift, dreams or oracle.
     static void Boot(int players = 3, int boss = 1, int pact = 2)
@@ -369,10 +366,10 @@ public class AbilityTests : IDisposable
     {
         Boot();
         Host.Run(6.5f);
-        var marked = (int[])F(BossMoney.Instance, "marked");
-        Assert.InRange(marked.Length, 2, 3);
-        foreach (int id in marked)
-            Assert.Contains(PhotonView.Find(id).GetComponentsInChildren<Transform>(), t => t.name == "SelteRel_Umriss");
+        var mine = UnityEngine.Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None).Where(BossMoney.Instance.HostIsBossObject).ToList();
+        Assert.InRange(mine.Count, 2, 3);
+        foreach (var o in mine)
+            Assert.Contains(o.GetComponentsInChildren<Transform>(), t => t.name == "SelteRel_Umriss");
         Assert.DoesNotContain(Host.Sent(BossMoney.EventObjects), e => e.TargetActors.Contains(1));
     }
 
