@@ -43,7 +43,7 @@ public class PuzzleTests
     // Plays levels until the placement draws the given puzzle for one of their shadows.
     static ShadowData Force(ShadowMethod m)
     {
-        while (!Data.Any(d => d.method == (int)m)) { GameHost.NextLevel(); Host.Run(4.5f); }
+        for (int n = 0; !Data.Any(d => d.method == (int)m); n++) { Assert.True(n < 50, "not drawn: " + m); GameHost.NextLevel(); Host.Run(4.5f); }
         return Data.First(d => d.method == (int)m);
     }
 
