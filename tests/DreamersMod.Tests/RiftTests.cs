@@ -166,7 +166,8 @@ public class RiftTests
         Host.Run(0.3f);
         var jump = Rift(2).Single(f => (int)f[2] == LevelRift.FxJump);
         Assert.Equal(Rift(0)[0][1], jump[1]);
-        Assert.True(me.playerHealth.health < 100 && me.tumble.isTumbling || Host.Find("SelteRel_Quantentunnel") != null);
+        // Thrown back, tunnelled, or on the way to the oracle or a dream (the fade has begun): the roll decides.
+        Assert.True(me.playerHealth.health < 100 && me.tumble.isTumbling || Host.Find("SelteRel_Quantentunnel") != null || OutOfBodyController.Busy);
     }
 
     [Fact]
