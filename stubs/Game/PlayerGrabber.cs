@@ -1,5 +1,5 @@
 // Stand-in for the game's PhysGrabber: the local player grabs what the camera points at while the grab input
-// is held, holds it in front of the camera, and lets go or throws it.
+// is held, holds the point it grabbed in front of the camera, and lets go or throws it.
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -13,6 +13,7 @@ public class PhysGrabber : MonoBehaviour
     PhysGrabObject grabbedPhysGrabObject;
     public float grabRange = 4f, grabStrength = 1f;
     float holdDistance;
+    Vector3 grabPoint;
     public readonly TimedOverrides overrides = new TimedOverrides();
 
     public PhysGrabObject Held => grabbedPhysGrabObject;
@@ -34,6 +35,7 @@ public class PhysGrabber : MonoBehaviour
         grabbed = true;
         grabbedPhysGrabObject = _physGrabObject;
         holdDistance = Mathf.Max(1f, hit.distance);
+        grabPoint = _physGrabObject.transform.InverseTransformPoint(hit.point);
         if (!_physGrabObject.playerGrabbing.Contains(this)) _physGrabObject.playerGrabbing.Add(this);
         _physGrabObject.grabbed = true;
         _physGrabObject.lastPlayerGrabbing = playerAvatar;
@@ -60,7 +62,7 @@ public class PhysGrabber : MonoBehaviour
         else if (grabbed)
         {
             var rb = grabbedPhysGrabObject.rb;
-            if (rb != null) rb.linearVelocity = (cam.position + cam.forward * holdDistance - grabbedPhysGrabObject.transform.position) * 10f * grabStrength;
+            if (rb != null) rb.linearVelocity = (cam.position + cam.forward * holdDistance - grabbedPhysGrabObject.transform.TransformPoint(grabPoint)) * 10f * grabStrength;
         }
         else if (want)
             foreach (var h in Physics.RaycastAll(cam.position, cam.forward, grabRange, -1, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
