@@ -1,5 +1,6 @@
 // Stand-in for the game's PhysGrabber: the local player grabs what the camera points at while the grab input
-// is held, holds the point it grabbed in front of the camera, and lets go or throws it.
+// is held, holds the point it grabbed in front of the camera, and lets go or throws it. The velocity it sets on a
+// body that uses gravity has one physics step's gravity taken off, so the held object hangs at the hold point.
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -62,7 +63,8 @@ public class PhysGrabber : MonoBehaviour
         else if (grabbed)
         {
             var rb = grabbedPhysGrabObject.rb;
-            if (rb != null) rb.linearVelocity = (cam.position + cam.forward * holdDistance - grabbedPhysGrabObject.transform.TransformPoint(grabPoint)) * 10f * grabStrength;
+            if (rb != null) rb.linearVelocity = (cam.position + cam.forward * holdDistance - grabbedPhysGrabObject.transform.TransformPoint(grabPoint)) * 10f * grabStrength
+                - (rb.useGravity ? Physics.gravity * Time.fixedDeltaTime : Vector3.zero);
         }
         else if (want)
             foreach (var h in Physics.RaycastAll(cam.position, cam.forward, grabRange, -1, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
