@@ -161,11 +161,11 @@ internal class BossState : IOnEventCallback, IInRoomCallbacks
     {
         // At most one pact per round. It needs a boss, and the boss cannot pact with itself.
         if (!PhotonNetwork.InRoom || BossActor < 0 || PactedActor >= 0 || LocalIsBoss) return;
-        PactedActor = PhotonNetwork.LocalPlayer.ActorNumber;
-        PhotonNetwork.RaiseEvent(EventPact, new object[] { PactedActor },
-            new RaiseEventOptions { Receivers = ReceiverGroup.Others },
+        // Sent to all, the sender included, and taken only from the event: the room orders the
+        // events alike for every client, so the same first pact wins everywhere.
+        PhotonNetwork.RaiseEvent(EventPact, new object[] { PhotonNetwork.LocalPlayer.ActorNumber },
+            new RaiseEventOptions { Receivers = ReceiverGroup.All },
             SendOptions.SendReliable);
-        Plugin.Log.LogInfo("[SelteRel] Du hast den Pakt geschlossen.");
     }
 
     private void OnPactEvent(EventData e)
@@ -175,6 +175,7 @@ internal class BossState : IOnEventCallback, IInRoomCallbacks
         // The first pact to arrive wins.
         if (BossActor < 0 || PactedActor >= 0 || actor != e.Sender || actor == BossActor) return;
         PactedActor = actor;
+        if (LocalIsPacted) Plugin.Log.LogInfo("[SelteRel] Du hast den Pakt geschlossen.");
     }
 
     public bool Listening { get; private set; }

@@ -68,6 +68,7 @@ internal static class CollisionCopy
                     { Rebuilt++; continue; }
                 m.enabled = false;
                 Object.Destroy(m);
+                Object.Destroy(probe);
             }
             // letzter Ausweg: Quader in gleicher Größe
             Bounds b = p.orig.bounds;

@@ -25,7 +25,7 @@ internal class Hallucinations : MonoBehaviour
     {
         if (!(OutOfBodyController.BlueActive && Plugin.DreamHallucinations.Value))
         {
-            if (figure != null)
+            if (figure != null || baked.Count > 0)
             {
                 Hide();
             }

@@ -409,7 +409,8 @@ namespace SelteRel
         {
             var pages = Pages(boss);
             // An out-of-range index shows the first or last page instead of throwing.
-            var p = pages[Mathf.Clamp(index, 0, pages.Length - 1)];
+            index = Mathf.Clamp(index, 0, pages.Length - 1);
+            var p = pages[index];
             return "<size=75%>" + L.T("Handbuch", "Handbook") + " – " + p[0]
                 + "  <size=70%>" + (index + 1) + "/" + pages.Length + "</size></size>\n"
                 + "<size=55%>" + p[1] + "</size>\n"

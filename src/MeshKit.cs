@@ -14,7 +14,7 @@ namespace SelteRel
             // The bevel is capped at 45% of the smallest half-extent so inset faces keep a
             // positive size. For example, size (2,1,4) allows at most 0.225.
             bevel = Mathf.Clamp(bevel, 0, Mathf.Min(h.x, Mathf.Min(h.y, h.z)) * 0.45f);
-            string key = string.Format("box{0:0.###},{1:0.###},{2:0.###},{3:0.####}", size.x, size.y, size.z, bevel);
+            string key = string.Format(System.Globalization.CultureInfo.InvariantCulture, "box{0:0.###},{1:0.###},{2:0.###},{3:0.####}", size.x, size.y, size.z, bevel);
             // Unity's bool test fails for a destroyed mesh, so a stale cache entry is rebuilt.
             if (cache.TryGetValue(key, out var cached) && cached) return cached;
             var polys = new List<Vector3[]>();
@@ -56,7 +56,7 @@ namespace SelteRel
         }
         public static Mesh Ring(float inner, float outer, float height, int segments)
         {
-            string key = $"ring{inner:0.###},{outer:0.###},{height:0.###},{segments}";
+            string key = System.FormattableString.Invariant($"ring{inner:0.###},{outer:0.###},{height:0.###},{segments}");
             if (cache.TryGetValue(key, out var cached) && cached) return cached;
             var polys = new List<Vector3[]>();
             for (int i = 0; i < segments; i++)
@@ -78,7 +78,7 @@ namespace SelteRel
         }
         public static Mesh Link(float bend, float straight, float wire)
         {
-            string key = $"link{bend:0.####},{straight:0.####},{wire:0.####}";
+            string key = System.FormattableString.Invariant($"link{bend:0.####},{straight:0.####},{wire:0.####}");
             if (cache.TryGetValue(key, out var cached) && cached) return cached;
             var path = new List<Vector3>();
             // Two half circles of radius bend are centred at z = ±straight. The 18 points close

@@ -63,7 +63,7 @@ internal class OracleScene
     {
         // Cross(up, look) is the right of look in Unity's axes. It has unit length only if look is
         // horizontal and of unit length.
-        var o = new OracleScene { origin = origin, fwd = look, right = Vector3.Cross(Vector3.up, look) };
+        var o = new OracleScene { origin = origin, lastFeet = origin, fwd = look, right = Vector3.Cross(Vector3.up, look) };
         o.root = parent;
         o.BuildWorld();
         o.lines = OracleHints.Compose();
@@ -612,7 +612,7 @@ internal class OracleScene
     {
         if (t < nextShoot) return;
         nextShoot = t + UnityEngine.Random.Range(1.5f, 4.5f);
-        var dir = Quaternion.Euler(UnityEngine.Random.Range(10f, 50f), UnityEngine.Random.Range(0f, 360f), 0f) * Vector3.forward;
+        var dir = Quaternion.Euler(UnityEngine.Random.Range(-50f, -10f), UnityEngine.Random.Range(0f, 360f), 0f) * Vector3.forward;
         var start = origin + dir * Dome * 0.7f;
         var vel = Vector3.Cross(dir, UnityEngine.Random.onUnitSphere).normalized * UnityEngine.Random.Range(60f, 110f) + Vector3.down * 15f;
         OracleArt.ShootingStar(root, start, vel);

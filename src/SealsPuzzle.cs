@@ -72,7 +72,7 @@ class SealsPuzzle : ShadowPuzzle
             Quad("Vorne", fronts[i], pos, sroot.transform.rotation, SealSize).transform.SetParent(sroot.transform, true);
             // The back is 4 mm behind and slightly smaller, so the front always wins the depth
             // test and no back rim shows.
-            Quad("Hinten", sealBack, pos - normal * 0.004f, sroot.transform.rotation, SealSize * 0.96f)
+            Quad("Hinten", sealBack, pos + normal * 0.004f, sroot.transform.rotation, SealSize * 0.96f)
                 .transform.SetParent(sroot.transform, true);
             seals[i] = sroot;
 

@@ -49,7 +49,7 @@ namespace SelteRel
             // Probe points along eight directions at 45 degree spacing, looking for a spot with
             // more room.
             foreach (var dir in Enumerable.Range(0, 8).Select(i => Quaternion.Euler(0, i * 45f, 0) * Vector3.forward))
-            for (float step = 0.6f; step <= 1.8f; step += 0.6f)
+            for (float step = 0.6f; step < 2f; step += 0.6f)
             {
                 Vector3 p;
                 if (!PuzzleKit.Walkable(v, center + dir * step, out p)) continue;

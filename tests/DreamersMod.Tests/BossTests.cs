@@ -128,7 +128,7 @@ public class BossTests
         Assert.Empty(Host.Sent(BossState.EventPact));
         Host.Run(1.5f);
         var pact = Host.Sent(BossState.EventPact).Single();
-        Assert.Equal(ReceiverGroup.Others, pact.Receivers);
+        Assert.Equal(ReceiverGroup.All, pact.Receivers);   // the room's order decides a pact sealed by two at once
         Assert.Equal(new object[] { 1 }, pact.Content);
         Assert.Equal(1, S.PactedActor);
     }

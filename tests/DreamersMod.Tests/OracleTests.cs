@@ -104,6 +104,8 @@ public class OracleTests : IDisposable
         foreach (var part in new[] { "Galaxie", "Mond", "Wasser", "Boden", "Spiegelbild", "Bauwerk" }) Assert.NotNull(Obj(part));
         Func<int> curtains = () => Scene.GetComponentsInChildren<Transform>().Count(t => t.localScale == new Vector3(13f, 18f, 1f));
         Assert.Equal(2, curtains());
+        Assert.True(Until(() => Obj("Sternschnuppe") != null, 6f));
+        Assert.True(Obj("Sternschnuppe").transform.position.y > 300f);   // shooting stars start in the sky
         Assert.True(Until(() => curtains() == 0, 5f));
 
         Assert.True(Until(() => Subtitle.Contains("creatures lurk within these walls"), 20f));

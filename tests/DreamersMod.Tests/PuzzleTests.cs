@@ -96,15 +96,22 @@ public class PuzzleTests
         Host.Run(0.3f);
     }
 
-    // Aims at a moving wisp within reach and clicks it until the host changes the shadow.
+    // Aims at a moving wisp within reach and clicks it when no other wisp crosses the aim, else steps toward it,
+    // until the host changes the shadow.
     static void CatchWisps(ShadowData d, Func<string, bool> which)
     {
         int before = d.progress + d.integrity * 1000;
         for (int i = 0; i < 200 && d.status == 0 && d.progress + d.integrity * 1000 == before; i++)
         {
-            var w = Part(d, "Dunkel").parent.Cast<Transform>().Where(t => which(t.name) && t.gameObject.activeSelf)
-                .OrderBy(t => (t.position - Camera.main.transform.position).magnitude).First();
-            if ((w.position - Camera.main.transform.position).magnitude < 3.8f) Click(w.position, 0.02f); else Host.Run(0.1f);
+            var cam = Camera.main.transform.position;
+            var all = Part(d, "Dunkel").parent.Cast<Transform>().Where(t => t.gameObject.activeSelf && (t.name == "Dunkel" || t.name.StartsWith("Funke"))).ToList();
+            var w = all.Where(t => which(t.name)).OrderBy(t => (t.position - cam).magnitude).First();
+            bool crossed = all.Any(o => o != w && Vector3.Cross((w.position - cam).normalized, o.position - cam).magnitude < 0.3f);
+            var p = GameHost.Local.transform.position;
+            if ((w.position - cam).magnitude >= 3.8f)
+            { GameHost.Goto(GameHost.Local, Vector3.MoveTowards(p, new Vector3(w.position.x, p.y, w.position.z), 0.3f)); Host.Run(0.1f); }
+            else if (crossed) Host.Run(0.02f);
+            else Click(w.position, 0.02f);
         }
     }
 
@@ -203,6 +210,12 @@ public class PuzzleTests
         var d = Force(m);
         Enter(d);
         Assert.True(d.started);
+        if (m == ShadowMethod.Seals)   // the dark back lies behind the rune, seen from the middle
+        {
+            var seal = Part(d, "Siegel0");
+            var c = View(d).DreamCenter;
+            Assert.True((seal.Find("Hinten").position - c).magnitude > (seal.Find("Vorne").position - c).magnitude);
+        }
         if (m != ShadowMethod.Call)
         {
             Play(d, false);
