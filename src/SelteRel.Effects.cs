@@ -46,6 +46,7 @@ namespace SelteRel
                     // Only the host spawns treasure, so it appears once.
                     if (SemiFunc.IsMasterClientOrSingleplayer())
                         TreasureEffect.Spawn(pos, seed);
+                    UnityEngine.Object.Destroy(fx);
                     break;
                 case SoulType.BlackHole:fx.AddComponent<BlackHoleEffect>(); break;
                 case SoulType.Unknown:  fx.AddComponent<DisarmEffect>();    break;
@@ -54,10 +55,11 @@ namespace SelteRel
                     // client.
                     if (SemiFunc.IsMasterClientOrSingleplayer()) WorldRewind.Instance?.HostRewind();
                     RewindRecorder.Instance?.Rewind(pos);
+                    UnityEngine.Object.Destroy(fx);
                     break;
                 case SoulType.Silence:  fx.AddComponent<SilenceEffect>();   break;
                 case SoulType.Energy:   fx.AddComponent<EnergyEffect>();    break;
-                case SoulType.Switch:   SwitchEffects.Swap(actorA, actorB); break;
+                case SoulType.Switch:   SwitchEffects.Swap(actorA, actorB); UnityEngine.Object.Destroy(fx); break;
             }
             Plugin.Log.LogInfo($"[SelteRel][SOUL] Wirkung {type} ({SoulCrystals.Names[(int)type]})");
         }
