@@ -41,7 +41,3 @@ namespace SelteRel
         public const int Persistent = 0;
     }
 }
-
-namespace Dreamers
-{
-}
