@@ -87,10 +87,10 @@ internal static class Acc
 }
 
 // Log nur, wenn Plugin.Verbose gesetzt ist.
-internal sealed class SecretLog
+internal sealed class VerboseLog
 {
     private readonly BepInEx.Logging.ManualLogSource source;
-    public SecretLog(BepInEx.Logging.ManualLogSource source) => this.source = source;
+    public VerboseLog(BepInEx.Logging.ManualLogSource source) => this.source = source;
     /// <summary>
     /// Read on every call, so a change to Verbose takes effect at once; the message argument is
     /// still built when logging is off.

@@ -21,7 +21,7 @@ namespace SelteRel
         public const string Name = "Dreamers Mod";
         public const string Version = "0.37.2";
 
-        internal static SecretLog Log;
+        internal static VerboseLog Log;
         internal const bool DevBuild = false;
         internal static bool TestMode { get { return false; } }
         internal static bool Verbose { get { return false; } }
@@ -118,7 +118,7 @@ namespace SelteRel
         // ── Awake ──
         private void Awake()
         {
-            Log = new SecretLog(Logger);
+            Log = new VerboseLog(Logger);
             CoinChance = Config.Bind("Boss", "CoinChance", 0.5f, "Chance pro Run-Level, dass ein Boss gekrönt wird (wenn keiner existiert).");
             OutOfBodyKey = Config.Bind("Boss", "OutOfBodyKey", UnityEngine.InputSystem.Key.B, "Taste: roten Boss-Raum öffnen (Boss und Gepakter). Hinaus geht es nur durch die Tür.");
             RedRoomLockKey = Config.Bind("Boss", "RedRoomLockKey", UnityEngine.InputSystem.Key.K, "Taste: im roten Raum die Tür abschließen/öffnen (nur Boss).");
