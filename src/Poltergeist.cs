@@ -438,10 +438,10 @@ namespace SelteRel
             GameObject owner = VanillaLook.Owner("Ghost");
             float pulse = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 0.8f);
             VanillaLook.Filter(new Color(0.6f, 0.78f, 1.25f), 0.9f);
-            VanillaLook.Saturation(owner, -60f, 1000, 3f, 2f);
-            VanillaLook.Contrast(owner, 10f, 1000, 3f, 2f);
+            VanillaLook.Saturation(owner, -60f, VanillaLook.Ambient, 3f, 2f);
+            VanillaLook.Contrast(owner, 10f, VanillaLook.Ambient, 3f, 2f);
             VanillaLook.Grain(owner, 0.7f, 3f, 2f);
-            VanillaLook.Vignette(owner, new Color(0f, 0.015f, 0.08f), 0.45f + 0.05f * pulse, 0.9f, 1000, 4f, 3f);
+            VanillaLook.Vignette(owner, new Color(0f, 0.015f, 0.08f), 0.45f + 0.05f * pulse, 0.9f, VanillaLook.Ambient, 4f, 3f);
         }
 
         private static int SolidMask =>
