@@ -454,7 +454,7 @@ namespace SelteRel
             if (c.GetComponentInParent<PlayerAvatar>() != null || c.GetComponentInParent<PlayerController>() != null
                 || c.GetComponentInParent<PlayerTumble>() != null || c.GetComponentInParent<EnemyParent>() != null) return false;
             // Lose Gegenstände halten den Geist nicht auf, Türen und Scharniere schon.
-            PhysGrabObject? o = c.GetComponentInParent<PhysGrabObject>();
+            PhysGrabObject o = c.GetComponentInParent<PhysGrabObject>();
             return o == null || o.GetComponent<PhysGrabHinge>() != null;
         }
 
@@ -491,7 +491,7 @@ namespace SelteRel
             // Collide makes trigger volumes count.
             foreach (Collider c in Physics.OverlapSphere(p, 0.2f, ~0, QueryTriggerInteraction.Collide))
             {
-                RoomVolume? r = c.GetComponentInParent<RoomVolume>();
+                RoomVolume r = c.GetComponentInParent<RoomVolume>();
                 // Only rooms with a Module count; flickering finds its lamps through the Module.
                 if (r != null && r.Module != null) return r;
             }
