@@ -260,36 +260,36 @@ internal static class Synth
             int speechN = Mathf.Min(n, (int)(seconds * Rate));
             // This gives at least 2 vowel segments of equal length. For example, 3 s gives 13
             // segments of about 0.23 s.
-            int wards = Mathf.Max(2, Mathf.RoundToInt(seconds * 4.2f));
-            float ward = seconds / wards;
-            float f = 0f, hum = 0f;
-            Band b1 = null, b2 = null, b3 = null; int lastWard = -1; float hiss = 0f;
+            int segments = Mathf.Max(2, Mathf.RoundToInt(seconds * 4.2f));
+            float segLen = seconds / segments;
+            float phase = 0f, hum = 0f;
+            Band b1 = null, b2 = null, b3 = null; int lastSegment = -1; float hiss = 0f;
             var hs = new Band(4200f, 3f);
             for (int i = 0; i < speechN; i++)
             {
                 float t = i / (float)Rate;
                 // The clamp keeps float rounding at the very end from indexing one segment too
                 // far.
-                int w = Mathf.Min(wards - 1, (int)(t / ward));
-                // lastWard starts at -1, so b1 to b3 are always assigned on the first sample
+                int w = Mathf.Min(segments - 1, (int)(t / segLen));
+                // lastSegment starts at -1, so b1 to b3 are always assigned on the first sample
                 // before Step uses them.
-                if (w != lastWard)
+                if (w != lastSegment)
                 {
-                    lastWard = w;
+                    lastSegment = w;
                     var formants = Vowels[r.Next(Vowels.Length)];
                     // This lowers all formants by 18% for a deeper voice.
                     float scale = 0.82f;
                     b1 = new Band(formants[0] * scale, 6f); b2 = new Band(formants[1] * scale, 8f); b3 = new Band(formants[2] * scale, 10f);
                     hiss = r.NextDouble() < 0.3 ? 1f : 0f;
                 }
-                float k = (t - w * ward) / ward;
-                float env = Mathf.Sin(Mathf.Clamp01(k) * Mathf.PI); env = Mathf.Pow(env, 0.6f) * (w == wards - 1 ? 1f - 0.3f * k : 1f);
+                float k = (t - w * segLen) / segLen;
+                float env = Mathf.Sin(Mathf.Clamp01(k) * Mathf.PI); env = Mathf.Pow(env, 0.6f) * (w == segments - 1 ? 1f - 0.3f * k : 1f);
                 // The base pitch is about 70 Hz, falling 18% over the speech, with a slow wobble
                 // and slight random jitter.
                 float f0 = 70f * (1.08f - 0.18f * t / seconds) * (1f + 0.04f * Mathf.Sin(t * 5.3f)) * (1f + 0.01f * (float)(r.NextDouble() - 0.5));
-                f = (f + f0 / Rate) % 1f; hum = (hum + f0 * 0.5f / Rate) % 1f;
-                float halves = 1f - 2f * f;
-                float saw = b1.Step(halves) * 1.0f + b2.Step(halves) * 0.6f + b3.Step(halves) * 0.3f;
+                phase = (phase + f0 / Rate) % 1f; hum = (hum + f0 * 0.5f / Rate) % 1f;
+                float ramp = 1f - 2f * phase;
+                float saw = b1.Step(ramp) * 1.0f + b2.Step(ramp) * 0.6f + b3.Step(ramp) * 0.3f;
                 float v = saw * env + Mathf.Sin(hum * Mathf.PI * 2) * 0.25f * env;
                 if (hiss > 0f && k < 0.22f) v += hs.Step(Noise(r)) * (1f - k / 0.22f) * 0.6f;
                 d[i] = v;
