@@ -409,7 +409,7 @@ internal static class Synth
     /// Raumbruch: tiefer Knall + platzende Risskette + schleifendes Reiben.
     public static AudioClip Fracture(int variant) => Make("Raumbruch", 2.2f, (n, d, r) =>
     {
-        var crack = new Band(3400f + variant * 300, 6f); var hog = new Band(5200f, 8f);
+        var crack = new Band(3400f + variant * 300, 6f); var crackHi = new Band(5200f, 8f);
         var low = new Band(70f + variant * 9, 1.2f);
         int clicks = 18 + r.Next(10); var at = new int[clicks];
         // Squaring the random value packs the 18 to 27 cracks toward the start of the 0.02 to 0.72
@@ -422,7 +422,7 @@ internal static class Synth
             float env = 0f;
             // Each crack lasts 50 ms (1102 samples) with a 6 ms decay.
             for (int c = 0; c < clicks; c++) { int k = i - at[c]; if (k >= 0 && k < Rate / 20) env += Mathf.Exp(-k / (Rate * 0.006f)); }
-            float rift = (crack.Step(x) + hog.Step(x) * 0.6f) * env * 1.5f;
+            float rift = (crack.Step(x) + crackHi.Step(x) * 0.6f) * env * 1.5f;
             float slide = (Mathf.Sin(2 * Mathf.PI * 1318 * t) + Mathf.Sin(2 * Mathf.PI * 1975 * t + 0.5f) * 0.6f) * 0.12f * Mathf.Exp(-t * 1.6f) * Mathf.Clamp01(t * 8f);
             d[i] = boom + rift + slide;
         }
