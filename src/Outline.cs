@@ -32,14 +32,14 @@ internal static class Outline
             }
         }
         if (shader == null) return SoulEffects.Unlit(color);
-        var outline = new Material(shader);
-        outline.name = "SelteRel_Solid";
-        outline.color = color;
-        outline.renderQueue = queue;
-        outline.SetInt("_Cull", cull);
-        outline.SetInt("_ZWrite", zWrite ? 1 : 0);
-        outline.SetInt("_ZTest", (int)CompareFunction.LessEqual);
-        return outline;
+        var mat = new Material(shader);
+        mat.name = "SelteRel_Solid";
+        mat.color = color;
+        mat.renderQueue = queue;
+        mat.SetInt("_Cull", cull);
+        mat.SetInt("_ZWrite", zWrite ? 1 : 0);
+        mat.SetInt("_ZTest", (int)CompareFunction.LessEqual);
+        return mat;
     }
 
     private static Material HullMat(Color color)
