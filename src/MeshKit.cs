@@ -86,7 +86,7 @@ namespace SelteRel
             for (int i = 0; i <= 8; i++) { float a = Mathf.PI * i / 8f; path.Add(new Vector3(bend * Mathf.Cos(a), 0, straight + bend * Mathf.Sin(a))); }
             for (int i = 0; i <= 8; i++) { float a = Mathf.PI + Mathf.PI * i / 8f; path.Add(new Vector3(bend * Mathf.Cos(a), 0, -straight + bend * Mathf.Sin(a))); }
             int n = path.Count, seg = 8;
-            var v = new List<Vector3>(); var nrm = new List<Vector3>(); var uv = new List<Vector2>(); var T = new List<int>();
+            var v = new List<Vector3>(); var nrm = new List<Vector3>(); var uv = new List<Vector2>(); var tris = new List<int>();
             for (int s = 0; s < n; s++)
             {
                 Vector3 t = (path[(s + 1) % n] - path[(s - 1 + n) % n]).normalized;
@@ -107,17 +107,17 @@ namespace SelteRel
                     // Indices wrap both around the wire and along the closed path, so no seam
                     // vertices exist.
                     int a = s * seg + j, b = s * seg + (j + 1) % seg, c = (s + 1) % n * seg + j, d = (s + 1) % n * seg + (j + 1) % seg;
-                    T.AddRange(new[] { a, b, c, b, d, c });
+                    tris.AddRange(new[] { a, b, c, b, d, c });
                 }
             var mesh = new Mesh { name = "SelteRel_Kettenglied" };
-            mesh.SetVertices(v); mesh.SetNormals(nrm); mesh.SetUVs(0, uv); mesh.SetTriangles(T, 0);
+            mesh.SetVertices(v); mesh.SetNormals(nrm); mesh.SetUVs(0, uv); mesh.SetTriangles(tris, 0);
             // Only the first triangle is tested against its vertex normal. This is enough because
             // every quad is emitted with the same index pattern. If it faces inward, swapping two
             // indices of each triangle flips the whole tube.
-            if (Vector3.Dot(Vector3.Cross(v[T[1]] - v[T[0]], v[T[2]] - v[T[0]]), nrm[T[0]]) < 0)
+            if (Vector3.Dot(Vector3.Cross(v[tris[1]] - v[tris[0]], v[tris[2]] - v[tris[0]]), nrm[tris[0]]) < 0)
             {
-                for (int i = 0; i < T.Count; i += 3) { int s = T[i + 1]; T[i + 1] = T[i + 2]; T[i + 2] = s; }
-                mesh.SetTriangles(T, 0);
+                for (int i = 0; i < tris.Count; i += 3) { int s = tris[i + 1]; tris[i + 1] = tris[i + 2]; tris[i + 2] = s; }
+                mesh.SetTriangles(tris, 0);
             }
             // Normals stay the explicit tube directions. Tangents need the normals and UVs already
             // set.
@@ -126,7 +126,7 @@ namespace SelteRel
         }
         static Mesh Build(List<Vector3[]> polys, string name, float inward = -1f)
         {
-            var v = new List<Vector3>(); var uv = new List<Vector2>(); var T = new List<int>();
+            var v = new List<Vector3>(); var uv = new List<Vector2>(); var tris = new List<int>();
             foreach (var poly in polys)
             {
                 Vector3 centre = Vector3.zero;
@@ -157,11 +157,11 @@ namespace SelteRel
                 // Fan triangulation assumes convex polygons, so a quad gives two triangles and a
                 // triangle gives one.
                 for (int s = 1; s < poly.Length - 1; s++)
-                    if (flip) T.AddRange(new[] { start, start + s + 1, start + s });
-                    else T.AddRange(new[] { start, start + s, start + s + 1 });
+                    if (flip) tris.AddRange(new[] { start, start + s + 1, start + s });
+                    else tris.AddRange(new[] { start, start + s, start + s + 1 });
             }
             var mesh = new Mesh { name = name };
-            mesh.SetVertices(v); mesh.SetUVs(0, uv); mesh.SetTriangles(T, 0);
+            mesh.SetVertices(v); mesh.SetUVs(0, uv); mesh.SetTriangles(tris, 0);
             // Vertices are never shared between polygons, so recalculated normals come out flat
             // per face.
             mesh.RecalculateNormals(); mesh.RecalculateBounds(); mesh.RecalculateTangents();
