@@ -514,10 +514,10 @@ namespace SelteRel
             // Links are spaced one pitch apart along the arc length, the first half a pitch in,
             // and only up to the shown fraction of the length. Example: total 2.32 with scale 1
             // puts links at 0.058, 0.174 and so on, 20 in all; shown 0.5 stops them at 1.16.
-            float g = LinkPitch * scale, drawn = total * Mathf.Clamp01(shown);
-            float dist = g * 0.5f;
+            float pitch = LinkPitch * scale, drawn = total * Mathf.Clamp01(shown);
+            float dist = pitch * 0.5f;
             var sz = Vector3.one * scale;
-            // Glieder folgen der Kurve: das nächste liegt g weiter entlang der Kurve
+            // Glieder folgen der Kurve: das nächste liegt pitch weiter entlang der Kurve
             int seg = 1;
             for (int n = 0; dist <= drawn; n++)
             {
@@ -539,7 +539,7 @@ namespace SelteRel
                     // called every frame the chain should stay visible.
                     Graphics.DrawMesh(mesh, Matrix4x4.TRS(pos, rot, sz), mat, 0, null, 0, null, true, true);
                 }
-                dist += g;
+                dist += pitch;
             }
         }
 
