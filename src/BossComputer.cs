@@ -73,10 +73,10 @@ internal class BossComputer : MonoBehaviour
                 // The sixth powers stay near zero inside and rise steeply near the rim. At dx 0.8
                 // alone, 0.262 × 1.1 × 0.85 gives about 0.25 alpha, and at an edge the value
                 // clamps to 0.85.
-                float corone = Mathf.Clamp01(
+                float vignette = Mathf.Clamp01(
                     (Mathf.Pow(Mathf.Abs(dx), 6) + Mathf.Pow(Mathf.Abs(dy), 6)) * 1.1f);
                 px[y * 64 + x] = new Color(0, 0, 0,
-                    Mathf.Clamp01(lines + corone * 0.85f));
+                    Mathf.Clamp01(lines + vignette * 0.85f));
             }
         tex.SetPixels(px);
         tex.Apply();
