@@ -465,22 +465,22 @@ internal class BossComputer : MonoBehaviour
         }
         else if (page == Page.Shop)
         {
-            List<Offer> on = BossShop.Instance.Offers;
+            List<Offer> offers = BossShop.Instance.Offers;
             // Back is checked before the empty case, and the empty case keeps the modulo below
             // from dividing by zero.
             if (a == Action.Back) page = Page.Main;
-            else if (on.Count == 0) { /* leerer Shop – nur ZURÜCK wirkt */ }
-            else if (a == Action.Up) item = (item + on.Count - 1) % on.Count;
-            else if (a == Action.Down) item = (item + 1) % on.Count;
+            else if (offers.Count == 0) { /* leerer Shop – nur ZURÜCK wirkt */ }
+            else if (a == Action.Up) item = (item + offers.Count - 1) % offers.Count;
+            else if (a == Action.Down) item = (item + 1) % offers.Count;
             else if (a == Action.Confirm)
             {
                 // Quittungston: Erfolg nur, wenn noch nicht gekauft und die Kasse reicht.
-                Offer o = on[Mathf.Min(item, on.Count - 1)];
+                Offer o = offers[Mathf.Min(item, offers.Count - 1)];
                 // The tone is judged locally. Buy is still called for an unbought offer even when
                 // funds look short.
-                bool yes = !o.bought && BossMoney.Instance.MyPool >= o.price;
+                bool canBuy = !o.bought && BossMoney.Instance.MyPool >= o.price;
                 TruckScreenText t = Truck;
-                Sound ack = t == null ? null : (yes ? t.chatMessageResultSuccess : t.chatMessageResultFail);
+                Sound ack = t == null ? null : (canBuy ? t.chatMessageResultSuccess : t.chatMessageResultFail);
                 if (ack != null) ack.Play(screen.transform.position, 0.6f * Plugin.Vol);
                 if (!o.bought) BossShop.Instance.Buy(o);
             }
@@ -505,16 +505,16 @@ internal class BossComputer : MonoBehaviour
 
     string ShopText(BossMoney money)
     {
-        List<Offer> on = BossShop.Instance.Offers;
+        List<Offer> offers = BossShop.Instance.Offers;
         string s = L.T($"<size=75%>Shop – Kasse ${money.MyPool:N0}</size>\n", $"<size=75%>Shop – funds ${money.MyPool:N0}</size>\n");
-        if (on.Count == 0)
+        if (offers.Count == 0)
             return s + L.T("Nichts zu haben.\n<size=70%>ZURÜCK: Menü</size>", "Nothing for sale.\n<size=70%>BACK: menu</size>");
         // This clamp also covers the offer list shrinking while the page is open, and it corrects
         // item for Press too.
-        item = Mathf.Clamp(item, 0, on.Count - 1);
-        for (int i = 0; i < on.Count; i++)
+        item = Mathf.Clamp(item, 0, offers.Count - 1);
+        for (int i = 0; i < offers.Count; i++)
         {
-            Offer o = on[i];
+            Offer o = offers[i];
             string line = (i == item ? "> " : "   ") + BossShop.Title(o) +
                           (o.bought ? L.T("  gekauft", "  bought") : $"  ${o.price:N0}");
             // Bought or unaffordable offers are dimmed.
