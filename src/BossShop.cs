@@ -254,9 +254,9 @@ namespace SelteRel
         private void Update()
         {
             var s = BossState.Instance;
-            bool in_pakt = s.LocalIsBoss || s.LocalIsPacted;
+            bool inPact = s.LocalIsBoss || s.LocalIsPacted;
 
-            if (!in_pakt)
+            if (!inPact)
             {
                 Owned = Ability.None;
                 Offers.Clear();
@@ -285,7 +285,7 @@ namespace SelteRel
 
             var kb = Keyboard.current;
             bool typing = ChatManager.instance != null && !ChatManager.instance.StateIsInactive();
-            if (kb != null && !typing && in_pakt && Plugin.TestMode)
+            if (kb != null && !typing && inPact && Plugin.TestMode)
             {
                 if (kb[Plugin.DebugShopKey.Value].wasPressedThisFrame)
                 {
@@ -852,12 +852,12 @@ namespace SelteRel
         {
             var s = BossState.Instance;
             var me = PlayerAvatar.instance;
-            bool in_level = SemiFunc.RunIsLevel();
+            bool inLevel = SemiFunc.RunIsLevel();
             // Leftover block time is dropped for anyone who is not the boss.
             if (!s.LocalIsBoss) blockedUntil = 0;
 
             bool want = false;
-            if (in_level && s.LocalIsPacted && Has(Ability.Radio)
+            if (inLevel && s.LocalIsPacted && Has(Ability.Radio)
                 && KeysFree() && Keyboard.current[Plugin.RadioKey.Value].isPressed)
                 want = Alive(me) && Alive(SoulPlayers.AvatarOf(s.BossActor));
             RadioOn = want;
