@@ -197,8 +197,8 @@ namespace SelteRel
         float sendTimer, pactResend;
         bool pactDirty;
 
-        readonly List<Owned_> mafia = new List<Owned_>();
-        class Owned_ { public GameObject go; public string id; public int actor; public bool ofBoss; }
+        readonly List<MafiaItem> mafia = new List<MafiaItem>();
+        class MafiaItem { public GameObject go; public string id; public int actor; public bool ofBoss; }
 
         readonly List<Kept> kept = new List<Kept>();
         class Kept { public string id; public int actor; public bool ofBoss; public int spot; public int battery; }
@@ -599,7 +599,7 @@ namespace SelteRel
             Vector3 at = OutOfBodyController.TraySpot + new Vector3(UnityEngine.Random.Range(-0.08f, 0.08f), 0.18f, UnityEngine.Random.Range(-0.06f, 0.06f));
             var go = Spawn(id, at);
             if (go == null) { Plugin.Log.LogWarning($"[SelteRel][SHOP] Lieferung fehlgeschlagen: {id}"); return; }
-            mafia.Add(new Owned_ { go = go, id = id, actor = actor, ofBoss = actor == boss.actor });
+            mafia.Add(new MafiaItem { go = go, id = id, actor = actor, ofBoss = actor == boss.actor });
         }
 
         /// <summary>
@@ -665,7 +665,7 @@ namespace SelteRel
                         if (avatar == null) continue;
                         var go = Spawn(k.id, avatar.transform.position + Vector3.up * 1.1f);
                         if (go == null) continue;
-                        mafia.Add(new Owned_ { go = go, id = k.id, actor = k.actor, ofBoss = k.ofBoss });
+                        mafia.Add(new MafiaItem { go = go, id = k.id, actor = k.actor, ofBoss = k.ofBoss });
                         equips.Add(new Equip { go = go, actor = k.actor, spot = k.spot, battery = k.battery, at = Time.time + 1f });
                     }
                     kept.Clear();
