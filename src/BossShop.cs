@@ -409,7 +409,7 @@ namespace SelteRel
                     .Select(i => new Offer { id = "X:" + i, price = Price(SaboFactor) }).ToList(),
                 (isBoss ? BossGoods : PactGoods)
                     .Select(u => new Offer { id = "U:" + (int)u, price = Price(UpgradeFactor * (1 + UpgradeRise * a.levels[(int)u])) }).ToList(),
-                ItemGoods().Select(idf => new Offer { id = idf, price = Price(ItemFactor) }).ToList(),
+                ItemGoods().Select(id => new Offer { id = id, price = Price(ItemFactor) }).ToList(),
                 ShadowGoods.Where(u => ShadowSum(u) < ShadowMax(u))
                     .Select(u => new Offer { id = "U:" + (int)u, price = Price(UpgradeFactor * (1 + UpgradeRise * ShadowSum(u))) }).ToList(),
             };
