@@ -139,7 +139,7 @@ namespace SelteRel
 
         internal string Belongings()
         {
-            var lines = Enumerable.ToList(Enumerable.Select(Enumerable.Where(Enumerable.Concat(BossBuyable, PactAbilities), Has), Title));
+            var lines = BossBuyable.Concat(PactAbilities).Where(Has).Select(Title).ToList();
             foreach (Upgrade u in Enum.GetValues(typeof(Upgrade)))
                 if (Level(u) > 0)
                     lines.Add($"{Title(u)} {Level(u)}x");
