@@ -23,7 +23,7 @@ internal static class GentleHandsPatch
         var pgo = __instance.GetComponent<PhysGrabObject>();
         if (pgo == null || __instance.GetComponent<ValuableObject>() == null) return;
 
-        int me = BossState.Instance.PactedActor;
+        int pacted = BossState.Instance.PactedActor;
         // Having last been held by the pact takes precedence over a current grab. Example: level 2
         // gives ×1.4.
         if (BossMoney.Instance != null && BossMoney.Instance.HostLastHeldByPact(pgo))
@@ -36,7 +36,7 @@ internal static class GentleHandsPatch
         {
             if (grab == null) continue;
             // Only the first grab by the pacted player counts.
-            if (SoulPlayers.ActorOf(grab.playerAvatar) != me) continue;
+            if (SoulPlayers.ActorOf(grab.playerAvatar) != pacted) continue;
             // the boss's own object is not softened
             if (BossMoney.Instance != null && BossMoney.Instance.HostIsBossObject(pgo))
             {
@@ -60,11 +60,11 @@ internal static class QuietPactPatch
         if (shop == null || radius > 12f || !SemiFunc.IsMasterClientOrSingleplayer()) return;
         int lvl = shop.PactLevel(Upgrade.Quiet);
         if (lvl <= 0) return;
-        var prot = SoulPlayers.AvatarOf(BossState.Instance.PactedActor);
-        if (prot == null) return;
+        var pacted = SoulPlayers.AvatarOf(BossState.Instance.PactedActor);
+        if (pacted == null) return;
         // within 1.6m of the pacted player, measured from chest height
         const float NEAR = 1.6f;
-        var head = prot.transform.position + Vector3.up * 0.8f;
+        var head = pacted.transform.position + Vector3.up * 0.8f;
         if ((position - head).sqrMagnitude < NEAR * NEAR)
         {
             // Example: level 2 gives 0.7² = 0.49.
