@@ -136,11 +136,11 @@ internal class PactPowers : MonoBehaviour, IOnEventCallback
 
     internal void Use(Ability ability)
     {
-        var boss = BossState.Instance;
-        if (!boss.LocalIsBoss || !SemiFunc.RunIsLevel() || !BossShop.Instance.Has(ability)) return;
+        var state = BossState.Instance;
+        if (!state.LocalIsBoss || !SemiFunc.RunIsLevel() || !BossShop.Instance.Has(ability)) return;
         var me = PlayerAvatar.instance;
         if (Dead(me)) return;
-        var target = boss.PactedActor >= 0 ? SoulPlayers.AvatarOf(boss.PactedActor) : null;
+        var target = state.PactedActor >= 0 ? SoulPlayers.AvatarOf(state.PactedActor) : null;
         if (target == null) return;
         if (Dead(target) || Poltergeist.IsGhost(target) || Poltergeist.DebugActive) return;
         if (ability == Ability.Fetch)
@@ -159,7 +159,7 @@ internal class PactPowers : MonoBehaviour, IOnEventCallback
 
     private void Swap(PlayerAvatar me, PlayerAvatar pact)
     {
-        var boss = BossState.Instance;
+        var state = BossState.Instance;
         if (Time.unscaledTime < swapReady) return;
         // No swap happens while out-of-body is active or busy, or while VoiceRooms.SpaceOf returns
         // anything for the pacted player.
@@ -176,7 +176,7 @@ internal class PactPowers : MonoBehaviour, IOnEventCallback
         bool aCrouched = Crouched(me);
         bool bCrouched = Crouched(pact);
         // The pacted player receives the boss's old position, while the boss moves locally.
-        Send(MsgSwap, boss.PactedActor, new object[] { MsgSwap, a.x, a.y, a.z, aCrouched });
+        Send(MsgSwap, state.PactedActor, new object[] { MsgSwap, a.x, a.y, a.z, aCrouched });
         Arrive(me, b, bCrouched);
         Plugin.Log.LogInfo("[SelteRel][MACHT] Plätze getauscht");
     }
@@ -200,13 +200,13 @@ internal class PactPowers : MonoBehaviour, IOnEventCallback
     /// <summary>Once per level: the pacted player dies after the curse runs out.</summary>
     private void Curse()
     {
-        var boss = BossState.Instance;
+        var state = BossState.Instance;
         var level = LevelGenerator.Instance;
         if (level == null) return;
         // The level ID is recorded before sending, which allows one curse per level.
         if (cursedLevel == level.GetInstanceID()) return;
         cursedLevel = level.GetInstanceID();
-        Send(MsgCurse, boss.PactedActor, new object[] { MsgCurse });
+        Send(MsgCurse, state.PactedActor, new object[] { MsgCurse });
         Plugin.Log.LogInfo("[SelteRel][MACHT] Todesfluch");
     }
 
@@ -226,10 +226,10 @@ internal class PactPowers : MonoBehaviour, IOnEventCallback
         if (e.Code != EventPower) return;
         var data = e.CustomData as object[];
         if (data == null) return;
-        var boss = BossState.Instance;
+        var state = BossState.Instance;
         // The event is accepted only from the boss and only while this client is the pacted
         // player.
-        if (e.Sender != boss.BossActor || !boss.LocalIsPacted) return;
+        if (e.Sender != state.BossActor || !state.LocalIsPacted) return;
         var me = PlayerAvatar.instance;
         if (Dead(me) || !SemiFunc.RunIsLevel()) return;
         // The unboxing casts need the exact types the sender packed: a byte, three floats and a
