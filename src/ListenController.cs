@@ -38,8 +38,8 @@ internal class ListenController : MonoBehaviour
         wasInRoom = inRoom;
         TickLimits(state);
         // Listening and watching both require a pact partner (PactedActor >= 0).
-        ApplyListener(state.LocalIsBoss && state.Listening && !(state.PactedActor < 0));
-        UpdateWatch(state.LocalIsBoss && state.Watching && !(state.PactedActor < 0));
+        ApplyListener(state.LocalIsBoss && state.Listening && state.PactedActor >= 0);
+        UpdateWatch(state.LocalIsBoss && state.Watching && state.PactedActor >= 0);
     }
 
     internal static void ToggleListen()
