@@ -312,9 +312,9 @@ namespace SelteRel
         public static Material GlowMaterial(Texture2D tex)
         {
             // Sprites/Default, ersatzweise UI/Default.
-            var shad = Shader.Find("Sprites/Default") ?? Shader.Find("UI/Default");
+            var shader = Shader.Find("Sprites/Default") ?? Shader.Find("UI/Default");
             // Queue 3000 draws these in the transparent pass, after the opaque plate.
-            return new Material(shad) { mainTexture = tex, renderQueue = 3000 };
+            return new Material(shader) { mainTexture = tex, renderQueue = 3000 };
         }
 
         private static Texture2D Paint(int w, int h, System.Func<float, float, float> alpha)
@@ -402,8 +402,8 @@ namespace SelteRel
                 // The stem x is -0.25, 0 or 0.25.
                 float c = rng.Next(3) * 0.5f - 0.5f;                   // Lage des Stamms
                 strokes[i].Add(new Vector4(c * 0.5f, -0.75f, c * 0.5f, 0.75f));
-                int K = 1 + rng.Next(3);
-                for (int k = 0; k < K; k++)
+                int bars = 1 + rng.Next(3);
+                for (int k = 0; k < bars; k++)
                 {
                     // Crossbar points snap to x in {-0.45, 0, 0.45} and y in {-0.75, -0.25, 0.25,
                     // 0.75}.
@@ -432,9 +432,9 @@ namespace SelteRel
         {
             // 5 and 8 share no factor, so every run of 8 runes uses all 8 glyphs once. Rune 0 gets
             // glyph 3, rune 1 gets 0, rune 2 gets 5.
-            int sid = (index * 5 + 3) % AtlasCount;
+            int glyph = (index * 5 + 3) % AtlasCount;
             size = new Vector2(1f / AtlasCount, 1f);
-            return new Vector2(sid / (float)AtlasCount, 0f);
+            return new Vector2(glyph / (float)AtlasCount, 0f);
         }
 
         /// <summary>Glutpunkt mit WEICHEM Rand: quadratischer Abfall zur Kante.</summary>
