@@ -331,7 +331,7 @@ namespace SelteRel
     /// <summary>Das Handbuch am Pult; Tasteninfos aus der echten Config.</summary>
     internal static class BossBook
     {
-        private static string K(string key) { return "<color=#ffb070>[" + key + "]</color>"; }
+        private static string Key(string key) { return "<color=#ffb070>[" + key + "]</color>"; }
 
         /// <summary>
         /// Rebuilt on every call so changed key bindings show up right away. The danger page is
@@ -339,10 +339,10 @@ namespace SelteRel
         /// </summary>
         private static string[][] Pages(bool boss)
         {
-            string wheel = K(Plugin.WheelKey.Value.ToUpperInvariant());
-            string ob = K(Plugin.OutOfBodyKey.Value.ToString());
-            string door = K(Plugin.RedRoomLockKey.Value.ToString());
-            string radio = K(Plugin.RadioKey.Value.ToString());
+            string wheel = Key(Plugin.WheelKey.Value.ToUpperInvariant());
+            string ob = Key(Plugin.OutOfBodyKey.Value.ToString());
+            string door = Key(Plugin.RedRoomLockKey.Value.ToString());
+            string radio = Key(Plugin.RadioKey.Value.ToString());
 
             if (L.En) return PagesEn(boss, wheel, ob, door, radio);
             // The same danger page is shared by the boss and pact books.
