@@ -198,15 +198,15 @@ namespace SelteRel
             // Timing and voice keep running while the HUD isn't ready yet. Only the text is
             // skipped for this frame.
             if (!EnsureText()) return;
-            string cur2 = lines[line];
+            string current = lines[line];
             // Typing speed is 26 chars/s, the same rate used for the voice length. Clamped so it
             // never exceeds the line.
-            int vis = Mathf.Clamp(Mathf.FloorToInt((t - lineStart) * 26f), 0, cur2.Length);
+            int vis = Mathf.Clamp(Mathf.FloorToInt((t - lineStart) * 26f), 0, current.Length);
             float localT = t - lineStart;
             // Fades in over the first 0.3 s and out over the last 0.4 s of the line. Both factors
             // are 1 in between.
             float alpha = Mathf.Clamp01(localT / 0.3f) * Mathf.Clamp01((lineLength - localT) / 0.4f);
-            text.text = cur2;
+            text.text = current;
             text.maxVisibleCharacters = vis;
             text.alpha = alpha;
         }
