@@ -134,16 +134,16 @@ namespace SelteRel
 		/// <summary>Rad mit den Spielern, die man hereinziehen kann.</summary>
 		private static void StartPicking()
 		{
-			var i = instance;
-			if (i == null) return;
-			i.picking = true;
-			i.open = true;
+			var wheel = instance;
+			if (wheel == null) return;
+			wheel.picking = true;
+			wheel.open = true;
 			// Sonst ist das Rad schon gleich wieder weg: die Taste, die es geöffnet hat,
 			// ist immer noch gedrückt.
-			i.keyReleased = false;
-			i.aim = Vector2.zero;
-			i.selected = -1;
-			i.entries = Names();
+			wheel.keyReleased = false;
+			wheel.aim = Vector2.zero;
+			wheel.selected = -1;
+			wheel.entries = Names();
 			HoldPointer();
 		}
 
