@@ -560,8 +560,8 @@ namespace SelteRel
 			if (text == null)
 			{
 				// Sonst irgendeine Schrift des umgebenden Canvas.
-				Canvas huds = parent.GetComponentInParent<Canvas>();
-				text = huds != null ? huds.GetComponentInChildren<TextMeshProUGUI>(true) : null;
+				Canvas canvas = parent.GetComponentInParent<Canvas>();
+				text = canvas != null ? canvas.GetComponentInChildren<TextMeshProUGUI>(true) : null;
 			}
 			font = text != null ? text.font : null;
 			fontMat = text != null ? text.fontSharedMaterial : null;
