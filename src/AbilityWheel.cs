@@ -264,7 +264,7 @@ namespace SelteRel
 		{
 			var list = new List<Entry>();
 			var shop = BossShop.Instance;
-			for (int k = 0; k < 3; k++)
+			for (int k = 0; k < BossShop.SaboCount; k++)
 			{
 				// The copy is needed because a for-loop variable is shared by all closures.
 				// Without it, every entry would load kind 3.
