@@ -12,7 +12,7 @@ namespace SelteRel;
 // Deutsch/Englisch aus der Spielsprache (L.En).
 internal class KeyHud : MonoBehaviour
 {
-    private EnergyUI host;
+    private EnergyUI builtOn;
     private TextMeshProUGUI text;
 
     /// <summary>
@@ -28,7 +28,7 @@ internal class KeyHud : MonoBehaviour
         }
         BossState state = BossState.Instance;
         bool show = SemiFunc.RunIsLevel() && (state.LocalIsBoss || state.LocalIsPacted);
-        if (text == null || host != energy)
+        if (text == null || builtOn != energy)
         {
             // No panel is built while it would be hidden.
             if (!show || !Build(energy))
@@ -85,7 +85,7 @@ internal class KeyHud : MonoBehaviour
         rect.pivot = new Vector2(0f, 1f);
         rect.sizeDelta = new Vector2(420f, 200f);
         rect.localPosition = new Vector3(minX + Plugin.HudOffsetX.Value, minY - 4f + Plugin.HudOffsetY.Value, 0f);
-        host = energy;
+        builtOn = energy;
         Plugin.Log.LogInfo(string.Format("[SelteRel][HUD] Tastenanzeige bei {0}, Schrift {1:0}", rect.localPosition, text.fontSize));
         return true;
     }
