@@ -134,16 +134,16 @@ namespace SelteRel
 		/// <summary>Rad mit den Spielern, die man hereinziehen kann.</summary>
 		private static void StartPicking()
 		{
-			var i = instance;
-			if (i == null) return;
-			i.picking = true;
-			i.open = true;
+			var wheel = instance;
+			if (wheel == null) return;
+			wheel.picking = true;
+			wheel.open = true;
 			// Sonst ist das Rad schon gleich wieder weg: die Taste, die es geöffnet hat,
 			// ist immer noch gedrückt.
-			i.keyReleased = false;
-			i.aim = Vector2.zero;
-			i.selected = -1;
-			i.entries = Names();
+			wheel.keyReleased = false;
+			wheel.aim = Vector2.zero;
+			wheel.selected = -1;
+			wheel.entries = Names();
 			HoldPointer();
 		}
 
@@ -264,7 +264,7 @@ namespace SelteRel
 		{
 			var list = new List<Entry>();
 			var shop = BossShop.Instance;
-			for (int k = 0; k < 3; k++)
+			for (int k = 0; k < BossShop.SaboCount; k++)
 			{
 				// The copy is needed because a for-loop variable is shared by all closures.
 				// Without it, every entry would load kind 3.
@@ -560,8 +560,8 @@ namespace SelteRel
 			if (text == null)
 			{
 				// Sonst irgendeine Schrift des umgebenden Canvas.
-				Canvas huds = parent.GetComponentInParent<Canvas>();
-				text = huds != null ? huds.GetComponentInChildren<TextMeshProUGUI>(true) : null;
+				Canvas canvas = parent.GetComponentInParent<Canvas>();
+				text = canvas != null ? canvas.GetComponentInChildren<TextMeshProUGUI>(true) : null;
 			}
 			font = text != null ? text.font : null;
 			fontMat = text != null ? text.fontSharedMaterial : null;

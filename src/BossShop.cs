@@ -139,7 +139,7 @@ namespace SelteRel
 
         internal string Belongings()
         {
-            var lines = Enumerable.ToList(Enumerable.Select(Enumerable.Where(Enumerable.Concat(BossBuyable, PactAbilities), Has), Title));
+            var lines = BossBuyable.Concat(PactAbilities).Where(Has).Select(Title).ToList();
             foreach (Upgrade u in Enum.GetValues(typeof(Upgrade)))
                 if (Level(u) > 0)
                     lines.Add($"{Title(u)} {Level(u)}x");
@@ -197,8 +197,8 @@ namespace SelteRel
         float sendTimer, pactResend;
         bool pactDirty;
 
-        readonly List<Owned_> mafia = new List<Owned_>();
-        class Owned_ { public GameObject go; public string id; public int actor; public bool ofBoss; }
+        readonly List<MafiaItem> mafia = new List<MafiaItem>();
+        class MafiaItem { public GameObject go; public string id; public int actor; public bool ofBoss; }
 
         readonly List<Kept> kept = new List<Kept>();
         class Kept { public string id; public int actor; public bool ofBoss; public int spot; public int battery; }
@@ -254,9 +254,9 @@ namespace SelteRel
         private void Update()
         {
             var s = BossState.Instance;
-            bool in_pakt = s.LocalIsBoss || s.LocalIsPacted;
+            bool inPact = s.LocalIsBoss || s.LocalIsPacted;
 
-            if (!in_pakt)
+            if (!inPact)
             {
                 Owned = Ability.None;
                 Offers.Clear();
@@ -285,7 +285,7 @@ namespace SelteRel
 
             var kb = Keyboard.current;
             bool typing = ChatManager.instance != null && !ChatManager.instance.StateIsInactive();
-            if (kb != null && !typing && in_pakt && Plugin.TestMode)
+            if (kb != null && !typing && inPact && Plugin.TestMode)
             {
                 if (kb[Plugin.DebugShopKey.Value].wasPressedThisFrame)
                 {
@@ -409,7 +409,7 @@ namespace SelteRel
                     .Select(i => new Offer { id = "X:" + i, price = Price(SaboFactor) }).ToList(),
                 (isBoss ? BossGoods : PactGoods)
                     .Select(u => new Offer { id = "U:" + (int)u, price = Price(UpgradeFactor * (1 + UpgradeRise * a.levels[(int)u])) }).ToList(),
-                ItemGoods().Select(idf => new Offer { id = idf, price = Price(ItemFactor) }).ToList(),
+                ItemGoods().Select(id => new Offer { id = id, price = Price(ItemFactor) }).ToList(),
                 ShadowGoods.Where(u => ShadowSum(u) < ShadowMax(u))
                     .Select(u => new Offer { id = "U:" + (int)u, price = Price(UpgradeFactor * (1 + UpgradeRise * ShadowSum(u))) }).ToList(),
             };
@@ -599,7 +599,7 @@ namespace SelteRel
             Vector3 at = OutOfBodyController.TraySpot + new Vector3(UnityEngine.Random.Range(-0.08f, 0.08f), 0.18f, UnityEngine.Random.Range(-0.06f, 0.06f));
             var go = Spawn(id, at);
             if (go == null) { Plugin.Log.LogWarning($"[SelteRel][SHOP] Lieferung fehlgeschlagen: {id}"); return; }
-            mafia.Add(new Owned_ { go = go, id = id, actor = actor, ofBoss = actor == boss.actor });
+            mafia.Add(new MafiaItem { go = go, id = id, actor = actor, ofBoss = actor == boss.actor });
         }
 
         /// <summary>
@@ -665,7 +665,7 @@ namespace SelteRel
                         if (avatar == null) continue;
                         var go = Spawn(k.id, avatar.transform.position + Vector3.up * 1.1f);
                         if (go == null) continue;
-                        mafia.Add(new Owned_ { go = go, id = k.id, actor = k.actor, ofBoss = k.ofBoss });
+                        mafia.Add(new MafiaItem { go = go, id = k.id, actor = k.actor, ofBoss = k.ofBoss });
                         equips.Add(new Equip { go = go, actor = k.actor, spot = k.spot, battery = k.battery, at = Time.time + 1f });
                     }
                     kept.Clear();
@@ -852,12 +852,12 @@ namespace SelteRel
         {
             var s = BossState.Instance;
             var me = PlayerAvatar.instance;
-            bool in_level = SemiFunc.RunIsLevel();
+            bool inLevel = SemiFunc.RunIsLevel();
             // Leftover block time is dropped for anyone who is not the boss.
             if (!s.LocalIsBoss) blockedUntil = 0;
 
             bool want = false;
-            if (in_level && s.LocalIsPacted && Has(Ability.Radio)
+            if (inLevel && s.LocalIsPacted && Has(Ability.Radio)
                 && KeysFree() && Keyboard.current[Plugin.RadioKey.Value].isPressed)
                 want = Alive(me) && Alive(SoulPlayers.AvatarOf(s.BossActor));
             RadioOn = want;

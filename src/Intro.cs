@@ -198,15 +198,15 @@ namespace SelteRel
             // Timing and voice keep running while the HUD isn't ready yet. Only the text is
             // skipped for this frame.
             if (!EnsureText()) return;
-            string cur2 = lines[line];
+            string current = lines[line];
             // Typing speed is 26 chars/s, the same rate used for the voice length. Clamped so it
             // never exceeds the line.
-            int vis = Mathf.Clamp(Mathf.FloorToInt((t - lineStart) * 26f), 0, cur2.Length);
+            int vis = Mathf.Clamp(Mathf.FloorToInt((t - lineStart) * 26f), 0, current.Length);
             float localT = t - lineStart;
             // Fades in over the first 0.3 s and out over the last 0.4 s of the line. Both factors
             // are 1 in between.
             float alpha = Mathf.Clamp01(localT / 0.3f) * Mathf.Clamp01((lineLength - localT) / 0.4f);
-            text.text = cur2;
+            text.text = current;
             text.maxVisibleCharacters = vis;
             text.alpha = alpha;
         }
@@ -331,7 +331,7 @@ namespace SelteRel
     /// <summary>Das Handbuch am Pult; Tasteninfos aus der echten Config.</summary>
     internal static class BossBook
     {
-        private static string K(string key) { return "<color=#ffb070>[" + key + "]</color>"; }
+        private static string Key(string key) { return "<color=#ffb070>[" + key + "]</color>"; }
 
         /// <summary>
         /// Rebuilt on every call so changed key bindings show up right away. The danger page is
@@ -339,10 +339,10 @@ namespace SelteRel
         /// </summary>
         private static string[][] Pages(bool boss)
         {
-            string wheel = K(Plugin.WheelKey.Value.ToUpperInvariant());
-            string ob = K(Plugin.OutOfBodyKey.Value.ToString());
-            string door = K(Plugin.RedRoomLockKey.Value.ToString());
-            string radio = K(Plugin.RadioKey.Value.ToString());
+            string wheel = Key(Plugin.WheelKey.Value.ToUpperInvariant());
+            string ob = Key(Plugin.OutOfBodyKey.Value.ToString());
+            string door = Key(Plugin.RedRoomLockKey.Value.ToString());
+            string radio = Key(Plugin.RadioKey.Value.ToString());
 
             if (L.En) return PagesEn(boss, wheel, ob, door, radio);
             // The same danger page is shared by the boss and pact books.
