@@ -186,9 +186,9 @@ namespace SelteRel
                 go.transform.localPosition = m.GetColumn(3); go.transform.localRotation = m.rotation; go.transform.localScale = m.lossyScale;
                 go.AddComponent<MeshFilter>().sharedMesh = mesh;
                 var mr = go.AddComponent<MeshRenderer>();
-                var sm2 = new Material[Mathf.Max(1, mesh.subMeshCount)];
-                for (int i = 0; i < sm2.Length; i++) sm2[i] = black;
-                mr.sharedMaterials = sm2; mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                var mats = new Material[Mathf.Max(1, mesh.subMeshCount)];
+                for (int i = 0; i < mats.Length; i++) mats[i] = black;
+                mr.sharedMaterials = mats; mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 list.Add((go.transform, mesh));
 
                 Vector3 lo = mesh.bounds.min, hi = mesh.bounds.max;
