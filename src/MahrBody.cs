@@ -82,11 +82,11 @@ namespace SelteRel
             // deformation. They are not parented to root, so the scale is copied by hand.
             for (int g = 0; g < 2; g++)
             {
-                var gos = new GameObject("Nachbild" + g);
+                var ghost = new GameObject("Nachbild" + g);
                 foreach (Transform c in m.poses[0].transform)
                 {
                     var mf = c.GetComponent<MeshFilter>(); if (mf == null) continue;
-                    var t = new GameObject("t"); t.transform.SetParent(gos.transform, false);
+                    var t = new GameObject("t"); t.transform.SetParent(ghost.transform, false);
                     t.transform.localPosition = c.localPosition; t.transform.localRotation = c.localRotation; t.transform.localScale = c.localScale;
                     t.AddComponent<MeshFilter>().sharedMesh = mf.sharedMesh;
                     var mr = t.AddComponent<MeshRenderer>();
@@ -94,8 +94,8 @@ namespace SelteRel
                     for (int i = 0; i < mats.Length; i++) mats[i] = ghostMat;
                     mr.sharedMaterials = mats; mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 }
-                gos.transform.localScale = m.root.transform.localScale; gos.SetActive(false);
-                m.ghosts[g] = gos;
+                ghost.transform.localScale = m.root.transform.localScale; ghost.SetActive(false);
+                m.ghosts[g] = ghost;
             }
 
             m.eyeL = Eye(); m.eyeR = Eye();
