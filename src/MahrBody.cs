@@ -199,9 +199,9 @@ namespace SelteRel
             if (!any || bounds.size.y > 6f || bounds.size.x > 8f || bounds.size.z > 8f) { UnityEngine.Object.Destroy(holder); return false; }
             // Centres the pose on x/z and puts its feet at y 0. For example, a centre of (0.2, 1,
             // 0) with min.y 0.1 shifts it by (-0.2, -0.1, 0).
-            Vector3 centre = new Vector3(-bounds.center.x, -bounds.min.y, -bounds.center.z);
-            foreach (var p in list) p.Item1.localPosition += centre;
-            bounds.center += centre;
+            Vector3 shift = new Vector3(-bounds.center.x, -bounds.min.y, -bounds.center.z);
+            foreach (var p in list) p.Item1.localPosition += shift;
+            bounds.center += shift;
             Register(holder, list);
             return true;
         }
