@@ -262,17 +262,17 @@ namespace SelteRel
 
         static EnemyParent PickEnemy()
         {
-            var ee = EnemyDirector.instance;
-            if (ee == null || ee.enemiesSpawned == null) return null;
-            var alive = ee.enemiesSpawned.Where(e => e != null && !Compat.IsPhantom(e)).ToList();
+            var director = EnemyDirector.instance;
+            if (director == null || director.enemiesSpawned == null) return null;
+            var alive = director.enemiesSpawned.Where(e => e != null && !Compat.IsPhantom(e)).ToList();
             return alive.Count > 0 ? alive[UnityEngine.Random.Range(0, alive.Count)] : null;
         }
 
         static EnemyParent EnemyNamed(string name)
         {
-            var ee = EnemyDirector.instance;
-            if (string.IsNullOrEmpty(name) || ee == null || ee.enemiesSpawned == null) return null;
-            return ee.enemiesSpawned.FirstOrDefault(e => e != null && e.enemyName == name && !Compat.IsPhantom(e));
+            var director = EnemyDirector.instance;
+            if (string.IsNullOrEmpty(name) || director == null || director.enemiesSpawned == null) return null;
+            return director.enemiesSpawned.FirstOrDefault(e => e != null && e.enemyName == name && !Compat.IsPhantom(e));
         }
 
         static Vector3 FindSpawn(DreamRoom room, PlayerAvatar me)
