@@ -327,9 +327,9 @@ namespace SelteRel
         bool EyesClosed(PlayerAvatar me)
         {
             int eyes = OutOfBodyController.EyesClosedIndex(me);
-            var ev = Acc.Get<Dictionary<int, float>>(me, "playerExpressions");
+            var exprs = Acc.Get<Dictionary<int, float>>(me, "playerExpressions");
             // Counts as open when the index or the expressions cannot be read.
-            return eyes >= 0 && ev != null && ev.TryGetValue(eyes, out float v) && v > 50f;
+            return eyes >= 0 && exprs != null && exprs.TryGetValue(eyes, out float v) && v > 50f;
         }
 
         // Siehst du ihn gerade? Geprüft an zwei Höhen seines Körpers, mit freier Sichtlinie.
