@@ -202,11 +202,11 @@ namespace SelteRel
                 warnFlicker = true;
                 if (dreamTime >= nextWhisper)
                 {
-                    float dl = Mathf.Max(0f, AppearSeconds - dreamTime);
+                    float timeLeft = Mathf.Max(0f, AppearSeconds - dreamTime);
                     // Whispers come faster as the appearance nears. The factor is 1 with 30 s or
                     // more left and 0.5 at 0 s. With 15 s left it is 0.75, giving 3 to 8.25 s
                     // between whispers.
-                    nextWhisper = dreamTime + UnityEngine.Random.Range(4f, 11f) * Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(dl / 30f));
+                    nextWhisper = dreamTime + UnityEngine.Random.Range(4f, 11f) * Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(timeLeft / 30f));
                     // This is a position, not a direction: 3 to 9 m away at a random bearing, 0.2
                     // to 2.2 m above the player.
                     Vector3 dir = me.transform.position + Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) *
