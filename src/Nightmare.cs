@@ -209,9 +209,9 @@ namespace SelteRel
                     nextWhisper = dreamTime + UnityEngine.Random.Range(4f, 11f) * Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(timeLeft / 30f));
                     // This is a position, not a direction: 3 to 9 m away at a random bearing, 0.2
                     // to 2.2 m above the player.
-                    Vector3 dir = me.transform.position + Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) *
+                    Vector3 source = me.transform.position + Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) *
                                   Vector3.forward * UnityEngine.Random.Range(3f, 9f) + Vector3.up * UnityEngine.Random.Range(0.2f, 2.2f);
-                    Synth.Play(Synth.RandomNoise(), dir, UnityEngine.Random.Range(0.3f, 0.65f), true,
+                    Synth.Play(Synth.RandomNoise(), source, UnityEngine.Random.Range(0.3f, 0.65f), true,
                         UnityEngine.Random.Range(0.8f, 1.05f), 14f, true);
                 }
             }
