@@ -256,7 +256,7 @@ namespace SelteRel
             stepTimer = 0.6f;
             lastSeen = -100f;
             ownYaw = YawTo(ownPos, me.transform.position);
-            Synth.Play(Synth.Crack(0), ownPos + Vector3.up * CatchDistance, 0.5f, true, 0.7f, 14f, true);
+            Synth.Play(Synth.Crack(0), ownPos + Vector3.up * 1.5f, 0.5f, true, 0.7f, 14f, true);
             Plugin.Log.LogInfo($"[SelteRel][MAHR] erscheint nach {dreamTime:0} s als '{(kind != null ? ownEnemy : "Gliederfigur")}', {(ownPos - me.transform.position).magnitude:0.0} m entfernt");
         }
 
