@@ -290,9 +290,9 @@ namespace SelteRel
             {
                 // Samples start 1.6 m above the player and keep 0.5 m from the edges of the
                 // bounds.
-                var a = new Vector3(UnityEngine.Random.Range(b.min.x + 0.5f, b.max.x - 0.5f), my.y + 1.6f,
+                var sample = new Vector3(UnityEngine.Random.Range(b.min.x + 0.5f, b.max.x - 0.5f), my.y + 1.6f,
                                     UnityEngine.Random.Range(b.min.z + 0.5f, b.max.z - 0.5f));
-                if (!Physics.Raycast(a, Vector3.down, out RaycastHit floor, 4.5f, ~0, QueryTriggerInteraction.Ignore)) continue;
+                if (!Physics.Raycast(sample, Vector3.down, out RaycastHit floor, 4.5f, ~0, QueryTriggerInteraction.Ignore)) continue;
                 // The floor must be within 2.5 m of the player's height, which keeps him on the
                 // same level.
                 if (Mathf.Abs(floor.point.y - my.y) > 2.5f) continue;
