@@ -384,8 +384,8 @@ namespace SelteRel
                         // reaching the player always triggers the catch.
                         Vector3 next = ownPos + toMe / dist * Mathf.Min(d, Mathf.Max(0f, dist - 0.9f));
                         // Snaps to floor found up to 1.8 m below; otherwise the height is kept.
-                        if (Physics.Raycast(next + Vector3.up * 1.2f, Vector3.down, out RaycastHit r, 3f, ~0, QueryTriggerInteraction.Ignore))
-                            next.y = r.point.y;
+                        if (Physics.Raycast(next + Vector3.up * 1.2f, Vector3.down, out RaycastHit hit, 3f, ~0, QueryTriggerInteraction.Ignore))
+                            next.y = hit.point.y;
                         ownPos = next;
                     }
                 }
