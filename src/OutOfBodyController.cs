@@ -477,10 +477,10 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
                 Pulled(e.Sender, (byte)d[0] == MsgFetch);
                 break;
             case MsgGuest:
-                int a = (int)d[1];
-                if (e.Sender != a) break;
-                if ((bool)d[2]) BossGuest = a;
-                else if (BossGuest == a) BossGuest = -1;
+                int actor = (int)d[1];
+                if (e.Sender != actor) break;
+                if ((bool)d[2]) BossGuest = actor;
+                else if (BossGuest == actor) BossGuest = -1;
                 else if (bs.LocalIsBoss) pullReady = 0f;   // abgelehnt: Abklingzeit zurück
                 break;
             case MsgAltar:
