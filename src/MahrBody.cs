@@ -82,11 +82,11 @@ namespace SelteRel
             // deformation. They are not parented to root, so the scale is copied by hand.
             for (int g = 0; g < 2; g++)
             {
-                var gos = new GameObject("Nachbild" + g);
+                var ghost = new GameObject("Nachbild" + g);
                 foreach (Transform c in m.poses[0].transform)
                 {
                     var mf = c.GetComponent<MeshFilter>(); if (mf == null) continue;
-                    var t = new GameObject("t"); t.transform.SetParent(gos.transform, false);
+                    var t = new GameObject("t"); t.transform.SetParent(ghost.transform, false);
                     t.transform.localPosition = c.localPosition; t.transform.localRotation = c.localRotation; t.transform.localScale = c.localScale;
                     t.AddComponent<MeshFilter>().sharedMesh = mf.sharedMesh;
                     var mr = t.AddComponent<MeshRenderer>();
@@ -94,8 +94,8 @@ namespace SelteRel
                     for (int i = 0; i < mats.Length; i++) mats[i] = ghostMat;
                     mr.sharedMaterials = mats; mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 }
-                gos.transform.localScale = m.root.transform.localScale; gos.SetActive(false);
-                m.ghosts[g] = gos;
+                ghost.transform.localScale = m.root.transform.localScale; ghost.SetActive(false);
+                m.ghosts[g] = ghost;
             }
 
             m.eyeL = Eye(); m.eyeR = Eye();
@@ -186,9 +186,9 @@ namespace SelteRel
                 go.transform.localPosition = m.GetColumn(3); go.transform.localRotation = m.rotation; go.transform.localScale = m.lossyScale;
                 go.AddComponent<MeshFilter>().sharedMesh = mesh;
                 var mr = go.AddComponent<MeshRenderer>();
-                var sm2 = new Material[Mathf.Max(1, mesh.subMeshCount)];
-                for (int i = 0; i < sm2.Length; i++) sm2[i] = black;
-                mr.sharedMaterials = sm2; mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                var mats = new Material[Mathf.Max(1, mesh.subMeshCount)];
+                for (int i = 0; i < mats.Length; i++) mats[i] = black;
+                mr.sharedMaterials = mats; mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 list.Add((go.transform, mesh));
 
                 Vector3 lo = mesh.bounds.min, hi = mesh.bounds.max;
@@ -199,9 +199,9 @@ namespace SelteRel
             if (!any || bounds.size.y > 6f || bounds.size.x > 8f || bounds.size.z > 8f) { UnityEngine.Object.Destroy(holder); return false; }
             // Centres the pose on x/z and puts its feet at y 0. For example, a centre of (0.2, 1,
             // 0) with min.y 0.1 shifts it by (-0.2, -0.1, 0).
-            Vector3 centre = new Vector3(-bounds.center.x, -bounds.min.y, -bounds.center.z);
-            foreach (var p in list) p.Item1.localPosition += centre;
-            bounds.center += centre;
+            Vector3 shift = new Vector3(-bounds.center.x, -bounds.min.y, -bounds.center.z);
+            foreach (var p in list) p.Item1.localPosition += shift;
+            bounds.center += shift;
             Register(holder, list);
             return true;
         }

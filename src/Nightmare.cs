@@ -202,16 +202,16 @@ namespace SelteRel
                 warnFlicker = true;
                 if (dreamTime >= nextWhisper)
                 {
-                    float dl = Mathf.Max(0f, AppearSeconds - dreamTime);
+                    float timeLeft = Mathf.Max(0f, AppearSeconds - dreamTime);
                     // Whispers come faster as the appearance nears. The factor is 1 with 30 s or
                     // more left and 0.5 at 0 s. With 15 s left it is 0.75, giving 3 to 8.25 s
                     // between whispers.
-                    nextWhisper = dreamTime + UnityEngine.Random.Range(4f, 11f) * Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(dl / 30f));
+                    nextWhisper = dreamTime + UnityEngine.Random.Range(4f, 11f) * Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(timeLeft / 30f));
                     // This is a position, not a direction: 3 to 9 m away at a random bearing, 0.2
                     // to 2.2 m above the player.
-                    Vector3 dir = me.transform.position + Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) *
+                    Vector3 source = me.transform.position + Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) *
                                   Vector3.forward * UnityEngine.Random.Range(3f, 9f) + Vector3.up * UnityEngine.Random.Range(0.2f, 2.2f);
-                    Synth.Play(Synth.RandomNoise(), dir, UnityEngine.Random.Range(0.3f, 0.65f), true,
+                    Synth.Play(Synth.RandomNoise(), source, UnityEngine.Random.Range(0.3f, 0.65f), true,
                         UnityEngine.Random.Range(0.8f, 1.05f), 14f, true);
                 }
             }
@@ -256,23 +256,23 @@ namespace SelteRel
             stepTimer = 0.6f;
             lastSeen = -100f;
             ownYaw = YawTo(ownPos, me.transform.position);
-            Synth.Play(Synth.Crack(0), ownPos + Vector3.up * CatchDistance, 0.5f, true, 0.7f, 14f, true);
+            Synth.Play(Synth.Crack(0), ownPos + Vector3.up * 1.5f, 0.5f, true, 0.7f, 14f, true);
             Plugin.Log.LogInfo($"[SelteRel][MAHR] erscheint nach {dreamTime:0} s als '{(kind != null ? ownEnemy : "Gliederfigur")}', {(ownPos - me.transform.position).magnitude:0.0} m entfernt");
         }
 
         static EnemyParent PickEnemy()
         {
-            var ee = EnemyDirector.instance;
-            if (ee == null || ee.enemiesSpawned == null) return null;
-            var alive = ee.enemiesSpawned.Where(e => e != null && !Compat.IsPhantom(e)).ToList();
+            var director = EnemyDirector.instance;
+            if (director == null || director.enemiesSpawned == null) return null;
+            var alive = director.enemiesSpawned.Where(e => e != null && !Compat.IsPhantom(e)).ToList();
             return alive.Count > 0 ? alive[UnityEngine.Random.Range(0, alive.Count)] : null;
         }
 
         static EnemyParent EnemyNamed(string name)
         {
-            var ee = EnemyDirector.instance;
-            if (string.IsNullOrEmpty(name) || ee == null || ee.enemiesSpawned == null) return null;
-            return ee.enemiesSpawned.FirstOrDefault(e => e != null && e.enemyName == name && !Compat.IsPhantom(e));
+            var director = EnemyDirector.instance;
+            if (string.IsNullOrEmpty(name) || director == null || director.enemiesSpawned == null) return null;
+            return director.enemiesSpawned.FirstOrDefault(e => e != null && e.enemyName == name && !Compat.IsPhantom(e));
         }
 
         static Vector3 FindSpawn(DreamRoom room, PlayerAvatar me)
@@ -290,9 +290,9 @@ namespace SelteRel
             {
                 // Samples start 1.6 m above the player and keep 0.5 m from the edges of the
                 // bounds.
-                var a = new Vector3(UnityEngine.Random.Range(b.min.x + 0.5f, b.max.x - 0.5f), my.y + 1.6f,
+                var sample = new Vector3(UnityEngine.Random.Range(b.min.x + 0.5f, b.max.x - 0.5f), my.y + 1.6f,
                                     UnityEngine.Random.Range(b.min.z + 0.5f, b.max.z - 0.5f));
-                if (!Physics.Raycast(a, Vector3.down, out RaycastHit floor, 4.5f, ~0, QueryTriggerInteraction.Ignore)) continue;
+                if (!Physics.Raycast(sample, Vector3.down, out RaycastHit floor, 4.5f, ~0, QueryTriggerInteraction.Ignore)) continue;
                 // The floor must be within 2.5 m of the player's height, which keeps him on the
                 // same level.
                 if (Mathf.Abs(floor.point.y - my.y) > 2.5f) continue;
@@ -327,9 +327,9 @@ namespace SelteRel
         bool EyesClosed(PlayerAvatar me)
         {
             int eyes = OutOfBodyController.EyesClosedIndex(me);
-            var ev = Acc.Get<Dictionary<int, float>>(me, "playerExpressions");
+            var exprs = Acc.Get<Dictionary<int, float>>(me, "playerExpressions");
             // Counts as open when the index or the expressions cannot be read.
-            return eyes >= 0 && ev != null && ev.TryGetValue(eyes, out float v) && v > 50f;
+            return eyes >= 0 && exprs != null && exprs.TryGetValue(eyes, out float v) && v > 50f;
         }
 
         // Siehst du ihn gerade? Geprüft an zwei Höhen seines Körpers, mit freier Sichtlinie.
@@ -384,8 +384,8 @@ namespace SelteRel
                         // reaching the player always triggers the catch.
                         Vector3 next = ownPos + toMe / dist * Mathf.Min(d, Mathf.Max(0f, dist - 0.9f));
                         // Snaps to floor found up to 1.8 m below; otherwise the height is kept.
-                        if (Physics.Raycast(next + Vector3.up * 1.2f, Vector3.down, out RaycastHit r, 3f, ~0, QueryTriggerInteraction.Ignore))
-                            next.y = r.point.y;
+                        if (Physics.Raycast(next + Vector3.up * 1.2f, Vector3.down, out RaycastHit hit, 3f, ~0, QueryTriggerInteraction.Ignore))
+                            next.y = hit.point.y;
                         ownPos = next;
                     }
                 }
