@@ -307,7 +307,7 @@ namespace SelteRel
             // In the last 1.5 s the chains and body flicker. They are hidden when the noise is at
             // or below a threshold rising from 0.35 to 0.8, so they are hidden more often toward
             // the end.
-            bool hidden = elapsed > duration - 1.5f && !(Mathf.PerlinNoise(elapsed * 14f, 3.1f) > Sag + (elapsed - (duration - 1.5f)) * 0.3f);
+            bool hidden = elapsed > duration - 1.5f && !(Mathf.PerlinNoise(elapsed * 14f, 3.1f) > 0.35f + (elapsed - (duration - 1.5f)) * 0.3f);
             if (rise >= 1f)
                 Land(victims.SelectMany(v => v.anchors));
 
