@@ -303,7 +303,7 @@ namespace SelteRel
             float rise = Mathf.Clamp01(elapsed / GrowSeconds);
             // The darkening goes from 1 to 0.06 until 1.5 s before the end and stays at 0.06
             // after. Example: with a duration of 10 s it reaches 0.06 at 8.5 s.
-            float ext = Mathf.Lerp(1f, 0.06f, Mathf.Pow(Mathf.Clamp01(elapsed / (duration - 1.5f)), 0.8f));
+            float shade = Mathf.Lerp(1f, 0.06f, Mathf.Pow(Mathf.Clamp01(elapsed / (duration - 1.5f)), 0.8f));
             // In the last 1.5 s the chains and body flicker. They are hidden when the noise is at
             // or below a threshold rising from 0.35 to 0.8, so they are hidden more often toward
             // the end.
@@ -328,7 +328,7 @@ namespace SelteRel
                     if (v.renderers[i] == null) continue;
                     // Renderers hidden by the flicker are all re-enabled in End.
                     v.renderers[i].enabled = !hidden;
-                    Darken(v.renderers[i], v.colors[i], ext);
+                    Darken(v.renderers[i], v.colors[i], shade);
                 }
             }
         }
