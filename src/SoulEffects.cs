@@ -502,11 +502,11 @@ namespace SelteRel
 
                 if (mp)
                 {
-                    Enemy z = SoulEffects.En(ep);
-                    v.origin = z.transform.position;
+                    Enemy en = SoulEffects.En(ep);
+                    v.origin = en.transform.position;
                     v.hold = v.origin + Vector3.up * 12f;     // hoch ueber der Szene
                     // Rigidbody anhalten, damit der Rumpf an der Halteposition bleibt.
-                    EnemyRigidbody erb = Acc.Get<EnemyRigidbody>(z, "Rigidbody", null);
+                    EnemyRigidbody erb = Acc.Get<EnemyRigidbody>(en, "Rigidbody", null);
                     v.rb = erb != null ? Acc.Get<Rigidbody>(erb, "rb", null) : null;
                     if (v.rb != null)
                     {
@@ -519,7 +519,7 @@ namespace SelteRel
                         if (!v.rb.isKinematic) v.rb.angularVelocity = Vector3.zero;
                         v.rb.isKinematic = true;
                     }
-                    z.EnemyTeleported(v.hold);
+                    en.EnemyTeleported(v.hold);
                     v.moved = true;
                 }
                 victims.Add(v);
@@ -567,10 +567,10 @@ namespace SelteRel
                 // Der Rumpf muss an der Halteposition bleiben.
                 if (mp && v.moved)
                 {
-                    Enemy z = SoulEffects.En(v.ep);
+                    Enemy en = SoulEffects.En(v.ep);
                     // The held root is teleported back only if it drifts more than 0.5 m (0.25
                     // squared) from the hold point.
-                    if ((z.transform.position - v.hold).sqrMagnitude > 0.25f) z.EnemyTeleported(v.hold);
+                    if ((en.transform.position - v.hold).sqrMagnitude > 0.25f) en.EnemyTeleported(v.hold);
                 }
                 if (returning)
                 {
@@ -613,11 +613,11 @@ namespace SelteRel
                 if (mp && v.moved && v.ep != null)
                 {
                     // Rigidbody vor der Rueckkehr wieder freigeben, sonst erstarrt der Gegner.
-                    Enemy z = SoulEffects.En(v.ep);
+                    Enemy en = SoulEffects.En(v.ep);
                     // Kinematic and gravity are restored before teleporting back, so the root
                     // lands with its own physics again.
                     if (v.rb != null) { v.rb.isKinematic = v.rbKinematic; v.rb.useGravity = v.rbGravity; }
-                    z.EnemyTeleported(v.origin);     // Rumpf an seinen Ort zurueck
+                    en.EnemyTeleported(v.origin);     // Rumpf an seinen Ort zurueck
                 }
                 foreach ((Renderer r, bool on) in v.renderers)
                     if (r != null) r.enabled = on;
