@@ -539,9 +539,9 @@ namespace SelteRel
             const float halfH = Height * 0.5f, halfW = Width * 0.5f;
             float tw = Mathf.Clamp(local.y / halfH, -1f, 1f);
             float wAt = halfW * Mathf.Pow(Mathf.Max(0f, Mathf.Cos(tw * Mathf.PI * 0.5f)), 0.75f);
-            var wall = view.Kind == RiftKind.Floor; // der Bodenriss braucht mehr Tiefe
+            var floor = view.Kind == RiftKind.Floor; // der Bodenriss braucht mehr Tiefe
             // Same oval as InMouth but tighter; floor rifts allow 1.1 m of depth.
-            if (!(local.z > -0.4f && local.z < (wall ? 1.1f : 0.55f) && Mathf.Abs(local.y) < halfH * 0.9f
+            if (!(local.z > -0.4f && local.z < (floor ? 1.1f : 0.55f) && Mathf.Abs(local.y) < halfH * 0.9f
                   && Mathf.Abs(local.x) < wAt + 0.1f))
                 return;
 
