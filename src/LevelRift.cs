@@ -282,21 +282,21 @@ namespace SelteRel
                 var p = pgo.transform.position;
                 var dist = Vector3.Distance(p, openPos);
                 var crystal = pgo.GetComponent<SoulCrystal>();
-                var soulCard = pgo.GetComponent<TarotCard>();
+                var card = pgo.GetComponent<TarotCard>();
                 var head = pgo.GetComponent<PlayerDeathHead>();
-                var valuable = crystal == null && soulCard == null ? pgo.GetComponent<ValuableObject>() : null;
+                var valuable = crystal == null && card == null ? pgo.GetComponent<ValuableObject>() : null;
 
                 // && binds tighter than ||: crystals count only during a live, undefeated boss
                 // fight; cards only until consumed; heads only of dead players.
                 bool victim = crystal != null && crystal.type == SoulType.Unknown && live && !crystal.broken
-                              || soulCard != null && !soulCard.consumed
+                              || card != null && !card.consumed
                               || head != null && head.playerAvatar != null && SoulPlayers.IsDead(head.playerAvatar)
                               || valuable != null;
                 if (spat.Contains(id)) victim = false; // eben ausgespuckt
                 float reach = valuable ? 1.1f : 3f;
 
                 if (victim && InMouth(p, 0f))
-                { Swallow(pgo, crystal, soulCard, head, valuable); return; }
+                { Swallow(pgo, crystal, card, head, valuable); return; }
 
                 if (victim && dist < reach)
                 {
