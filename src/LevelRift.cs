@@ -383,10 +383,10 @@ namespace SelteRel
                 // else 3. A 4500 $ item gives 45% for a rank-2 card.
                 var chance = Mathf.Min(0.6f, value / 10000f);
                 var got = Random.value < chance;
-                var spit = value < 3000f ? 1 : value < 7000f ? 2 : 3;
-                Plugin.Log.LogInfo($"[SelteRel][RISS] Opfer: {valuable.name} ({value:0} $), Chance {chance:P0} → {(got ? "Tarotkarte " + spit : "nichts")}");
+                var rank = value < 3000f ? 1 : value < 7000f ? 2 : 3;
+                Plugin.Log.LogInfo($"[SelteRel][RISS] Opfer: {valuable.name} ({value:0} $), Chance {chance:P0} → {(got ? "Tarotkarte " + rank : "nichts")}");
                 pgo.DestroyPhysGrabObject();
-                if (got) StartCoroutine(SpitCard(spit, 1.6f));
+                if (got) StartCoroutine(SpitCard(rank, 1.6f));
             }
         }
 
