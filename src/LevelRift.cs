@@ -324,10 +324,10 @@ namespace SelteRel
 
                 // Only enemies that are chasing, being grabbed or moving faster than 3 m/s are
                 // pulled or banished.
-                var bait = e.CurrentState == EnemyState.Targeting;
+                var chasing = e.CurrentState == EnemyState.Targeting;
                 bool thrown = er != null && (Acc.Get(er, "grabbed", false)
                                              || rb != null && rb.linearVelocity.magnitude > 3f);
-                if (!bait && !thrown) continue;
+                if (!chasing && !thrown) continue;
                 var p = e.CenterTransform != null ? e.CenterTransform.position : ep.transform.position;
                 var dist = Vector3.Distance(p, openPos);
 
