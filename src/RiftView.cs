@@ -178,24 +178,24 @@ namespace SelteRel
             // Kind 2 is kind 1 without shards.
             switch (kind)
             {
-                case 0:
+                case LevelRift.FxSwallow:
                     Vfx.Sparks(at, new Color(0.9f, 0.75f, 1f), 30, 3f);
                     Vfx.LightFlash(src, FractureArt.GlowColor, 7f, 4f, 0.6f);
                     Synth.Play(Synth.Fracture(4), transform.position, 0.6f, true, 1.4f, 18f, false);
                     break;
-                case 1: case 2:
+                case LevelRift.FxShard: case LevelRift.FxSpit:
                     Vfx.Sparks(src, new Color(1f, 0.85f, 1f), 25, 4f);
                     Vfx.LightFlash(src, FractureArt.GlowColor, 6f, 3f, 0.5f);
                     Synth.Play(Synth.Fracture(5), transform.position, 0.5f, true, 1.6f, 16f, false);
-                    if (kind == 1)
+                    if (kind == LevelRift.FxShard)
                         for (int i = 0; i < 4; i++) RiftShard.Spawn(src, transform.forward, shardMat);
                     break;
-                case 3:
+                case LevelRift.FxJump:
                     Vfx.Sparks(at, new Color(1f, 0.9f, 1f), 40, 4f);
                     Vfx.LightFlash(src, FractureArt.GlowColor, 8f, 5f, 0.7f);
                     Synth.Play(Synth.Fracture(6), transform.position, 0.8f, true, 1.2f, 20f, false);
                     break;
-                case 4:
+                case LevelRift.FxBanish:
                     Vfx.Puff(at, new Color(0.3f, 0.1f, 0.5f), 40, 0.8f);
                     Vfx.Sparks(at, FractureArt.GlowColor, 60, 6f);
                     Vfx.LightFlash(src, FractureArt.GlowColor, 12f, 8f, 1f);
