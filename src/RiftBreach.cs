@@ -204,8 +204,8 @@ namespace SelteRel
                 if (kind == RiftKind.Floor)
                 {
                     float a = (float)rng.NextDouble() * Mathf.PI * 2f;
-                    Vector2 pos = new Vector2(Mathf.Cos(a) * 0.95f * Mathf.Lerp(0.6f, 1.4f, (float)rng.NextDouble()),
-                                              Mathf.Sin(a) * 2.1f * Mathf.Lerp(0.45f, 0.7f, (float)rng.NextDouble()));
+                    Vector2 pos = new Vector2(Mathf.Cos(a) * LevelRift.Width * Mathf.Lerp(0.6f, 1.4f, (float)rng.NextDouble()),
+                                              Mathf.Sin(a) * LevelRift.Height * Mathf.Lerp(0.45f, 0.7f, (float)rng.NextDouble()));
                     // Starts lie on an ellipse, 0.57 to 1.33 along right and 0.95 to 1.47 along
                     // up, 0.5 above, for the downward ray.
                     at = transform.position + transform.right * pos.x + transform.up * pos.y + Vector3.up * 0.5f;
@@ -215,7 +215,7 @@ namespace SelteRel
                     // Back rifts move the start from 0.84 below to 0.21 above along up. Other
                     // kinds stay level.
                     float belowB = kind == RiftKind.Back ? Mathf.Lerp(-0.4f, 0.1f, (float)rng.NextDouble()
-                                        ) * 2.1f : 0f;
+                                        ) * LevelRift.Height : 0f;
                     at = transform.position + transform.forward * Mathf.Lerp(0.15f, 0.7f, (float)rng.NextDouble())
                          + transform.right * Mathf.Lerp(-0.6f, 0.6f, (float)rng.NextDouble()) + transform.up * belowB;
                 }

@@ -56,11 +56,11 @@ namespace SelteRel
                 x = Mathf.Clamp(x + (float)(rnd.NextDouble() - 0.5) * 0.09f, -0.12f, 0.12f);
                 // Width peaks mid-crack at 0.95 times a random factor of 0.78 to 1.12 and tapers
                 // toward both ends.
-                float w = 0.95f * Mathf.Pow(Mathf.Sin(Mathf.PI * f), 0.8f)
+                float w = LevelRift.Width * Mathf.Pow(Mathf.Sin(Mathf.PI * f), 0.8f)
                     * Mathf.Lerp(0.78f, 1.12f, (float)rnd.NextDouble());
                 // Height runs from -1.05 to 1.05, inside the surface bounds of ±1.4. x drifts by
                 // at most 0.045 per step and stays within ±0.12.
-                main.pts.Add(new Vector2(x, (f - 0.5f) * 2.1f));
+                main.pts.Add(new Vector2(x, (f - 0.5f) * LevelRift.Height));
                 main.width.Add(k == 0 || k == 26 ? 0f : w);
                 main.time.Add(0f);
             }
