@@ -122,7 +122,7 @@ namespace SelteRel
                 }
             }
             // 2) Feine Nebenrisse vom Hauptriss aus
-            var shards = new List<CrackPath>();
+            var hairlines = new List<CrackPath>();
             int last = main.pts.Count - 1;
             for (int k = 0; k < 14; k++)
             {
@@ -137,7 +137,7 @@ namespace SelteRel
                     baseAng = (idx <= 1 ? -Mathf.PI * 0.5f : Mathf.PI * 0.5f) + Mathf.Lerp(-0.7f, 0.7f, (float)rng.NextDouble());
                 // Starts outside the box are dropped, so fewer than 14 branches can result.
                 if (!cs.Inside(start)) continue;
-                FractureArt.Ray(rng, cs, start, baseAng, Mathf.Lerp(0.35f, 1.1f, (float)rng.NextDouble()), 0.022f, 0, 0f, 0f, shards);
+                FractureArt.Ray(rng, cs, start, baseAng, Mathf.Lerp(0.35f, 1.1f, (float)rng.NextDouble()), 0.022f, 0, 0f, 0f, hairlines);
             }
 
             // 3) Dunkle Haarrisse mit Rand
@@ -147,7 +147,7 @@ namespace SelteRel
             darkMat.renderQueue = 2990;
             darkEdge = FractureArt.Dark(0.55f);
             darkEdge.renderQueue = 2991;
-            hair = FractureArt.Build(transform, cs, shards, darkMat, darkEdge, Vector2.one, Surface + 0.003f, 0.018f, false);
+            hair = FractureArt.Build(transform, cs, hairlines, darkMat, darkEdge, Vector2.one, Surface + 0.003f, 0.018f, false);
             hair.Scale = 0f;
 
             // 4) Russfleck hinter dem Riss, ohne Schattenwurf
