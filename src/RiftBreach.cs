@@ -214,10 +214,10 @@ namespace SelteRel
                 {
                     // Back rifts move the start from 0.84 below to 0.21 above along up. Other
                     // kinds stay level.
-                    float belowB = kind == RiftKind.Back ? Mathf.Lerp(-0.4f, 0.1f, (float)rng.NextDouble()
+                    float upShift = kind == RiftKind.Back ? Mathf.Lerp(-0.4f, 0.1f, (float)rng.NextDouble()
                                         ) * LevelRift.Height : 0f;
                     at = transform.position + transform.forward * Mathf.Lerp(0.15f, 0.7f, (float)rng.NextDouble())
-                         + transform.right * Mathf.Lerp(-0.6f, 0.6f, (float)rng.NextDouble()) + transform.up * belowB;
+                         + transform.right * Mathf.Lerp(-0.6f, 0.6f, (float)rng.NextDouble()) + transform.up * upShift;
                 }
                 RaycastHit h;
                 if (!Physics.Raycast(at, Vector3.down, out h, 4f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) continue;
