@@ -300,11 +300,11 @@ namespace SelteRel
             mesh.SetVertices(v); mesh.SetUVs(0, uv); mesh.SetTriangles(tri, 0);
             mesh.RecalculateNormals();
             // Nach außen zeigen (die Masse ist konvex um ihre Mitte)
-            var n2 = mesh.normals;
+            var normals = mesh.normals;
             float dot = 0f;
             // Normals pointing away from the centre at half height give a positive sum. A negative
             // sum means the winding is inside out, so every triangle is flipped.
-            for (int i = 0; i < v.Count; i++) dot += Vector3.Dot(n2[i], v[i] - new Vector3(0f, 0f, thick * 0.5f));
+            for (int i = 0; i < v.Count; i++) dot += Vector3.Dot(normals[i], v[i] - new Vector3(0f, 0f, thick * 0.5f));
             if (dot < 0f) { for (int i = 0; i < tri.Count; i += 3) { int t = tri[i + 1]; tri[i + 1] = tri[i + 2]; tri[i + 2] = t; } mesh.SetTriangles(tri, 0); mesh.RecalculateNormals(); }
             mesh.RecalculateTangents(); mesh.RecalculateBounds();
             return mesh;
