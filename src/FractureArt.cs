@@ -37,11 +37,10 @@ namespace SelteRel
                     c.a = Mathf.Clamp01(core + body + tail);
                     row[i] = row[n + i] = c;
                 }
-                var t = new Texture2D(n, 2, TextureFormat.RGBA32, false);
-                t.wrapMode = TextureWrapMode.Clamp;
-                t.filterMode = FilterMode.Bilinear;
-                t.name = "SelteRel_Risskante";
-                edge = t;
+                edge = new Texture2D(n, 2, TextureFormat.RGBA32, false);
+                edge.wrapMode = TextureWrapMode.Clamp;
+                edge.filterMode = FilterMode.Bilinear;
+                edge.name = "SelteRel_Risskante";
                 edge.SetPixels(row);
                 edge.Apply();
                 return edge;
