@@ -226,7 +226,7 @@ internal static class RoomFractures
                 VanillaLook.Shake(5f, 0.5f);
             }
             // bl stays 1 until 2.2 s, then falls linearly to 0 at 3.2 s; at U = 2.7, bl = 0.5.
-            float bl = U < 2.2f ? 1f : 1f - (U - 2.2f) / 1f;
+            float bl = U < 2.2f ? 1f : 1f - (U - 2.2f);
             // A brief outward lens kick, only between 0.9 and 1.05 s.
             if (post != null && U < 0.9f + 0.15f)
                 post.LensDistortionOverride(30f,
