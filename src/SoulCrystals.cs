@@ -556,7 +556,7 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
     private static float Purple(GameObject prefab)
     {
         if (prefab == null) return 0;
-        int src = 0, all = 0;
+        int violet = 0, all = 0;
         foreach (var r in prefab.GetComponentsInChildren<Renderer>(true))
             foreach (var m in r.sharedMaterials)
             {
@@ -571,10 +571,10 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
                     if (s < 0.25f || v < 0.1f) continue;
                     all++;
                     // Blaeuliches Violett (Hue 0.7-0.9).
-                    if (h > 0.7f && h < 0.9f) src++;
+                    if (h > 0.7f && h < 0.9f) violet++;
                 }
             }
-        return all == 0 ? 0f : (float)src / all;
+        return all == 0 ? 0f : (float)violet / all;
     }
 
     /// <summary>Kristallteile unter einem Parent nachbauen, auf height skalieren, mit
