@@ -529,8 +529,8 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
             var mf = mr.GetComponent<MeshFilter>();
             if (mf == null || mf.sharedMesh == null) continue;
             // Leuchteffekte auslassen.
-            var noname = mr.name.ToLowerInvariant();
-            if (noname.Contains("glow") || noname.Contains("light") || noname.Contains("smoke")) continue;
+            var lowName = mr.name.ToLowerInvariant();
+            if (lowName.Contains("glow") || lowName.Contains("light") || lowName.Contains("smoke")) continue;
             var m = root.worldToLocalMatrix * mr.transform.localToWorldMatrix;
             parts.Add((mf.sharedMesh, mr.sharedMaterials, m));
             // All 8 corners are transformed because a rotated part's box is not the transformed
