@@ -374,11 +374,11 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
     /// <summary>Alte Collider durch eine BoxCollider ersetzen, die die Kristalloptik (ohne Huelle) umschliesst.</summary>
     private static void FitHitbox(GameObject go)
     {
-        var prism = go.transform.Find("SeelenkristallOptik");
-        if (prism == null) return;
+        var visual = go.transform.Find("SeelenkristallOptik");
+        if (visual == null) return;
 
         Bounds b = default; bool haveB = false;
-        foreach (var src in prism.GetComponentsInChildren<MeshRenderer>(true))
+        foreach (var src in visual.GetComponentsInChildren<MeshRenderer>(true))
         {
             // The hull is 2% larger than its part and is left out so that it does not widen the
             // hitbox.
