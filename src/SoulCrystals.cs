@@ -585,12 +585,12 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
         // Example: template height 0.5 and target 0.3 give a factor of 0.6. The template centre is
         // moved to the origin so the visual sits centred on its parent.
         float factor = height / Mathf.Max(partsBounds.size.y, 0.01f);
-        var view = Matrix4x4.TRS(-partsBounds.center * factor, Quaternion.identity,
+        var fit = Matrix4x4.TRS(-partsBounds.center * factor, Quaternion.identity,
                                  Vector3.one * factor);
 
-        foreach (var (mesh, mats, partView) in parts)
+        foreach (var (mesh, mats, partMatrix) in parts)
         {
-            Matrix4x4 combined = view * partView;
+            Matrix4x4 combined = fit * partMatrix;
             var g = new GameObject("Kristallteil");
             g.transform.SetParent(parent, false);
             g.transform.localPosition = combined.GetColumn(3);
