@@ -837,9 +837,9 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
         // The seed is shared with all clients so every machine plays the same randomised effect.
         // It starts at 1, never 0.
         int seed = Random.Range(1, int.MaxValue);
-        int sa = -1, sb = -1;
+        int actorA = -1, actorB = -1;
         // The switch choice is told whether the effect position differs from the break position.
-        if (crystal.type == SoulType.Switch) SwitchEffects.Pick(crystal, act == at, out sa, out sb);
+        if (crystal.type == SoulType.Switch) SwitchEffects.Pick(crystal, act == at, out actorA, out actorB);
 
         Plugin.Log.LogInfo($"[SelteRel][SOUL] zerbrochen: {crystal.type} bei {at}" +
             (act != at ? $" (wirkt in der echten Welt bei {act})" : ""));
@@ -848,14 +848,14 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
         // below.
         if (PhotonNetwork.InRoom)
             PhotonNetwork.RaiseEvent(EvEffect,
-                new object[] { (int)crystal.type, act.x, act.y, act.z, seed, at.x, at.y, at.z, sa, sb },
+                new object[] { (int)crystal.type, act.x, act.y, act.z, seed, at.x, at.y, at.z, actorA, actorB },
                 new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
 
         SoulSounds.Break(at);
         // An Unknown crystal counts toward the boss only when broken inside the out-of-body area.
         if (crystal.type == SoulType.Unknown && OutOfBodyController.Contains(at))
             BossState.Instance.HostCrystalBroken();
-        SoulEffects.Play(crystal.type, act, seed, at, sa, sb);
+        SoulEffects.Play(crystal.type, act, seed, at, actorA, actorB);
 
         var pgo = crystal.GetComponent<PhysGrabObject>();
         // DestroyPhysGrabObject is preferred over a plain Destroy when the object has a
