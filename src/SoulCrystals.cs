@@ -788,9 +788,9 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
         // Example: a 0.05 × 0.3 × 0.1 m part gets a box of 0.14 × 0.3 × 0.14 m.
         sz = Vector3.Max(new Vector3(Mathf.Abs(sz.x), Mathf.Abs(sz.y), Mathf.Abs(sz.z)), Vector3.one * 0.14f);
         // Mitte: Mesh-Mitte des Teils relativ zum Spawnpunkt.
-        Vector3 localAt = renderer.transform.TransformPoint(mesh.bounds.center);
+        Vector3 worldAt = renderer.transform.TransformPoint(mesh.bounds.center);
         box.size = sz;
-        box.center = go.transform.InverseTransformPoint(go.transform.position + (localAt - spawnAt));
+        box.center = go.transform.InverseTransformPoint(go.transform.position + (worldAt - spawnAt));
         Physics.SyncTransforms();
 
         var attrs = go.GetComponent<ItemAttributes>();
