@@ -451,14 +451,14 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
             // The pixel centre is mapped to the range -1 to 1.
             float px = (x + 0.5f) / 128f * 2 - 1, py = (y + 0.5f) / 128f * 2 - 1;
             // Kristallumriss: spitz oben und unten, gerade Flanken dazwischen.
-            float height = py > 0.3f ? Mathf.InverseLerp(0.94f, 0.3f, py) * 0.58f : py > -0.45f ? 0.58f : Mathf.InverseLerp(-0.94f, -0.45f, py) * 0.58f;
-            bool inside = py <= 0.94f && py >= -0.94f && Mathf.Abs(px) <= height;
+            float halfWidth = py > 0.3f ? Mathf.InverseLerp(0.94f, 0.3f, py) * 0.58f : py > -0.45f ? 0.58f : Mathf.InverseLerp(-0.94f, -0.45f, py) * 0.58f;
+            bool inside = py <= 0.94f && py >= -0.94f && Mathf.Abs(px) <= halfWidth;
 
             if (!inside) { tex.SetPixel(x, y, new Color(0, 0, 0, 0)); continue; }
 
-            float shade = px < -0.2f * height ? 0.62f : px > 0.25f * height ? 1f : 0.84f;
+            float shade = px < -0.2f * halfWidth ? 0.62f : px > 0.25f * halfWidth ? 1f : 0.84f;
             if (py > 0.3f) shade += 0.16f;
-            float edge = Mathf.Min(height - Mathf.Abs(px), 0.94f - Mathf.Abs(py));
+            float edge = Mathf.Min(halfWidth - Mathf.Abs(px), 0.94f - Mathf.Abs(py));
             Color col = Color.Lerp(Color.white, c, 0.78f) * shade;
             // A band 0.05 wide along the outline is drawn dark, and the next step draws a thin
             // white diagonal highlight.
