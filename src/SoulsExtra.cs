@@ -156,7 +156,7 @@ namespace SelteRel
         /// Ausrüstung auf den damaligen Stand setzen.</summary>
         private void Restore(PlayerAvatar me, Snap s)
         {
-            Color tint = SoulCrystals.Tints[5];
+            Color tint = SoulCrystals.Tints[(int)SoulType.Rewind];
             Vector3 from = SoulPlayers.PositionOf(me) + Vector3.up;
             Vfx.Sparks(from, tint, 30, 4f);
             Vfx.Puff(from, tint * 0.6f, 14, 0.4f);
@@ -252,7 +252,7 @@ namespace SelteRel
         private void Start()
         {
             center = transform.position;
-            Color tint = SoulCrystals.Tints[6];
+            Color tint = SoulCrystals.Tints[(int)SoulType.Silence];
             Vfx.Shockwave(center + Vector3.up * 0.1f, tint, 8f, 1.2f);
             Vfx.Puff(center + Vector3.up * 0.5f, tint * 0.5f, 25, 0.8f);
         }
@@ -321,7 +321,7 @@ namespace SelteRel
         private void Start()
         {
             center = transform.position;
-            Color tint = SoulCrystals.Tints[7];
+            Color tint = SoulCrystals.Tints[(int)SoulType.Energy];
             Vfx.Sparks(center, Color.Lerp(tint, Color.white, 0.4f), 60, 7f);
             Vfx.Shockwave(center + Vector3.up * 0.1f, tint, 6f, 0.5f);
             Vfx.LightFlash(center, tint, Seconds, 6f, 0.5f);
@@ -438,7 +438,7 @@ namespace SelteRel
             // original place.
             Vector3 posA = SoulPlayers.PositionOf(avA), posB = SoulPlayers.PositionOf(avB);
             PlayerAvatar me = PlayerAvatar.instance;
-            Color tint = SoulCrystals.Tints[8];
+            Color tint = SoulCrystals.Tints[(int)SoulType.Switch];
             foreach (Vector3 p in new[] { posA, posB })
             {
                 Vfx.Sparks(p + Vector3.up, tint, 35, 4f);
