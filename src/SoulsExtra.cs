@@ -324,7 +324,7 @@ namespace SelteRel
             Color tint = SoulCrystals.Tints[(int)SoulType.Energy];
             Vfx.Sparks(center, Color.Lerp(tint, Color.white, 0.4f), 60, 7f);
             Vfx.Shockwave(center + Vector3.up * 0.1f, tint, 6f, 0.5f);
-            Vfx.LightFlash(center, tint, Seconds, 6f, 0.5f);
+            Vfx.LightFlash(center, tint, 10f, 6f, 0.5f);
             if (Vfx.Near(center, 20f))
             {
                 VanillaLook.GlitchTiny();
