@@ -463,7 +463,7 @@ namespace SelteRel
         private static bool init;
         public static AudioClip LoopClip;
         public static float LoopVolume = 0.5f;
-        private static Sound pickup, shutdown, start0, start1, start2, charge, boom;
+        private static Sound pickup, shutdown, chainStart, shatterStart, treasureStart, charge, boom;
 
         /// <summary>Aus den Item-Prefabs: Ketten-Start, Loch-Start und Loop =
         /// Void-Stab, Zerlegen-Start und Knall = Schockwellen-Granate,
@@ -489,7 +489,7 @@ namespace SelteRel
                     if (staff != null)
                     {
                         SoulPlayers.ScannerSound = staff.loadedLowSoundLoop;   // Scanner-Richtgeräusch
-                        start0 = staff.choir01Sound;
+                        chainStart = staff.choir01Sound;
                         charge = staff.chargeUpSound;
                         Sound loop = staff.loadedLowSoundLoop ?? staff.chargeUpSoundLoop;
                         // LoopVolume keeps its 0.5 default unless a loop with clips is found.
@@ -500,7 +500,7 @@ namespace SelteRel
                 else if (key.Contains("grenade shockwave"))
                 {
                     ItemShockwave sw = prefab.GetComponentInChildren<ItemShockwave>(true);
-                    if (sw != null) { start1 = sw.soundExplosion; boom = sw.soundExplosionGlobal ?? sw.soundExplosion; }
+                    if (sw != null) { shatterStart = sw.soundExplosion; boom = sw.soundExplosionGlobal ?? sw.soundExplosion; }
                 }
                 else if (key.Contains("orb battery"))
                 {
@@ -510,12 +510,12 @@ namespace SelteRel
                 else if (key.Contains("orb zero gravity"))
                 {
                     ItemOrb zero = prefab.GetComponentInChildren<ItemOrb>(true);
-                    if (zero != null) start2 = zero.soundOrbBoot;
+                    if (zero != null) treasureStart = zero.soundOrbBoot;
                 }
             }
             Plugin.Log.LogInfo("[SelteRel][SOUL] Sounds: " + string.Join(", ",
                 Describe("Aufnehmen", pickup), Describe("Zerbrochen", shutdown),
-                Describe("Ketten", start0), Describe("Zerlegen", start1), Describe("Schätze", start2),
+                Describe("Ketten", chainStart), Describe("Zerlegen", shatterStart), Describe("Schätze", treasureStart),
                 Describe("Loch-Start", charge), Describe("Knall", boom),
                 "Loop=" + (LoopClip != null ? LoopClip.name : "-")));
         }
@@ -546,15 +546,15 @@ namespace SelteRel
             Init();
             switch (type)
             {
-                case SoulType.Chain: PlaySound(start0, pos, 1.3f); break;
-                case SoulType.Shatter: PlaySound(start1 ?? shutdown, pos, 1.6f); break;
-                case SoulType.Treasure: PlaySound(start2 ?? pickup, pos, 1.2f); break;
+                case SoulType.Chain: PlaySound(chainStart, pos, 1.3f); break;
+                case SoulType.Shatter: PlaySound(shatterStart ?? shutdown, pos, 1.6f); break;
+                case SoulType.Treasure: PlaySound(treasureStart ?? pickup, pos, 1.2f); break;
                 case SoulType.BlackHole: PlaySound(charge, pos, 1.4f); break;
-                case SoulType.Unknown: PlaySound(start0 ?? pickup, pos, 1.2f); break;
-                case SoulType.Rewind: PlaySound(start2 ?? pickup, pos, 1.2f); break;
+                case SoulType.Unknown: PlaySound(chainStart ?? pickup, pos, 1.2f); break;
+                case SoulType.Rewind: PlaySound(treasureStart ?? pickup, pos, 1.2f); break;
                 case SoulType.Silence: PlaySound(shutdown ?? pickup, pos); break;
-                case SoulType.Energy: PlaySound(pickup ?? start2, pos, 1.3f); break;
-                case SoulType.Switch: PlaySound(start0 ?? pickup, pos, 1.2f); break;
+                case SoulType.Energy: PlaySound(pickup ?? treasureStart, pos, 1.3f); break;
+                case SoulType.Switch: PlaySound(chainStart ?? pickup, pos, 1.2f); break;
             }
         }
 
