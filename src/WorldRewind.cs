@@ -391,14 +391,14 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
             if (es.ep == null) continue;
 
             var now = Acc.Get<ExtractionPoint.State>(es.ep, "currentState");
-            var go = Target(es.state, now);
+            var want = Target(es.state, now);
             // Idle is never applied. A point that was idle then keeps whatever state it has now.
-            // Surplus yields go == now, so nothing is set either.
-            if (go != now && go != ExtractionPoint.State.Idle)
+            // Surplus yields want == now, so nothing is set either.
+            if (want != now && want != ExtractionPoint.State.Idle)
             {
-                try { SetState(es.ep, go); }
+                try { SetState(es.ep, want); }
                 catch (Exception e) { Plugin.Log.LogWarning($"{wTag} Extraktion: {e.Message}"); }
-                Plugin.Log.LogInfo($"{wTag} Extraktion {es.ep.name}: {now} -> {go}");
+                Plugin.Log.LogInfo($"{wTag} Extraktion {es.ep.name}: {now} -> {want}");
             }
 
             // Die Sperre wird an alle Mitspieler verteilt.
