@@ -231,7 +231,7 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
             {
                 var ex = go != null ? go.GetComponent<ExtractionPoint>() : null;
                 if (ex == null) continue;
-                w.exts.Add(new ExtSnap { ep = ex, state = Acc.Get<ExtractionPoint.State>(ex, "currentState"), locked = ex.isLocked });
+                w.exts.Add(new ExtSnap { point = ex, state = Acc.Get<ExtractionPoint.State>(ex, "currentState"), locked = ex.isLocked });
             }
 
         w.currency = SemiFunc.StatGetRunCurrency();
@@ -388,21 +388,21 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
         var locks = new List<(int view, bool locked)>();
         foreach (var es in w.exts)
         {
-            if (es.ep == null) continue;
+            if (es.point == null) continue;
 
-            var now = Acc.Get<ExtractionPoint.State>(es.ep, "currentState");
+            var now = Acc.Get<ExtractionPoint.State>(es.point, "currentState");
             var want = Target(es.state, now);
             // Idle is never applied. A point that was idle then keeps whatever state it has now.
             // Surplus yields want == now, so nothing is set either.
             if (want != now && want != ExtractionPoint.State.Idle)
             {
-                try { SetState(es.ep, want); }
+                try { SetState(es.point, want); }
                 catch (Exception e) { Plugin.Log.LogWarning($"{wTag} Extraktion: {e.Message}"); }
-                Plugin.Log.LogInfo($"{wTag} Extraktion {es.ep.name}: {now} -> {want}");
+                Plugin.Log.LogInfo($"{wTag} Extraktion {es.point.name}: {now} -> {want}");
             }
 
             // Die Sperre wird an alle Mitspieler verteilt.
-            var view = es.ep.GetComponent<PhotonView>();
+            var view = es.point.GetComponent<PhotonView>();
             // Locks are sent for every known point, changed or not. 0 stands for a point without a
             // PhotonView.
             locks.Add((view != null ? view.ViewID : 0, es.locked));
@@ -810,7 +810,7 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
 
     private class ExtSnap
     {
-        public ExtractionPoint ep;
+        public ExtractionPoint point;
         public ExtractionPoint.State state;
         public bool locked;
     }
