@@ -522,20 +522,20 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
         }
     }
 
-    private static void SetState(ExtractionPoint ep, ExtractionPoint.State state)
+    private static void SetState(ExtractionPoint point, ExtractionPoint.State state)
     {
         // Pending state changes are cleared before the new state is set.
-        Acc.Set(ep, "settingState", false);
-        Acc.Set(ep, "stateSetTo", ExtractionPoint.State.Idle);
+        Acc.Set(point, "settingState", false);
+        Acc.Set(point, "stateSetTo", ExtractionPoint.State.Idle);
         // Mehrspieler über den RPC an alle, sonst direkter Aufruf.
         if (SemiFunc.IsMultiplayer())
         {
-            var pv = ep.GetComponent<PhotonView>();
+            var pv = point.GetComponent<PhotonView>();
             // In multiplayer, a point without a PhotonView is left unchanged.
             if (pv != null) pv.RPC("StateSetRPC", RpcTarget.All, new object[] { state });
             else return;
         }
-        else AccessTools.Method(typeof(ExtractionPoint), "StateSetRPC").Invoke(ep, new object[] { state, default(PhotonMessageInfo) });
+        else AccessTools.Method(typeof(ExtractionPoint), "StateSetRPC").Invoke(point, new object[] { state, default(PhotonMessageInfo) });
     }
 
     private static void RestoreStates(Enemy en, EnemySnap es)
