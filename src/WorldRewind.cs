@@ -749,15 +749,15 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
         Acc.Set(rdLocal, "extractionPointsCompleted", (int)d[8]);
         Acc.Set(rdLocal, "allExtractionPointsCompleted", (bool)d[9]);
         Acc.Set(rdLocal, "extractionPointActive", (bool)d[10]);
-        int cpv = (int)d[11];
+        int currentView = (int)d[11];
         // Ohne Hinweis wird die gültige Extraktion über ihre Ansicht gesucht.
-        var okCur = currentHint;
-        if (okCur == null && cpv != 0)
+        var current = currentHint;
+        if (current == null && currentView != 0)
         {
-            var pv = PhotonView.Find(cpv);
-            okCur = pv != null ? pv.GetComponent<ExtractionPoint>() : null;
+            var pv = PhotonView.Find(currentView);
+            current = pv != null ? pv.GetComponent<ExtractionPoint>() : null;
         }
-        Acc.Set(rdLocal, "extractionPointCurrent", okCur);
+        Acc.Set(rdLocal, "extractionPointCurrent", current);
         Acc.Set(rdLocal, "extractionPointSurplus", (int)d[12]);
         Acc.Set(rdLocal, "totalHaul", (int)d[13]);
         rdLocal.extractionPointDeductionDone = (bool)d[14];
