@@ -99,10 +99,10 @@ namespace SelteRel
             breach.SetOpen(0f);
 
             // Schein aus der Spalte, ohne Schatten.
-            var ll = new GameObject("Licht");
-            ll.transform.SetParent(transform, false);
-            ll.transform.localPosition = new Vector3(0f, 0f, 0.5f);
-            glow = ll.AddComponent<Light>();
+            var lightGo = new GameObject("Licht");
+            lightGo.transform.SetParent(transform, false);
+            lightGo.transform.localPosition = new Vector3(0f, 0f, 0.5f);
+            glow = lightGo.AddComponent<Light>();
             glow.type = LightType.Point;
             glow.color = FractureArt.GlowColor; glow.range = 6f;
             glow.intensity = 0f;
