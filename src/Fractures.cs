@@ -306,12 +306,12 @@ internal class FractureRoom : MonoBehaviour
         window = gameObject.AddComponent<GalaxyWindow>();
         galaxy = new Material[surfaces.Length];
         // Seeded by the boss actor so every client gets the same galaxy offsets.
-        var fr = new System.Random(4242 + boss);
+        var rng = new System.Random(4242 + boss);
         for (int i = 0; i < surfaces.Length; i++)
         {
             galaxy[i] = FractureArt.Galaxy();
             window.Add(galaxy[i], surfaces[i], UvScale,
-                new Vector2((float)fr.NextDouble(), (float)fr.NextDouble()));
+                new Vector2((float)rng.NextDouble(), (float)rng.NextDouble()));
         }
         glowMat = FractureArt.Glow();
         // Shards get their own galaxy material, separate from the six surface materials.
