@@ -226,7 +226,7 @@ internal static class RoomFractures
                 VanillaLook.Shake(5f, 0.5f);
             }
             // bl stays 1 until 2.2 s, then falls linearly to 0 at 3.2 s; at U = 2.7, bl = 0.5.
-            float bl = U < 2.2f ? 1f : 1f - (U - 2.2f) / 1f;
+            float bl = U < 2.2f ? 1f : 1f - (U - 2.2f);
             // A brief outward lens kick, only between 0.9 and 1.05 s.
             if (post != null && U < 0.9f + 0.15f)
                 post.LensDistortionOverride(30f,
@@ -306,12 +306,12 @@ internal class FractureRoom : MonoBehaviour
         window = gameObject.AddComponent<GalaxyWindow>();
         galaxy = new Material[surfaces.Length];
         // Seeded by the boss actor so every client gets the same galaxy offsets.
-        var fr = new System.Random(4242 + boss);
+        var rng = new System.Random(4242 + boss);
         for (int i = 0; i < surfaces.Length; i++)
         {
             galaxy[i] = FractureArt.Galaxy();
             window.Add(galaxy[i], surfaces[i], UvScale,
-                new Vector2((float)fr.NextDouble(), (float)fr.NextDouble()));
+                new Vector2((float)rng.NextDouble(), (float)rng.NextDouble()));
         }
         glowMat = FractureArt.Glow();
         // Shards get their own galaxy material, separate from the six surface materials.

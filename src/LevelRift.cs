@@ -282,21 +282,21 @@ namespace SelteRel
                 var p = pgo.transform.position;
                 var dist = Vector3.Distance(p, openPos);
                 var crystal = pgo.GetComponent<SoulCrystal>();
-                var soulCard = pgo.GetComponent<TarotCard>();
+                var card = pgo.GetComponent<TarotCard>();
                 var head = pgo.GetComponent<PlayerDeathHead>();
-                var valuable = crystal == null && soulCard == null ? pgo.GetComponent<ValuableObject>() : null;
+                var valuable = crystal == null && card == null ? pgo.GetComponent<ValuableObject>() : null;
 
                 // && binds tighter than ||: crystals count only during a live, undefeated boss
                 // fight; cards only until consumed; heads only of dead players.
                 bool victim = crystal != null && crystal.type == SoulType.Unknown && live && !crystal.broken
-                              || soulCard != null && !soulCard.consumed
+                              || card != null && !card.consumed
                               || head != null && head.playerAvatar != null && SoulPlayers.IsDead(head.playerAvatar)
                               || valuable != null;
                 if (spat.Contains(id)) victim = false; // eben ausgespuckt
                 float reach = valuable ? 1.1f : 3f;
 
                 if (victim && InMouth(p, 0f))
-                { Swallow(pgo, crystal, soulCard, head, valuable); return; }
+                { Swallow(pgo, crystal, card, head, valuable); return; }
 
                 if (victim && dist < reach)
                 {
@@ -324,10 +324,10 @@ namespace SelteRel
 
                 // Only enemies that are chasing, being grabbed or moving faster than 3 m/s are
                 // pulled or banished.
-                var bait = e.CurrentState == EnemyState.Targeting;
+                var chasing = e.CurrentState == EnemyState.Targeting;
                 bool thrown = er != null && (Acc.Get(er, "grabbed", false)
                                              || rb != null && rb.linearVelocity.magnitude > 3f);
-                if (!bait && !thrown) continue;
+                if (!chasing && !thrown) continue;
                 var p = e.CenterTransform != null ? e.CenterTransform.position : ep.transform.position;
                 var dist = Vector3.Distance(p, openPos);
 
@@ -383,10 +383,10 @@ namespace SelteRel
                 // else 3. A 4500 $ item gives 45% for a rank-2 card.
                 var chance = Mathf.Min(0.6f, value / 10000f);
                 var got = Random.value < chance;
-                var spit = value < 3000f ? 1 : value < 7000f ? 2 : 3;
-                Plugin.Log.LogInfo($"[SelteRel][RISS] Opfer: {valuable.name} ({value:0} $), Chance {chance:P0} → {(got ? "Tarotkarte " + spit : "nichts")}");
+                var rank = value < 3000f ? 1 : value < 7000f ? 2 : 3;
+                Plugin.Log.LogInfo($"[SelteRel][RISS] Opfer: {valuable.name} ({value:0} $), Chance {chance:P0} → {(got ? "Tarotkarte " + rank : "nichts")}");
                 pgo.DestroyPhysGrabObject();
-                if (got) StartCoroutine(SpitCard(spit, 1.6f));
+                if (got) StartCoroutine(SpitCard(rank, 1.6f));
             }
         }
 
@@ -539,9 +539,9 @@ namespace SelteRel
             const float halfH = Height * 0.5f, halfW = Width * 0.5f;
             float tw = Mathf.Clamp(local.y / halfH, -1f, 1f);
             float wAt = halfW * Mathf.Pow(Mathf.Max(0f, Mathf.Cos(tw * Mathf.PI * 0.5f)), 0.75f);
-            var wall = view.Kind == RiftKind.Floor; // der Bodenriss braucht mehr Tiefe
+            var floor = view.Kind == RiftKind.Floor; // der Bodenriss braucht mehr Tiefe
             // Same oval as InMouth but tighter; floor rifts allow 1.1 m of depth.
-            if (!(local.z > -0.4f && local.z < (wall ? 1.1f : 0.55f) && Mathf.Abs(local.y) < halfH * 0.9f
+            if (!(local.z > -0.4f && local.z < (floor ? 1.1f : 0.55f) && Mathf.Abs(local.y) < halfH * 0.9f
                   && Mathf.Abs(local.x) < wAt + 0.1f))
                 return;
 

@@ -122,7 +122,7 @@ namespace SelteRel
                 }
             }
             // 2) Feine Nebenrisse vom Hauptriss aus
-            var shards = new List<CrackPath>();
+            var hairlines = new List<CrackPath>();
             int last = main.pts.Count - 1;
             for (int k = 0; k < 14; k++)
             {
@@ -137,7 +137,7 @@ namespace SelteRel
                     baseAng = (idx <= 1 ? -Mathf.PI * 0.5f : Mathf.PI * 0.5f) + Mathf.Lerp(-0.7f, 0.7f, (float)rng.NextDouble());
                 // Starts outside the box are dropped, so fewer than 14 branches can result.
                 if (!cs.Inside(start)) continue;
-                FractureArt.Ray(rng, cs, start, baseAng, Mathf.Lerp(0.35f, 1.1f, (float)rng.NextDouble()), 0.022f, 0, 0f, 0f, shards);
+                FractureArt.Ray(rng, cs, start, baseAng, Mathf.Lerp(0.35f, 1.1f, (float)rng.NextDouble()), 0.022f, 0, 0f, 0f, hairlines);
             }
 
             // 3) Dunkle Haarrisse mit Rand
@@ -147,7 +147,7 @@ namespace SelteRel
             darkMat.renderQueue = 2990;
             darkEdge = FractureArt.Dark(0.55f);
             darkEdge.renderQueue = 2991;
-            hair = FractureArt.Build(transform, cs, shards, darkMat, darkEdge, Vector2.one, Surface + 0.003f, 0.018f, false);
+            hair = FractureArt.Build(transform, cs, hairlines, darkMat, darkEdge, Vector2.one, Surface + 0.003f, 0.018f, false);
             hair.Scale = 0f;
 
             // 4) Russfleck hinter dem Riss, ohne Schattenwurf
@@ -204,8 +204,8 @@ namespace SelteRel
                 if (kind == RiftKind.Floor)
                 {
                     float a = (float)rng.NextDouble() * Mathf.PI * 2f;
-                    Vector2 pos = new Vector2(Mathf.Cos(a) * 0.95f * Mathf.Lerp(0.6f, 1.4f, (float)rng.NextDouble()),
-                                              Mathf.Sin(a) * 2.1f * Mathf.Lerp(0.45f, 0.7f, (float)rng.NextDouble()));
+                    Vector2 pos = new Vector2(Mathf.Cos(a) * LevelRift.Width * Mathf.Lerp(0.6f, 1.4f, (float)rng.NextDouble()),
+                                              Mathf.Sin(a) * LevelRift.Height * Mathf.Lerp(0.45f, 0.7f, (float)rng.NextDouble()));
                     // Starts lie on an ellipse, 0.57 to 1.33 along right and 0.95 to 1.47 along
                     // up, 0.5 above, for the downward ray.
                     at = transform.position + transform.right * pos.x + transform.up * pos.y + Vector3.up * 0.5f;
@@ -214,10 +214,10 @@ namespace SelteRel
                 {
                     // Back rifts move the start from 0.84 below to 0.21 above along up. Other
                     // kinds stay level.
-                    float belowB = kind == RiftKind.Back ? Mathf.Lerp(-0.4f, 0.1f, (float)rng.NextDouble()
-                                        ) * 2.1f : 0f;
+                    float upShift = kind == RiftKind.Back ? Mathf.Lerp(-0.4f, 0.1f, (float)rng.NextDouble()
+                                        ) * LevelRift.Height : 0f;
                     at = transform.position + transform.forward * Mathf.Lerp(0.15f, 0.7f, (float)rng.NextDouble())
-                         + transform.right * Mathf.Lerp(-0.6f, 0.6f, (float)rng.NextDouble()) + transform.up * belowB;
+                         + transform.right * Mathf.Lerp(-0.6f, 0.6f, (float)rng.NextDouble()) + transform.up * upShift;
                 }
                 RaycastHit h;
                 if (!Physics.Raycast(at, Vector3.down, out h, 4f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) continue;
@@ -300,11 +300,11 @@ namespace SelteRel
             mesh.SetVertices(v); mesh.SetUVs(0, uv); mesh.SetTriangles(tri, 0);
             mesh.RecalculateNormals();
             // Nach außen zeigen (die Masse ist konvex um ihre Mitte)
-            var n2 = mesh.normals;
+            var normals = mesh.normals;
             float dot = 0f;
             // Normals pointing away from the centre at half height give a positive sum. A negative
             // sum means the winding is inside out, so every triangle is flipped.
-            for (int i = 0; i < v.Count; i++) dot += Vector3.Dot(n2[i], v[i] - new Vector3(0f, 0f, thick * 0.5f));
+            for (int i = 0; i < v.Count; i++) dot += Vector3.Dot(normals[i], v[i] - new Vector3(0f, 0f, thick * 0.5f));
             if (dot < 0f) { for (int i = 0; i < tri.Count; i += 3) { int t = tri[i + 1]; tri[i + 1] = tri[i + 2]; tri[i + 2] = t; } mesh.SetTriangles(tri, 0); mesh.RecalculateNormals(); }
             mesh.RecalculateTangents(); mesh.RecalculateBounds();
             return mesh;

@@ -56,11 +56,11 @@ namespace SelteRel
                 x = Mathf.Clamp(x + (float)(rnd.NextDouble() - 0.5) * 0.09f, -0.12f, 0.12f);
                 // Width peaks mid-crack at 0.95 times a random factor of 0.78 to 1.12 and tapers
                 // toward both ends.
-                float w = 0.95f * Mathf.Pow(Mathf.Sin(Mathf.PI * f), 0.8f)
+                float w = LevelRift.Width * Mathf.Pow(Mathf.Sin(Mathf.PI * f), 0.8f)
                     * Mathf.Lerp(0.78f, 1.12f, (float)rnd.NextDouble());
                 // Height runs from -1.05 to 1.05, inside the surface bounds of ±1.4. x drifts by
                 // at most 0.045 per step and stays within ±0.12.
-                main.pts.Add(new Vector2(x, (f - 0.5f) * 2.1f));
+                main.pts.Add(new Vector2(x, (f - 0.5f) * LevelRift.Height));
                 main.width.Add(k == 0 || k == 26 ? 0f : w);
                 main.time.Add(0f);
             }
@@ -99,10 +99,10 @@ namespace SelteRel
             breach.SetOpen(0f);
 
             // Schein aus der Spalte, ohne Schatten.
-            var ll = new GameObject("Licht");
-            ll.transform.SetParent(transform, false);
-            ll.transform.localPosition = new Vector3(0f, 0f, 0.5f);
-            glow = ll.AddComponent<Light>();
+            var lightGo = new GameObject("Licht");
+            lightGo.transform.SetParent(transform, false);
+            lightGo.transform.localPosition = new Vector3(0f, 0f, 0.5f);
+            glow = lightGo.AddComponent<Light>();
             glow.type = LightType.Point;
             glow.color = FractureArt.GlowColor; glow.range = 6f;
             glow.intensity = 0f;
@@ -178,24 +178,24 @@ namespace SelteRel
             // Kind 2 is kind 1 without shards.
             switch (kind)
             {
-                case 0:
+                case LevelRift.FxSwallow:
                     Vfx.Sparks(at, new Color(0.9f, 0.75f, 1f), 30, 3f);
                     Vfx.LightFlash(src, FractureArt.GlowColor, 7f, 4f, 0.6f);
                     Synth.Play(Synth.Fracture(4), transform.position, 0.6f, true, 1.4f, 18f, false);
                     break;
-                case 1: case 2:
+                case LevelRift.FxShard: case LevelRift.FxSpit:
                     Vfx.Sparks(src, new Color(1f, 0.85f, 1f), 25, 4f);
                     Vfx.LightFlash(src, FractureArt.GlowColor, 6f, 3f, 0.5f);
                     Synth.Play(Synth.Fracture(5), transform.position, 0.5f, true, 1.6f, 16f, false);
-                    if (kind == 1)
+                    if (kind == LevelRift.FxShard)
                         for (int i = 0; i < 4; i++) RiftShard.Spawn(src, transform.forward, shardMat);
                     break;
-                case 3:
+                case LevelRift.FxJump:
                     Vfx.Sparks(at, new Color(1f, 0.9f, 1f), 40, 4f);
                     Vfx.LightFlash(src, FractureArt.GlowColor, 8f, 5f, 0.7f);
                     Synth.Play(Synth.Fracture(6), transform.position, 0.8f, true, 1.2f, 20f, false);
                     break;
-                case 4:
+                case LevelRift.FxBanish:
                     Vfx.Puff(at, new Color(0.3f, 0.1f, 0.5f), 40, 0.8f);
                     Vfx.Sparks(at, FractureArt.GlowColor, 60, 6f);
                     Vfx.LightFlash(src, FractureArt.GlowColor, 12f, 8f, 1f);

@@ -374,11 +374,11 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
     /// <summary>Alte Collider durch eine BoxCollider ersetzen, die die Kristalloptik (ohne Huelle) umschliesst.</summary>
     private static void FitHitbox(GameObject go)
     {
-        var prism = go.transform.Find("SeelenkristallOptik");
-        if (prism == null) return;
+        var visual = go.transform.Find("SeelenkristallOptik");
+        if (visual == null) return;
 
         Bounds b = default; bool haveB = false;
-        foreach (var src in prism.GetComponentsInChildren<MeshRenderer>(true))
+        foreach (var src in visual.GetComponentsInChildren<MeshRenderer>(true))
         {
             // The hull is 2% larger than its part and is left out so that it does not widen the
             // hitbox.
@@ -451,14 +451,14 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
             // The pixel centre is mapped to the range -1 to 1.
             float px = (x + 0.5f) / 128f * 2 - 1, py = (y + 0.5f) / 128f * 2 - 1;
             // Kristallumriss: spitz oben und unten, gerade Flanken dazwischen.
-            float height = py > 0.3f ? Mathf.InverseLerp(0.94f, 0.3f, py) * 0.58f : py > -0.45f ? 0.58f : Mathf.InverseLerp(-0.94f, -0.45f, py) * 0.58f;
-            bool inside = py <= 0.94f && py >= -0.94f && Mathf.Abs(px) <= height;
+            float halfWidth = py > 0.3f ? Mathf.InverseLerp(0.94f, 0.3f, py) * 0.58f : py > -0.45f ? 0.58f : Mathf.InverseLerp(-0.94f, -0.45f, py) * 0.58f;
+            bool inside = py <= 0.94f && py >= -0.94f && Mathf.Abs(px) <= halfWidth;
 
             if (!inside) { tex.SetPixel(x, y, new Color(0, 0, 0, 0)); continue; }
 
-            float shade = px < -0.2f * height ? 0.62f : px > 0.25f * height ? 1f : 0.84f;
+            float shade = px < -0.2f * halfWidth ? 0.62f : px > 0.25f * halfWidth ? 1f : 0.84f;
             if (py > 0.3f) shade += 0.16f;
-            float edge = Mathf.Min(height - Mathf.Abs(px), 0.94f - Mathf.Abs(py));
+            float edge = Mathf.Min(halfWidth - Mathf.Abs(px), 0.94f - Mathf.Abs(py));
             Color col = Color.Lerp(Color.white, c, 0.78f) * shade;
             // A band 0.05 wide along the outline is drawn dark, and the next step draws a thin
             // white diagonal highlight.
@@ -529,8 +529,8 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
             var mf = mr.GetComponent<MeshFilter>();
             if (mf == null || mf.sharedMesh == null) continue;
             // Leuchteffekte auslassen.
-            var noname = mr.name.ToLowerInvariant();
-            if (noname.Contains("glow") || noname.Contains("light") || noname.Contains("smoke")) continue;
+            var lowName = mr.name.ToLowerInvariant();
+            if (lowName.Contains("glow") || lowName.Contains("light") || lowName.Contains("smoke")) continue;
             var m = root.worldToLocalMatrix * mr.transform.localToWorldMatrix;
             parts.Add((mf.sharedMesh, mr.sharedMaterials, m));
             // All 8 corners are transformed because a rotated part's box is not the transformed
@@ -556,7 +556,7 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
     private static float Purple(GameObject prefab)
     {
         if (prefab == null) return 0;
-        int src = 0, all = 0;
+        int violet = 0, all = 0;
         foreach (var r in prefab.GetComponentsInChildren<Renderer>(true))
             foreach (var m in r.sharedMaterials)
             {
@@ -571,10 +571,10 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
                     if (s < 0.25f || v < 0.1f) continue;
                     all++;
                     // Blaeuliches Violett (Hue 0.7-0.9).
-                    if (h > 0.7f && h < 0.9f) src++;
+                    if (h > 0.7f && h < 0.9f) violet++;
                 }
             }
-        return all == 0 ? 0f : (float)src / all;
+        return all == 0 ? 0f : (float)violet / all;
     }
 
     /// <summary>Kristallteile unter einem Parent nachbauen, auf height skalieren, mit
@@ -585,12 +585,12 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
         // Example: template height 0.5 and target 0.3 give a factor of 0.6. The template centre is
         // moved to the origin so the visual sits centred on its parent.
         float factor = height / Mathf.Max(partsBounds.size.y, 0.01f);
-        var view = Matrix4x4.TRS(-partsBounds.center * factor, Quaternion.identity,
+        var fit = Matrix4x4.TRS(-partsBounds.center * factor, Quaternion.identity,
                                  Vector3.one * factor);
 
-        foreach (var (mesh, mats, partView) in parts)
+        foreach (var (mesh, mats, partMatrix) in parts)
         {
-            Matrix4x4 combined = view * partView;
+            Matrix4x4 combined = fit * partMatrix;
             var g = new GameObject("Kristallteil");
             g.transform.SetParent(parent, false);
             g.transform.localPosition = combined.GetColumn(3);
@@ -788,9 +788,9 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
         // Example: a 0.05 × 0.3 × 0.1 m part gets a box of 0.14 × 0.3 × 0.14 m.
         sz = Vector3.Max(new Vector3(Mathf.Abs(sz.x), Mathf.Abs(sz.y), Mathf.Abs(sz.z)), Vector3.one * 0.14f);
         // Mitte: Mesh-Mitte des Teils relativ zum Spawnpunkt.
-        Vector3 localAt = renderer.transform.TransformPoint(mesh.bounds.center);
+        Vector3 worldAt = renderer.transform.TransformPoint(mesh.bounds.center);
         box.size = sz;
-        box.center = go.transform.InverseTransformPoint(go.transform.position + (localAt - spawnAt));
+        box.center = go.transform.InverseTransformPoint(go.transform.position + (worldAt - spawnAt));
         Physics.SyncTransforms();
 
         var attrs = go.GetComponent<ItemAttributes>();
@@ -837,9 +837,9 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
         // The seed is shared with all clients so every machine plays the same randomised effect.
         // It starts at 1, never 0.
         int seed = Random.Range(1, int.MaxValue);
-        int sa = -1, sb = -1;
+        int actorA = -1, actorB = -1;
         // The switch choice is told whether the effect position differs from the break position.
-        if (crystal.type == SoulType.Switch) SwitchEffects.Pick(crystal, act == at, out sa, out sb);
+        if (crystal.type == SoulType.Switch) SwitchEffects.Pick(crystal, act == at, out actorA, out actorB);
 
         Plugin.Log.LogInfo($"[SelteRel][SOUL] zerbrochen: {crystal.type} bei {at}" +
             (act != at ? $" (wirkt in der echten Welt bei {act})" : ""));
@@ -848,14 +848,14 @@ internal class SoulCrystals : MonoBehaviour, IOnEventCallback
         // below.
         if (PhotonNetwork.InRoom)
             PhotonNetwork.RaiseEvent(EvEffect,
-                new object[] { (int)crystal.type, act.x, act.y, act.z, seed, at.x, at.y, at.z, sa, sb },
+                new object[] { (int)crystal.type, act.x, act.y, act.z, seed, at.x, at.y, at.z, actorA, actorB },
                 new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
 
         SoulSounds.Break(at);
         // An Unknown crystal counts toward the boss only when broken inside the out-of-body area.
         if (crystal.type == SoulType.Unknown && OutOfBodyController.Contains(at))
             BossState.Instance.HostCrystalBroken();
-        SoulEffects.Play(crystal.type, act, seed, at, sa, sb);
+        SoulEffects.Play(crystal.type, act, seed, at, actorA, actorB);
 
         var pgo = crystal.GetComponent<PhysGrabObject>();
         // DestroyPhysGrabObject is preferred over a plain Destroy when the object has a

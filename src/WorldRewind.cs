@@ -231,7 +231,7 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
             {
                 var ex = go != null ? go.GetComponent<ExtractionPoint>() : null;
                 if (ex == null) continue;
-                w.exts.Add(new ExtSnap { ep = ex, state = Acc.Get<ExtractionPoint.State>(ex, "currentState"), locked = ex.isLocked });
+                w.exts.Add(new ExtSnap { point = ex, state = Acc.Get<ExtractionPoint.State>(ex, "currentState"), locked = ex.isLocked });
             }
 
         w.currency = SemiFunc.StatGetRunCurrency();
@@ -388,21 +388,21 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
         var locks = new List<(int view, bool locked)>();
         foreach (var es in w.exts)
         {
-            if (es.ep == null) continue;
+            if (es.point == null) continue;
 
-            var now = Acc.Get<ExtractionPoint.State>(es.ep, "currentState");
-            var go = Target(es.state, now);
+            var now = Acc.Get<ExtractionPoint.State>(es.point, "currentState");
+            var want = Target(es.state, now);
             // Idle is never applied. A point that was idle then keeps whatever state it has now.
-            // Surplus yields go == now, so nothing is set either.
-            if (go != now && go != ExtractionPoint.State.Idle)
+            // Surplus yields want == now, so nothing is set either.
+            if (want != now && want != ExtractionPoint.State.Idle)
             {
-                try { SetState(es.ep, go); }
+                try { SetState(es.point, want); }
                 catch (Exception e) { Plugin.Log.LogWarning($"{wTag} Extraktion: {e.Message}"); }
-                Plugin.Log.LogInfo($"{wTag} Extraktion {es.ep.name}: {now} -> {go}");
+                Plugin.Log.LogInfo($"{wTag} Extraktion {es.point.name}: {now} -> {want}");
             }
 
             // Die Sperre wird an alle Mitspieler verteilt.
-            var view = es.ep.GetComponent<PhotonView>();
+            var view = es.point.GetComponent<PhotonView>();
             // Locks are sent for every known point, changed or not. 0 stands for a point without a
             // PhotonView.
             locks.Add((view != null ? view.ViewID : 0, es.locked));
@@ -522,20 +522,20 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
         }
     }
 
-    private static void SetState(ExtractionPoint ep, ExtractionPoint.State state)
+    private static void SetState(ExtractionPoint point, ExtractionPoint.State state)
     {
         // Pending state changes are cleared before the new state is set.
-        Acc.Set(ep, "settingState", false);
-        Acc.Set(ep, "stateSetTo", ExtractionPoint.State.Idle);
+        Acc.Set(point, "settingState", false);
+        Acc.Set(point, "stateSetTo", ExtractionPoint.State.Idle);
         // Mehrspieler über den RPC an alle, sonst direkter Aufruf.
         if (SemiFunc.IsMultiplayer())
         {
-            var pv = ep.GetComponent<PhotonView>();
+            var pv = point.GetComponent<PhotonView>();
             // In multiplayer, a point without a PhotonView is left unchanged.
             if (pv != null) pv.RPC("StateSetRPC", RpcTarget.All, new object[] { state });
             else return;
         }
-        else AccessTools.Method(typeof(ExtractionPoint), "StateSetRPC").Invoke(ep, new object[] { state, default(PhotonMessageInfo) });
+        else AccessTools.Method(typeof(ExtractionPoint), "StateSetRPC").Invoke(point, new object[] { state, default(PhotonMessageInfo) });
     }
 
     private static void RestoreStates(Enemy en, EnemySnap es)
@@ -749,15 +749,15 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
         Acc.Set(rdLocal, "extractionPointsCompleted", (int)d[8]);
         Acc.Set(rdLocal, "allExtractionPointsCompleted", (bool)d[9]);
         Acc.Set(rdLocal, "extractionPointActive", (bool)d[10]);
-        int cpv = (int)d[11];
+        int currentView = (int)d[11];
         // Ohne Hinweis wird die gültige Extraktion über ihre Ansicht gesucht.
-        var okCur = currentHint;
-        if (okCur == null && cpv != 0)
+        var current = currentHint;
+        if (current == null && currentView != 0)
         {
-            var pv = PhotonView.Find(cpv);
-            okCur = pv != null ? pv.GetComponent<ExtractionPoint>() : null;
+            var pv = PhotonView.Find(currentView);
+            current = pv != null ? pv.GetComponent<ExtractionPoint>() : null;
         }
-        Acc.Set(rdLocal, "extractionPointCurrent", okCur);
+        Acc.Set(rdLocal, "extractionPointCurrent", current);
         Acc.Set(rdLocal, "extractionPointSurplus", (int)d[12]);
         Acc.Set(rdLocal, "totalHaul", (int)d[13]);
         rdLocal.extractionPointDeductionDone = (bool)d[14];
@@ -810,7 +810,7 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
 
     private class ExtSnap
     {
-        public ExtractionPoint ep;
+        public ExtractionPoint point;
         public ExtractionPoint.State state;
         public bool locked;
     }
