@@ -201,7 +201,7 @@ namespace SelteRel
                     break;
                 case PriceKind.Goal:
                     if (!PhotonNetwork.InRoom || SemiFunc.IsMasterClientOrSingleplayer()) HostGoal(o.amount);
-                    else PhotonNetwork.RaiseEvent((byte)174, new object[] { 3, o.amount },
+                    else PhotonNetwork.RaiseEvent(TarotCards.Ev, new object[] { TarotCards.MsgGoal, o.amount },
                         new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, SendOptions.SendReliable);
                     break;
                 case PriceKind.Voice:
@@ -231,9 +231,9 @@ namespace SelteRel
                 }
                 else
                 {
-                    var m = new object[] { 2, (int)g.kind, g.item ?? "", (int)g.crystal, pos };
+                    var m = new object[] { TarotCards.MsgGift, (int)g.kind, g.item ?? "", (int)g.crystal, pos };
                     if (!PhotonNetwork.InRoom || SemiFunc.IsMasterClientOrSingleplayer()) HostGift(m);
-                    else PhotonNetwork.RaiseEvent((byte)174, m,
+                    else PhotonNetwork.RaiseEvent(TarotCards.Ev, m,
                         new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, SendOptions.SendReliable);
                     pos += fwd * 0.1f + Vector3.up * 0.35f;
                 }
