@@ -56,13 +56,13 @@ namespace SelteRel
         public static int TeamLevel(OracleUp u)
         {
             if (!PhotonNetwork.InRoom) return levels[(int)u];
-            int max = 0;
+            int sum = 0;
             foreach (var p in PhotonNetwork.PlayerList)
             {
                 if (!p.CustomProperties.TryGetValue(PropUps, out var v)) continue;
-                if (v is int[] a && a.Length > (int)u) max += a[(int)u];
+                if (v is int[] a && a.Length > (int)u) sum += a[(int)u];
             }
-            return max;
+            return sum;
         }
         /// <summary>team-weiter Höchststand.</summary>
         public static int TeamMax(OracleUp u)
