@@ -94,7 +94,7 @@ namespace SelteRel
             var rank = VisitRank;
             if (rank == 0 && UnityEngine.Random.value >= 0.25f) return null;
             var o = new OracleOffer { rank = rank, free = new OfferSide() };
-            o.free.gifts.Add(PickGift(rank == 0 ? 0 : rank));
+            o.free.gifts.Add(PickGift(rank));
             if (rank > 0)
             {
                 o.paid = new OfferSide();
