@@ -122,16 +122,16 @@ namespace SelteRel
 
         static Gift PickGift(int q, bool paid = false)
         {
-            float w = UnityEngine.Random.value;
+            float roll = UnityEngine.Random.value;
             var open = Enumerable.Range(0, 4).Where(i => levels[i] < UpMax[i]).ToList();
-            if (open.Count > 0 && ((q >= 3 && w < 0.35f) || (q == 2 && paid && w < 0.25f)))
+            if (open.Count > 0 && ((q >= 3 && roll < 0.35f) || (q == 2 && paid && roll < 0.25f)))
             {
                 var u = (OracleUp)open[UnityEngine.Random.Range(0, open.Count)];
                 return new Gift { kind = GiftKind.OracleUp, up = u, name = UpName(u) + " " + Roman(levels[(int)u] + 1) };
             }
-            var up = Items(true);
-            if (up.Count > 0 && ((q >= 3 && w < 0.75f) || (q == 2 && w < 0.45f) || (q == 1 && paid && w < 0.3f)))
-            { var it = up[UnityEngine.Random.Range(0, up.Count)]; return new Gift { kind = GiftKind.Upgrade, item = it.name, name = NameOf(it) }; }
+            var upgrades = Items(true);
+            if (upgrades.Count > 0 && ((q >= 3 && roll < 0.75f) || (q == 2 && roll < 0.45f) || (q == 1 && paid && roll < 0.3f)))
+            { var it = upgrades[UnityEngine.Random.Range(0, upgrades.Count)]; return new Gift { kind = GiftKind.Upgrade, item = it.name, name = NameOf(it) }; }
             if (q <= 1 && UnityEngine.Random.value < 0.35f)
             {
                 var kinds = new[] { SoulType.Chain, SoulType.Shatter, SoulType.Treasure, SoulType.BlackHole, SoulType.Rewind, SoulType.Silence, SoulType.Energy, SoulType.Switch };
