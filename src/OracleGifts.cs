@@ -120,19 +120,19 @@ namespace SelteRel
 
         static string NameOf(Item i) => !string.IsNullOrEmpty(i.itemName) && i.itemName != "N/A" ? i.itemName : i.name;
 
-        static Gift PickGift(int q, bool paid = false)
+        static Gift PickGift(int tier, bool paid = false)
         {
             float roll = UnityEngine.Random.value;
             var open = Enumerable.Range(0, 4).Where(i => levels[i] < UpMax[i]).ToList();
-            if (open.Count > 0 && ((q >= 3 && roll < 0.35f) || (q == 2 && paid && roll < 0.25f)))
+            if (open.Count > 0 && ((tier >= 3 && roll < 0.35f) || (tier == 2 && paid && roll < 0.25f)))
             {
                 var u = (OracleUp)open[UnityEngine.Random.Range(0, open.Count)];
                 return new Gift { kind = GiftKind.OracleUp, up = u, name = UpName(u) + " " + Roman(levels[(int)u] + 1) };
             }
             var upgrades = Items(true);
-            if (upgrades.Count > 0 && ((q >= 3 && roll < 0.75f) || (q == 2 && roll < 0.45f) || (q == 1 && paid && roll < 0.3f)))
+            if (upgrades.Count > 0 && ((tier >= 3 && roll < 0.75f) || (tier == 2 && roll < 0.45f) || (tier == 1 && paid && roll < 0.3f)))
             { var it = upgrades[UnityEngine.Random.Range(0, upgrades.Count)]; return new Gift { kind = GiftKind.Upgrade, item = it.name, name = NameOf(it) }; }
-            if (q <= 1 && UnityEngine.Random.value < 0.35f)
+            if (tier <= 1 && UnityEngine.Random.value < 0.35f)
             {
                 var kinds = new[] { SoulType.Chain, SoulType.Shatter, SoulType.Treasure, SoulType.BlackHole, SoulType.Rewind, SoulType.Silence, SoulType.Energy, SoulType.Switch };
                 var k = kinds[UnityEngine.Random.Range(0, kinds.Length)];
@@ -140,8 +140,8 @@ namespace SelteRel
             }
             var all = Items(false);
             if (all.Count == 0) { var k = SoulType.Energy; return new Gift { kind = GiftKind.Crystal, crystal = k, name = SoulCrystals.NameOf(k) }; }
-            float lo = q <= 0 ? 0f : q == 1 ? 0.1f : q == 2 ? 0.35f : 0.6f;
-            float hi = q <= 0 ? 0.45f : q == 1 ? 0.6f : q == 2 ? 0.85f : 1f;
+            float lo = tier <= 0 ? 0f : tier == 1 ? 0.1f : tier == 2 ? 0.35f : 0.6f;
+            float hi = tier <= 0 ? 0.45f : tier == 1 ? 0.6f : tier == 2 ? 0.85f : 1f;
             int a = Mathf.Clamp(Mathf.FloorToInt(lo * all.Count), 0, all.Count - 1);
             int b = Mathf.Clamp(Mathf.CeilToInt(hi * all.Count), a + 1, all.Count);
             var it2 = all[UnityEngine.Random.Range(a, b)];
