@@ -48,9 +48,7 @@ namespace SelteRel
         static void Publish()
         {
             if (!PhotonNetwork.InRoom) return;
-            var lp = PhotonNetwork.LocalPlayer;
-            var h = new Hashtable { { PropUps, (int[])levels.Clone() } };
-            lp.SetCustomProperties(h);
+            PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { PropUps, (int[])levels.Clone() } });
         }
         /// <summary>team-weiter Stand des Upgrades – jeder bekommt den Bonus.</summary>
         public static int TeamLevel(OracleUp u)
@@ -207,9 +205,7 @@ namespace SelteRel
                 case PriceKind.Voice:
                     if (PhotonNetwork.InRoom)
                     {
-                        var lp = PhotonNetwork.LocalPlayer;
-                        var h = new Hashtable { { PropMute, PhotonNetwork.Time + o.amount } };
-                        lp.SetCustomProperties(h);
+                        PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { PropMute, PhotonNetwork.Time + o.amount } });
                     }
                     break;
                 case PriceKind.Curse:
