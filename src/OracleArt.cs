@@ -148,10 +148,9 @@ namespace SelteRel
                     col += new Color(0.35f, 0.35f, 0.55f) * hi * 0.35f;
                     // Goldene Streifen unten und an den Seiten.
                     float xm = Mathf.Min(u, 1f - u);
-                    float bv = v;
                     // Row 0 is the bottom of a Unity texture, so peaks at v = 0.045 and 0.070 put
                     // two gold lines along the hem.
-                    float trim = Mathf.Max(Band(bv, 0.045f, 0.008f), Band(bv, 0.070f, 0.004f));
+                    float trim = Mathf.Max(Band(v, 0.045f, 0.008f), Band(v, 0.070f, 0.004f));
                     // xm is the distance to the nearer side, so the side stripes mirror.
                     trim = Mathf.Max(trim, Mathf.Max(Band(xm, 0.035f, 0.007f), Band(xm, 0.055f, 0.0035f)));
                     col = Color.Lerp(col, new Color(0.85f, 0.65f, 0.32f) * (0.75f + 0.25f * fold), trim);
