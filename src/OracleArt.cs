@@ -71,9 +71,9 @@ namespace SelteRel
                     Vector3 q = dir * 2.2f + new Vector3(5f, 5f, 5f);
                     // Domain warp: three offset noise samples shift where the detail noise is
                     // read, which bends the clouds.
-                    Vector3 w1 = new Vector3(Fbm(q, 3), Fbm(q + new Vector3(4.2f, 1.3f, 2.7f), 3),
+                    Vector3 warp = new Vector3(Fbm(q, 3), Fbm(q + new Vector3(4.2f, 1.3f, 2.7f), 3),
                         Fbm(q + new Vector3(1.7f, 9.2f, 3.1f), 3));
-                    float detail = Fbm(q + w1 * 2.4f, 4);
+                    float detail = Fbm(q + warp * 2.4f, 4);
                     // Gaussian falloff from the plane normal to milky. It is 1 on the plane, about
                     // 0.37 at a dot of 0.32, and under 0.01 at 0.7.
                     float band = Mathf.Exp(-Mathf.Pow(Vector3.Dot(dir, milky) / 0.32f, 2f));
@@ -81,10 +81,10 @@ namespace SelteRel
                     // the band, clouds keep 20% strength.
                     float cloud = Mathf.Clamp01((detail - 0.46f) * 2.2f) * (0.2f + 0.8f * band);
                     // Zwei Farben fließen ineinander, dazu in der Milchstraße ein warmer Ton.
-                    float huew = Fbm(q * 0.7f + new Vector3(9f, 2f, 4f), 2);
+                    float hue = Fbm(q * 0.7f + new Vector3(9f, 2f, 4f), 2);
                     Color cloudCol = Color.Lerp(new Color(0.20f, 0.12f, 0.38f), new Color(0.08f, 0.16f, 0.42f),
-                        Mathf.SmoothStep(0.35f, 0.65f, huew));
-                    cloudCol = Color.Lerp(cloudCol, new Color(0.55f, 0.42f, 0.30f), Mathf.Clamp01((huew - 0.68f) * 4f) * band * 0.6f);
+                        Mathf.SmoothStep(0.35f, 0.65f, hue));
+                    cloudCol = Color.Lerp(cloudCol, new Color(0.55f, 0.42f, 0.30f), Mathf.Clamp01((hue - 0.68f) * 4f) * band * 0.6f);
                     Color col = new Color(0.006f, 0.006f, 0.02f) + cloudCol * cloud * 0.7f
                         + new Color(0.2f, 0.2f, 0.35f) * band * 0.08f;
                     // Sterne: mehr in der Milchstraße, ein paar sehr helle mit Schimmer
