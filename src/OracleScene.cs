@@ -96,11 +96,11 @@ internal class OracleScene
         // The sphere primitive has diameter 1, so this gives radius Dome; the star layers sit
         // inside at 0.55 to 0.93 of it.
         dome.transform.localScale = Vector3.one * Dome * 2f;
-        var darkMat = ShadowArt.SpriteMat(OracleArt.Nebula(), Color.white);
+        var domeMat = ShadowArt.SpriteMat(OracleArt.Nebula(), Color.white);
         // Die Galaxie muss hinter allem liegen, auch hinter den Wolken; der Tiefentest entscheidet sonst falsch.
-        darkMat.renderQueue = 1000;
+        domeMat.renderQueue = 1000;
         var domeR = dome.GetComponent<MeshRenderer>();
-        domeR.sharedMaterial = darkMat;
+        domeR.sharedMaterial = domeMat;
         domeR.shadowCastingMode = ShadowCastingMode.Off;
         domeR.receiveShadows = false;
         starLayers.Add((OracleArt.Stars(root, origin, Dome * 0.55f, 500, 0.25f, 0.7f), 0.35f));
@@ -133,11 +133,11 @@ internal class OracleScene
         var waterR = water.AddComponent<MeshRenderer>();
         waterR.sharedMaterial = OracleArt.Water();
         waterR.shadowCastingMode = ShadowCastingMode.Off;
-        var wall = new GameObject("Boden");
-        wall.transform.SetParent(root, false);
-        wall.transform.position = origin + Vector3.down * 0.5f;
+        var floor = new GameObject("Boden");
+        floor.transform.SetParent(root, false);
+        floor.transform.position = origin + Vector3.down * 0.5f;
         // A 114-unit square, 1 thick and centred 0.5 down, so its top is level with the water.
-        wall.AddComponent<BoxCollider>().size = new Vector3(Walk * 3f, 1f, Walk * 3f);
+        floor.AddComponent<BoxCollider>().size = new Vector3(Walk * 3f, 1f, Walk * 3f);
         for (int i = 0; i < 28; i++)
         {
             float a = i * Mathf.PI * 2f / 28f;
@@ -172,13 +172,13 @@ internal class OracleScene
         figure = OracleFigure.Build(root, figPos, face, false);
 
         // Spiegelbild unter der Wasserfläche
-        var mrootGo = new GameObject("Spiegelbild").transform;
-        mrootGo.SetParent(root, false);
-        mrootGo.position = origin;
+        var mirrorRoot = new GameObject("Spiegelbild").transform;
+        mirrorRoot.SetParent(root, false);
+        mirrorRoot.position = origin;
         // Flipping Y about the water plane at origin makes the reflection. Children are placed in
         // local space, hence figPos - origin.
-        mrootGo.localScale = new Vector3(1f, -1f, 1f);
-        mirror = OracleFigure.Build(mrootGo, figPos - origin, face, true);
+        mirrorRoot.localScale = new Vector3(1f, -1f, 1f);
+        mirror = OracleFigure.Build(mirrorRoot, figPos - origin, face, true);
 
         // Bauwerk: einmal echt, einmal im Spiegelbild
         var archRoot = new GameObject("Bauwerk").transform;
@@ -186,7 +186,7 @@ internal class OracleScene
         archRoot.position = origin;
         Architecture(archRoot, false);
         var archMirror = new GameObject("Bauwerk_Spiegel").transform;
-        archMirror.SetParent(mrootGo, false);
+        archMirror.SetParent(mirrorRoot, false);
         Architecture(archMirror, true);
 
         // Vorhänge: zwei Stoffbahnen vor der Gestalt, links und rechts
@@ -246,8 +246,8 @@ internal class OracleScene
         for (int i = 0; i < 12; i++)
         {
             // Die Streben der Bühne, alle 30°
-            float j = i * 30f;
-            var dir = Quaternion.Euler(0f, j, 0f) * fwd;
+            float ang = i * 30f;
+            var dir = Quaternion.Euler(0f, ang, 0f) * fwd;
             Piece(parent, MeshKit.BevelBox(new Vector3(0.06f, 0.02f, 1.6f), 0.005f), goldInlay,
                 stage + dir * 3.95f + Vector3.up * 0.19f, Quaternion.LookRotation(dir), Vector3.one);
         }
@@ -560,7 +560,7 @@ internal class OracleScene
                 float ang = Vector3.Angle(cam.transform.forward, c.Center - cam.transform.position);
                 if (ang < best) { best = ang; hover = c; }
             }
-            float dw = t - offerStart;
+            float waited = t - offerStart;
             // With only a free card there is no prompt, no countdown and no key input, and the
             // card is taken after 3.5 seconds. With two cards the choice times out after 15
             // seconds.
@@ -568,10 +568,10 @@ internal class OracleScene
             var text = forced ? "" : hover == null ? L.T("Schau eine Karte an und drücke die Interaktionstaste.", "Look at a card and press the interact key.")
                 : hover.Paid ? offer.paid!.Label + "\n<color=#ff9a9a>" + offer.paid.PriceText + "</color>" : offer.free.Label + "\n<color=#bfffbf>" + L.T("gratis", "free") + "</color>";
             // The countdown rounds up: at 0 seconds it shows 15, at 14.2 it shows 1.
-            subtitle.text = text + (forced ? "" : $"\n<size=70%>({Mathf.CeilToInt(15f - dw)})</size>");
+            subtitle.text = text + (forced ? "" : $"\n<size=70%>({Mathf.CeilToInt(15f - waited)})</size>");
 
             bool pick = !forced && hover != null && SemiFunc.InputDown(InputKey.Interact);
-            if (pick || dw >= (forced ? 3.5f : 15f))
+            if (pick || waited >= (forced ? 3.5f : 15f))
             {
                 // A timeout always gives the free card, since paid needs an actual pick.
                 bool paid = pick && hover!.Paid;
