@@ -190,7 +190,7 @@ internal class OracleScene
         Architecture(archMirror, true);
 
         // Vorhänge: zwei Stoffbahnen vor der Gestalt, links und rechts
-        curtainMat = ShadowArt.SpriteMat(OracleArt.Curtain(), new Color(1f, 1f, 1f, 1f));
+        curtainMat = ShadowArt.SpriteMat(OracleArt.Curtain(), Color.white);
         curtainL = Curtain(figPos + right * -6.5f + Vector3.up * 8f, face);
         curtainR = Curtain(figPos + right * 6.5f + Vector3.up * 8f, face);
 
