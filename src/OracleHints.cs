@@ -107,9 +107,9 @@ namespace SelteRel
         // Wie viele Gegner diese Ebene hat und welcher davon der schwerste ist.
         static string LevelWarning()
         {
-            EnemyDirector ee = EnemyDirector.instance;
-            var all = ee != null && ee.enemiesSpawned != null
-                ? ee.enemiesSpawned.Where(e => e != null && !Compat.IsPhantom(e)).ToList()
+            EnemyDirector director = EnemyDirector.instance;
+            var all = director != null && director.enemiesSpawned != null
+                ? director.enemiesSpawned.Where(e => e != null && !Compat.IsPhantom(e)).ToList()
                 : new List<EnemyParent>();
             if (all.Count == 0)
                 return L.T("In diesen Mauern ist es still. Zu still vielleicht.", "It is quiet within these walls. Too quiet, perhaps.");
