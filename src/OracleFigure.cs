@@ -236,7 +236,7 @@ namespace SelteRel
                 new Vector2(2.75f, 3.1f), new Vector2(2.45f, 1.5f), new Vector2(2.3f, 0.5999999f), new Vector2(0.05f, 0.5499997f)
             }, 56, 9, 0.12f), cloth, Vector3.zero, Vector3.zero, Vector3.one, "Mantel");
 
-            // The 7° tilt, the height and the 0.92 depth match the collar at 221, and Tick
+            // The 7° tilt, the height and the 0.92 depth match the collar below, and Tick
             // restates the 7° base tilt. The hood's base radius of 2.05 matches the collar's inner
             // radius.
             hood = Empty(body, new Vector3(0f, 6.2999997f, -0.15f), new Vector3(7f, 0f, 0f), "Kapuze");

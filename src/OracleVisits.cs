@@ -10,7 +10,7 @@ namespace SelteRel
 {
     /// <summary>
     /// Rolls for a random vision visit every 15 seconds during a level. The test key skips every
-    /// odd and timer.
+    /// odds and timer.
     /// </summary>
     internal class OracleVisits : MonoBehaviour
     {
