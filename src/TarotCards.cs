@@ -181,8 +181,8 @@ internal class TarotCards : MonoBehaviour, IOnEventCallback
         {
             eq = go.AddComponent<ItemEquippable>();
             eq.ObstructionLayers = (LayerMask)(-1);
-            var refresh = go.GetComponent<PhotonView>();
-            if (refresh != null) refresh.RefreshRpcMonoBehaviourCache();
+            var view = go.GetComponent<PhotonView>();
+            if (view != null) view.RefreshRpcMonoBehaviourCache();
         }
         eq.ItemIcon = TarotArt.Icon(rank);
         Plugin.Log.LogInfo("[SelteRel][TAROT] " + RankName(rank) + " bereit");
