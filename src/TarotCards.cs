@@ -127,10 +127,10 @@ internal class TarotCards : MonoBehaviour, IOnEventCallback
         foreach (var l in go.GetComponentsInChildren<Light>(true)) l.enabled = false;
 
         var cols = go.GetComponentsInChildren<Collider>(true).Where(c => c.enabled && !c.isTrigger).ToList();
-        var c0 = cols.Count > 0 ? cols.Aggregate(cols[0].bounds, (b, c) => { b.Encapsulate(c.bounds); return b; }).center : go.transform.position;
+        var center = cols.Count > 0 ? cols.Aggregate(cols[0].bounds, (b, c) => { b.Encapsulate(c.bounds); return b; }).center : go.transform.position;
         var holder = new GameObject("TarotOptik").transform;
         holder.SetParent(go.transform, false);
-        holder.position = c0;
+        holder.position = center;
         // Parentscale rausdividieren, sonst wird die tragbare Karte riesig.
         var gs = go.transform.lossyScale;
         holder.localScale = new Vector3(1f / Mathf.Max(1e-4f, gs.x), 1f / Mathf.Max(1e-4f, gs.y), 1f / Mathf.Max(1e-4f, gs.z));
