@@ -382,7 +382,7 @@ internal static class TarotArt
                 c += Gold * hex * 0.6f;
                 if (band > 0f)
                 {
-                    float ring = Mathf.Abs(Mathf.Abs(thick) - band * 1.0f);
+                    float ring = Mathf.Abs(Mathf.Abs(thick) - band);
                     if (Mathf.Abs(thick) < band) c = Color.Lerp(new Color(0.9f, 0.88f, 0.8f), c, 0.15f);
                     if (ring < 0.12f && Mathf.Abs(thick) < band + 0.12f) c = Gold;
                 }
@@ -441,7 +441,6 @@ internal static class TarotArt
     {
         rank = Mathf.Clamp(rank, 1, 3);
         if (icons[rank] != null) return icons[rank]!;
-        var tex = Front(rank);
-        return icons[rank] = Sprite.Create(tex, new Rect(0, 0, Wd, Ht), new Vector2(0.5f, 0.5f), 100f);
+        return icons[rank] = Sprite.Create(Front(rank), new Rect(0, 0, Wd, Ht), new Vector2(0.5f, 0.5f), 100f);
     }
 }
