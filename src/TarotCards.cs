@@ -375,11 +375,11 @@ internal static class TarotArt
                 // Auge.
                 float half = (u - 0.5f) / 0.34f, thick = (v - 0.6f) / 0.11f;
                 float band = 1f - half * half;
-                float cloud = Mathf.Sqrt((u - 0.5f) * (u - 0.5f) * 2.9f + (v - 0.6f) * (v - 0.6f));
+                float eyeDist = Mathf.Sqrt((u - 0.5f) * (u - 0.5f) * 2.9f + (v - 0.6f) * (v - 0.6f));
                 // Strahlenkranz um das Auge.
-                float hex = Mathf.Pow(Mathf.Abs(Mathf.Sin(Mathf.Atan2(v - 0.6f, (u - 0.5f) * 0.6f) * 6f)), 12f)
-                    * Mathf.Clamp01(1f - cloud / 0.30f) * Mathf.Clamp01((cloud - 0.12f) / 0.03f);
-                c += Gold * hex * 0.6f;
+                float rays = Mathf.Pow(Mathf.Abs(Mathf.Sin(Mathf.Atan2(v - 0.6f, (u - 0.5f) * 0.6f) * 6f)), 12f)
+                    * Mathf.Clamp01(1f - eyeDist / 0.30f) * Mathf.Clamp01((eyeDist - 0.12f) / 0.03f);
+                c += Gold * rays * 0.6f;
                 if (band > 0f)
                 {
                     float ring = Mathf.Abs(Mathf.Abs(thick) - band);
@@ -390,14 +390,14 @@ internal static class TarotArt
                 if (dist < 0.055f) c = Color.Lerp(new Color(0.55f, 0.3f, 1f), new Color(1f, 0.95f, 1f), Mathf.Clamp01(1 - dist / 0.03f));
                 if (dist < 0.018f) c = new Color(0.05f, 0f, 0.10f);
                 // Rang-Striche darunter, in Gold.
-                const float dWd = 0.035f, gap = 0.075f;
-                float total = rank * dWd + (rank - 1) * (gap - dWd);
+                const float dashWd = 0.035f, gap = 0.075f;
+                float total = rank * dashWd + (rank - 1) * (gap - dashWd);
                 float left = 0.5f - total / 2f;
                 if (v > 0.12f && v < 0.24f)
                     for (int i = 0; i < rank; i++)
                     {
                         float dl = left + i * gap;
-                        if (u > dl && u < dl + dWd) c = Gold;
+                        if (u > dl && u < dl + dashWd) c = Gold;
                     }
                 // Goldlinien unter und über den Strichen.
                 if (v > 0.115f && v < 0.13f || v > 0.23f && v < 0.245f)
