@@ -337,11 +337,11 @@ internal class OracleScene
         // curtainR is set and cleared together with curtainL, so checking one covers both.
         if (curtainL != null)
         {
-            var src = origin + fwd * OracleDistance + Vector3.up * 8f;
+            var center = origin + fwd * OracleDistance + Vector3.up * 8f;
             // Each curtain slides up to 14 units outward from its closed centre at 6.5, where the
             // two 13-wide quads meet edge to edge.
-            curtainL.position = src - right * (6.5f + open * 14f);
-            curtainR.position = src + right * (6.5f + open * 14f);
+            curtainL.position = center - right * (6.5f + open * 14f);
+            curtainR.position = center + right * (6.5f + open * 14f);
             // Both curtains share this material, so one colour change fades both.
             curtainMat.color = new Color(1f, 1f, 1f, 1f - open);
             if (open >= 1f)
