@@ -48,21 +48,19 @@ namespace SelteRel
         static void Publish()
         {
             if (!PhotonNetwork.InRoom) return;
-            var lp = PhotonNetwork.LocalPlayer;
-            var h = new Hashtable { { PropUps, (int[])levels.Clone() } };
-            lp.SetCustomProperties(h);
+            PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { PropUps, (int[])levels.Clone() } });
         }
         /// <summary>team-weiter Stand des Upgrades – jeder bekommt den Bonus.</summary>
         public static int TeamLevel(OracleUp u)
         {
             if (!PhotonNetwork.InRoom) return levels[(int)u];
-            int max = 0;
+            int sum = 0;
             foreach (var p in PhotonNetwork.PlayerList)
             {
                 if (!p.CustomProperties.TryGetValue(PropUps, out var v)) continue;
-                if (v is int[] a && a.Length > (int)u) max += a[(int)u];
+                if (v is int[] a && a.Length > (int)u) sum += a[(int)u];
             }
-            return max;
+            return sum;
         }
         /// <summary>team-weiter Höchststand.</summary>
         public static int TeamMax(OracleUp u)
@@ -94,7 +92,7 @@ namespace SelteRel
             var rank = VisitRank;
             if (rank == 0 && UnityEngine.Random.value >= 0.25f) return null;
             var o = new OracleOffer { rank = rank, free = new OfferSide() };
-            o.free.gifts.Add(PickGift(rank == 0 ? 0 : rank));
+            o.free.gifts.Add(PickGift(rank));
             if (rank > 0)
             {
                 o.paid = new OfferSide();
@@ -120,19 +118,19 @@ namespace SelteRel
 
         static string NameOf(Item i) => !string.IsNullOrEmpty(i.itemName) && i.itemName != "N/A" ? i.itemName : i.name;
 
-        static Gift PickGift(int q, bool paid = false)
+        static Gift PickGift(int tier, bool paid = false)
         {
-            float w = UnityEngine.Random.value;
+            float roll = UnityEngine.Random.value;
             var open = Enumerable.Range(0, 4).Where(i => levels[i] < UpMax[i]).ToList();
-            if (open.Count > 0 && ((q >= 3 && w < 0.35f) || (q == 2 && paid && w < 0.25f)))
+            if (open.Count > 0 && ((tier >= 3 && roll < 0.35f) || (tier == 2 && paid && roll < 0.25f)))
             {
                 var u = (OracleUp)open[UnityEngine.Random.Range(0, open.Count)];
                 return new Gift { kind = GiftKind.OracleUp, up = u, name = UpName(u) + " " + Roman(levels[(int)u] + 1) };
             }
-            var up = Items(true);
-            if (up.Count > 0 && ((q >= 3 && w < 0.75f) || (q == 2 && w < 0.45f) || (q == 1 && paid && w < 0.3f)))
-            { var it = up[UnityEngine.Random.Range(0, up.Count)]; return new Gift { kind = GiftKind.Upgrade, item = it.name, name = NameOf(it) }; }
-            if (q <= 1 && UnityEngine.Random.value < 0.35f)
+            var upgrades = Items(true);
+            if (upgrades.Count > 0 && ((tier >= 3 && roll < 0.75f) || (tier == 2 && roll < 0.45f) || (tier == 1 && paid && roll < 0.3f)))
+            { var it = upgrades[UnityEngine.Random.Range(0, upgrades.Count)]; return new Gift { kind = GiftKind.Upgrade, item = it.name, name = NameOf(it) }; }
+            if (tier <= 1 && UnityEngine.Random.value < 0.35f)
             {
                 var kinds = new[] { SoulType.Chain, SoulType.Shatter, SoulType.Treasure, SoulType.BlackHole, SoulType.Rewind, SoulType.Silence, SoulType.Energy, SoulType.Switch };
                 var k = kinds[UnityEngine.Random.Range(0, kinds.Length)];
@@ -140,8 +138,8 @@ namespace SelteRel
             }
             var all = Items(false);
             if (all.Count == 0) { var k = SoulType.Energy; return new Gift { kind = GiftKind.Crystal, crystal = k, name = SoulCrystals.NameOf(k) }; }
-            float lo = q <= 0 ? 0f : q == 1 ? 0.1f : q == 2 ? 0.35f : 0.6f;
-            float hi = q <= 0 ? 0.45f : q == 1 ? 0.6f : q == 2 ? 0.85f : 1f;
+            float lo = tier <= 0 ? 0f : tier == 1 ? 0.1f : tier == 2 ? 0.35f : 0.6f;
+            float hi = tier <= 0 ? 0.45f : tier == 1 ? 0.6f : tier == 2 ? 0.85f : 1f;
             int a = Mathf.Clamp(Mathf.FloorToInt(lo * all.Count), 0, all.Count - 1);
             int b = Mathf.Clamp(Mathf.CeilToInt(hi * all.Count), a + 1, all.Count);
             var it2 = all[UnityEngine.Random.Range(a, b)];
@@ -201,15 +199,13 @@ namespace SelteRel
                     break;
                 case PriceKind.Goal:
                     if (!PhotonNetwork.InRoom || SemiFunc.IsMasterClientOrSingleplayer()) HostGoal(o.amount);
-                    else PhotonNetwork.RaiseEvent((byte)174, new object[] { 3, o.amount },
+                    else PhotonNetwork.RaiseEvent(TarotCards.Ev, new object[] { TarotCards.MsgGoal, o.amount },
                         new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, SendOptions.SendReliable);
                     break;
                 case PriceKind.Voice:
                     if (PhotonNetwork.InRoom)
                     {
-                        var lp = PhotonNetwork.LocalPlayer;
-                        var h = new Hashtable { { PropMute, PhotonNetwork.Time + o.amount } };
-                        lp.SetCustomProperties(h);
+                        PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { PropMute, PhotonNetwork.Time + o.amount } });
                     }
                     break;
                 case PriceKind.Curse:
@@ -231,9 +227,9 @@ namespace SelteRel
                 }
                 else
                 {
-                    var m = new object[] { 2, (int)g.kind, g.item ?? "", (int)g.crystal, pos };
+                    var m = new object[] { TarotCards.MsgGift, (int)g.kind, g.item ?? "", (int)g.crystal, pos };
                     if (!PhotonNetwork.InRoom || SemiFunc.IsMasterClientOrSingleplayer()) HostGift(m);
-                    else PhotonNetwork.RaiseEvent((byte)174, m,
+                    else PhotonNetwork.RaiseEvent(TarotCards.Ev, m,
                         new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, SendOptions.SendReliable);
                     pos += fwd * 0.1f + Vector3.up * 0.35f;
                 }
