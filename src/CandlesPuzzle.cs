@@ -1,5 +1,4 @@
 using BepInEx;
-using Dreamers;
 using Photon.Pun;
 using UnityEngine;
 using static SelteRel.ShadowArt;
