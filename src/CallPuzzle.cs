@@ -63,7 +63,7 @@ internal class CallPuzzle : ShadowPuzzle
         {
             sendTimer = .25f;
             // Unter einer ganzen Einheit wird noch nicht gesendet.
-            if (acc >= 1) { Send(6, Mathf.RoundToInt(acc)); acc = 0; }
+            if (acc >= 1) { Send(ShadowObjects.ActStep, Mathf.RoundToInt(acc)); acc = 0; }
         }
     }
 }

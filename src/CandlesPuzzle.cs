@@ -111,7 +111,7 @@ internal class CandlesPuzzle : ShadowPuzzle
                 waitUntil = Time.time + 0.3f;
                 // After a click, the next hint needs 8.5 s of idling.
                 idle = -6f;
-                Send(5, i);
+                Send(ShadowObjects.ActPick, i);
                 break;
             }
     }

@@ -138,7 +138,7 @@ internal class CupsPuzzle : ShadowPuzzle
                     {
                         phase = Phase.Sent; t = 0f;
                         // The slot is sent, not the cup index.
-                        Send(5, slotOf[i]);
+                        Send(ShadowObjects.ActPick, slotOf[i]);
                         break;
                     }
                 break;

@@ -134,6 +134,6 @@ internal class DicePuzzle : ShadowPuzzle
         if (!LookingAt(dice[0].position, 0.11f, 3.5f, out _) &&
             !LookingAt(dice[1].position, 0.11f, 3.5f, out _)) return;
         waitUntil = Time.time + 2.2f;
-        Send(5, 0);
+        Send(ShadowObjects.ActPick, 0);
     }
 }

@@ -94,6 +94,6 @@ internal class EyesPuzzle : ShadowPuzzle
         // Further clicks are ignored for 0.4 s after a pick.
         waitUntil = Time.time + .4f;
         // The eye index is sent, not its bit.
-        Send(5, pick);
+        Send(ShadowObjects.ActPick, pick);
     }
 }

@@ -101,6 +101,6 @@ internal class HiLoPuzzle : ShadowPuzzle
 
         if (hit == 0) upFlash = 1f; else downFlash = 1f;
         waitUntil = Time.time + 1.0f;
-        Send(5, hit);
+        Send(ShadowObjects.ActPick, hit);
     }
 }

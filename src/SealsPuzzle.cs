@@ -296,7 +296,7 @@ class SealsPuzzle : ShadowPuzzle
                 seals[i].SetActive(false);
                 if (tethers[i] != null) tethers[i].enabled = false;
                 Vfx.Sparks(pos, new Color(1f, 0.35f, 0.1f), 20, 2.5f);
-                Send(1, i);   // Siegel gebrochen
+                Send(ShadowObjects.ActTear, i);   // Siegel gebrochen
             }
         }
 

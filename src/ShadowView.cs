@@ -275,7 +275,7 @@ namespace SelteRel
             touchWait = Time.time + 1f;
             Kick(0.4f);
             // Only the request is sent. Starting the puzzle waits for the host.
-            ShadowObjects.Instance?.SendAction(Data.id, 7, 0, 0);
+            ShadowObjects.Instance?.SendAction(Data.id, ShadowObjects.ActStart, 0, 0);
         }
 
         private string ScreenText()

@@ -150,7 +150,7 @@ class SilencePuzzle : ShadowPuzzle
                     string why = !inCircle ? "Kreis verlassen" : moves ? "bewegt" : loudT >= 0.15f ? "zu laut" : turnT >= 0.2f ? "umgesehen" : "gegriffen";
                     Plugin.Log.LogInfo($"[SelteRel][SCHATTEN] #{v.Data.id} Stille gebrochen: {why} nach {time:0.0} s");
                     // Phase 3 stops the circle from re-arming right away after a failure is sent.
-                    phase = 3; time = 0; Send(2, 0);   // neu beginnen
+                    phase = 3; time = 0; Send(ShadowObjects.ActError, 0);   // neu beginnen
                 }
                 else
                 {
@@ -169,7 +169,7 @@ class SilencePuzzle : ShadowPuzzle
 
                     if (time >= Seconds)
                     {
-                        phase = 3; time = 0; Send(3, 0);   // gelöst
+                        phase = 3; time = 0; Send(ShadowObjects.ActDone, 0);   // gelöst
                     }
                 }
                 break;

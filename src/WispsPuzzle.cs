@@ -184,7 +184,7 @@ namespace SelteRel
             if (best < 0) return;
             waitUntil = Time.time + 0.35f;
             // The dark wisp's index can be sent too.
-            Send(5, best);
+            Send(ShadowObjects.ActPick, best);
         }
     }
 }
