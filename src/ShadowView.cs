@@ -226,7 +226,7 @@ namespace SelteRel
             else if (inRoom && Data.status == 0)
             {
                 TouchCheck();
-                if (Data.method == 2) MirrorPuzzle.Prewarm(Data.aux);
+                if (Data.method == (int)ShadowMethod.Mirror) MirrorPuzzle.Prewarm(Data.aux);
             }
 
             if (inRoom && screen != null)
@@ -298,27 +298,27 @@ namespace SelteRel
             // in the room, and unknown codes do nothing.
             switch (fx)
             {
-                case 0: // FX_JUMP
+                case ShadowObjects.FxError:
                     shake = 1f;
                     if (inRoom) Nightmare.Hasten(10f);
                     Vfx.Sparks(rPos, Crack, 25, 3f); SoulSounds.Break(rPos);
                     if (inRoom) { Vfx.Sparks(dPos, Crack, 30, 3.5f); Vfx.LightFlash(dPos, Crack, 5f, 3f, 0.3f); SoulSounds.Break(dPos);
                         ShadowStyle.Play(ShadowStyle.Sfx.Wrong, dPos, 1f); VanillaLook.GlitchTiny(); }
                     break;
-                case 1: // FX_HINT
+                case ShadowObjects.FxStep:
                     if (inRoom) { Vfx.Sparks(dPos, Violet, 18, 2.2f); ShadowStyle.Play(ShadowStyle.Sfx.Step, dPos, 1f); }
                     break;
-                case 4: // FX_FEED
+                case ShadowObjects.FxStart:
                     shake = Mathf.Max(shake, 0.6f);
                     if (inRoom) { Vfx.Shockwave(new Vector3(dPos.x, DreamFloorY + 0.05f, dPos.z), Violet, 1.8f, 0.6f); Vfx.LightFlash(dPos, Violet, 4f, 3f, 0.35f); ShadowStyle.Play(ShadowStyle.Sfx.Click, dPos, 1f); VanillaLook.GlitchTiny(); }
                     break;
-                case 2: // FX_BANISH
+                case ShadowObjects.FxSolved:
                     ShadowArt.BlackBurst(rPos, Mathf.Max(0.2f, HorizRadius));
                     Vfx.Shockwave(rPos, Violet, 1.6f, 0.6f); Vfx.LightFlash(rPos, Violet, 6f, 4f, 0.5f); SoulSounds.Pickup(rPos);
                     if (inRoom) { Vfx.Sparks(dPos, new Color(0.85f, 0.75f, 1f), 50, 4f); Vfx.LightFlash(dPos, Violet, 7f, 5f, 0.6f); Vfx.Shockwave(dPos, Violet, 2f, 0.6f);
                         ShadowStyle.Play(ShadowStyle.Sfx.Solved, dPos, 1f); }
                     break;
-                case 3: // FX_SHATTER
+                case ShadowObjects.FxBroken:
                     // Extents of (0.3, 0.2, 0.1) give 0.75. The result stays between 0.6 and 2.5.
                     float sz = Mathf.Clamp(RealBounds.extents.magnitude * 2f, 0.6f, 2.5f);
                     ShadowArt.BlackBurst(rPos, Mathf.Max(0.3f, HorizRadius));
