@@ -125,7 +125,7 @@ internal partial class ShadowObjects : MonoBehaviour, IOnEventCallback
             method = (int)method,
             depth = Stage(Upgrade.DeepPuzzles),
         };
-        d.integrity = d.maxIntegrity = Mathf.Max(1, 3 - Stage(Upgrade.Brittle));
+        d.integrity = d.maxIntegrity = Mathf.Max(1, MaxIntegrity - Stage(Upgrade.Brittle));
         d.value = RollValue(pr);
         InitPuzzle(d);
         data.Add(d);
@@ -251,7 +251,7 @@ internal partial class ShadowObjects : MonoBehaviour, IOnEventCallback
                 break;
             case ShadowMethod.Call:
                 if (act != ActStep) return;
-                d.callLevel = Mathf.Min((float)ShadowRules.CallFullFor(d.depth), d.callLevel + Mathf.Clamp(arg, 0, 120));
+                d.callLevel = Mathf.Min(ShadowRules.CallFullFor(d.depth), d.callLevel + Mathf.Clamp(arg, 0, 120));
                 d.lastCall = Time.time;
                 d.progress = (int)d.callLevel;
                 if (d.progress >= ShadowRules.CallFullFor(d.depth)) HostSolve(d);
@@ -369,7 +369,7 @@ internal partial class ShadowObjects : MonoBehaviour, IOnEventCallback
         {
             if (d.method != (int)ShadowMethod.Call || d.status != 0) continue;
             if (d.callLevel <= 0f || Time.time - d.lastCall < 0.5f) continue;
-            d.callLevel = Mathf.Max(0f, d.callLevel - 110f * Time.deltaTime);
+            d.callLevel = Mathf.Max(0f, d.callLevel - ShadowRules.CallDecay * Time.deltaTime);
             if ((int)d.callLevel != d.progress) { d.progress = (int)d.callLevel; any = true; }
         }
         callSend -= Time.unscaledDeltaTime;
