@@ -18,11 +18,11 @@ internal class CandlesPuzzle : ShadowPuzzle
     };
     private static readonly float[] Pitch = { 1f, 1.19f, 1.33f, 1.59f, 1.78f };
 
-    private readonly Transform[] flames = new Transform[5];
-    private readonly Material[] flameMats = new Material[5];
-    private readonly Light[] lights = new Light[5];
-    private readonly Vector3[] tops = new Vector3[5];
-    private readonly float[] flare = new float[5];
+    private readonly Transform[] flames = new Transform[ShadowRules.Candles];
+    private readonly Material[] flameMats = new Material[ShadowRules.Candles];
+    private readonly Light[] lights = new Light[ShadowRules.Candles];
+    private readonly Vector3[] tops = new Vector3[ShadowRules.Candles];
+    private readonly float[] flare = new float[ShadowRules.Candles];
     private float showTime = -1f;
     private float idle;
     private float waitUntil;
@@ -31,7 +31,7 @@ internal class CandlesPuzzle : ShadowPuzzle
     {
         var slab = PuzzleKit.Slab(v, root.transform, out _, out var right);
         var stand = ShadowStyle.Lit(new Color(0.78f, 0.72f, 0.62f), 0.15f);
-        for (int i = 0; i < 5; i++)
+        for (int i = 0; i < ShadowRules.Candles; i++)
         {
             // Candles stand 0.17 apart, centred on the slab, from -0.34 to 0.34 along right.
             var p = slab + right * ((i - 2) * 0.17f);
