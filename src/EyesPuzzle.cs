@@ -12,7 +12,7 @@ internal class EyesPuzzle : ShadowPuzzle
     /// <summary>
     /// Sized like Max, so Count must stay at or below 14.
     /// </summary>
-    readonly float[] nextBlink = new float[14], blinkUntil = new float[14];
+    readonly float[] nextBlink = new float[Max], blinkUntil = new float[Max];
     float waitUntil;
     int Real => ShadowRules.EyesReal(v.Data.depth);
     int Count => Real + ShadowRules.EyesFake(v.Data.depth);
