@@ -79,12 +79,12 @@ namespace SelteRel
                 // 6.28 is roughly 2π, so the phase is any start angle.
                 phase[i] = (float)rnd.NextDouble() * 6.28f;
                 phase2[i] = (float)rnd.NextDouble() * 6.28f;
-                // "light" marks the dark wisp. It gets the dark sprite and no lamp, so
-                // lights[Bright] stays null.
-                bool light = i == Bright;
-                wisps[i] = Quad(light ? "Dunkel" : "Funke" + i, light ? dark : bright,
-                    center, Quaternion.identity, light ? 0.2f : 0.24f).transform;
-                if (!light) lights[i] = PuzzleKit.Lamp(wisps[i], wisps[i].position,
+                // The dark wisp gets the dark sprite and no lamp, so lights[Bright] stays
+                // null.
+                bool isDark = i == Bright;
+                wisps[i] = Quad(isDark ? "Dunkel" : "Funke" + i, isDark ? dark : bright,
+                    center, Quaternion.identity, isDark ? 0.2f : 0.24f).transform;
+                if (!isDark) lights[i] = PuzzleKit.Lamp(wisps[i], wisps[i].position,
                     new Color(0.7f, 0.6f, 1f), 1.4f, 0.7f);
             }
             // Passing the same data as old and new hides wisps already caught without playing
