@@ -18,8 +18,8 @@ internal class HiLoPuzzle : ShadowPuzzle
 
     protected override void Make()
     {
-        var slab = PuzzleKit.Slab(v, root.transform, out var up, out var right);
-        var rot = Quaternion.LookRotation(-up);          // die Karte steht aufrecht, dem Betrachter zugewandt
+        var slab = PuzzleKit.Slab(v, root.transform, out var toward, out var right);
+        var rot = Quaternion.LookRotation(-toward);          // die Karte steht aufrecht, dem Betrachter zugewandt
 
         shown = v.Data.aux;
         cardMat = SpriteMat(PuzzleKit.Card(shown), Color.white);
@@ -28,7 +28,7 @@ internal class HiLoPuzzle : ShadowPuzzle
 
         // Die alte Karte liegt halb durchsichtig daneben.
         prevMat = SpriteMat(PuzzleKit.Card(1), new Color(1f, 1f, 1f, 0.45f));
-        prev = Quad("Ablage", prevMat, slab + Vector3.up * 0.12f + right * 0.36f - up * 0.05f,
+        prev = Quad("Ablage", prevMat, slab + Vector3.up * 0.12f + right * 0.36f - toward * 0.05f,
             rot * Quaternion.Euler(0f, 0f, -12f), 1f).transform;
         prev.localScale = new Vector3(0.15f, 0.21f, 1f);
         // Stays hidden until the first card change, when it shows the old value.
@@ -45,7 +45,7 @@ internal class HiLoPuzzle : ShadowPuzzle
         {
             dots[i] = Vfx.Additive(Vfx.Dot);
             // Dots sit 0.08 apart around the centre, so five dots span -0.16 to 0.16.
-            Quad("Folge" + i, dots[i], slab + Vector3.up * 0.02f + right * ((i - (dots.Length - 1) * 0.5f) * 0.08f) + up * 0.15f,
+            Quad("Folge" + i, dots[i], slab + Vector3.up * 0.02f + right * ((i - (dots.Length - 1) * 0.5f) * 0.08f) + toward * 0.15f,
                 Quaternion.Euler(90f, 0f, 0f), 0.06f);
         }
         // Paints the dots for the current progress; aux equals shown here, so no flip starts.
