@@ -11,7 +11,7 @@ class SilencePuzzle : ShadowPuzzle
     Vector3 center;
     const float Radius = 0.6f;
     /// <summary>
-    /// Used both as the marker count and as the base duration in seconds.
+    /// Number of markers on the circle.
     /// </summary>
     const float Markers = 20f;
     Material ringMat;
@@ -26,11 +26,11 @@ class SilencePuzzle : ShadowPuzzle
     /// <summary>
     /// 20 s at depth 0, up to 20 + 24 = 44 s at depth 3.
     /// </summary>
-    float Seconds => Markers + 8f * Mathf.Clamp(v.Data.depth, 0, 3);   // steigt mit der Tiefe
+    float Seconds => 20f + 8f * Mathf.Clamp(v.Data.depth, 0, 3);   // steigt mit der Tiefe
 
     protected override void Make()
     {
-        var dir = PuzzleKit.FreeDir(v, out float dist, out float floorY);
+        var dir = PuzzleKit.FreeDir(v, out float dist, out _);
         // Eight points on a ring just outside the circle must find floor within 0.15 m of the
         // centre's height.
         if (PuzzleKit.Spot(v, dir, v.HorizRadius + Radius + 0.1f, v.HorizRadius + 2.6f, (feet, d) =>
@@ -81,7 +81,7 @@ class SilencePuzzle : ShadowPuzzle
         glow.type = LightType.Point;
         glow.color = new Color(0.5f, 0.25f, 1f);
         glow.range = 1.8f;
-        glow.intensity = Radius;
+        glow.intensity = 0.6f;
         glow.shadows = LightShadows.None;
     }
 
