@@ -48,7 +48,7 @@ internal class DicePuzzle : ShadowPuzzle
             for (int f = 1; f <= 6; f++)
             {
                 var n = Faces[f];
-                var m = SpriteMat(PuzzleKit.DieFace(f), new Color(RollTime, 1f, 2f));
+                var m = SpriteMat(PuzzleKit.DieFace(f), new Color(1.4f, 1f, 2f));
                 var q = Quad("Seite" + f, m, Vector3.zero, Quaternion.identity, 0.081f);
                 q.transform.SetParent(die, false);
                 // The 0.001 offset lifts each face just off the cube surface.
@@ -83,7 +83,7 @@ internal class DicePuzzle : ShadowPuzzle
         {
             // Neue Ruhelage je Wuerfel, mit der gewuerfelten Zahl oben;
             // liegen beide zu nah, wird der zweite zur Seite geschoben.
-            var (g, e) = (now.aux / 10, now.aux % 10);
+            var (tens, ones) = (now.aux / 10, now.aux % 10);
             for (int d = 0; d < 2; d++)
             {
                 startPos[d] = dice[d].position;
@@ -93,7 +93,7 @@ internal class DicePuzzle : ShadowPuzzle
                 if (d == 1 && (restPos[1] - restPos[0]).magnitude < Size * 1.6f)
                     restPos[1] = restPos[0] + right * Size * 1.8f * (Vector3.Dot(restPos[0] - top, right) > 0f ? -1f : 1f);
                 restRot[d] = Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) *
-                             Quaternion.FromToRotation(Faces[Mathf.Clamp(d == 0 ? g : e, 1, 6)], Vector3.up);
+                             Quaternion.FromToRotation(Faces[Mathf.Clamp(d == 0 ? tens : ones, 1, 6)], Vector3.up);
                 spin[d] = Random.rotation;
             }
             roll = 0f;
