@@ -92,7 +92,7 @@ class SealsPuzzle : ShadowPuzzle
     }
 
     // Punkt im 3x3-Raster der Rune
-    internal static Vector2 fp(int i) => new((i % 3 - 1) * 0.42f, (i / 3 - 1) * 0.42f);
+    internal static Vector2 GridPoint(int i) => new((i % 3 - 1) * 0.42f, (i / 3 - 1) * 0.42f);
 
     // steigt mit der Tiefe eine Raumhöhe höher, jeder Platz hält Wand-Abstand
     List<(Vector3 pos, Vector3 normal)> SealSpots(float r, float y, float floorY, float ceilY, float baseAngle)
@@ -182,15 +182,15 @@ class SealsPuzzle : ShadowPuzzle
                 var key = a < b ? (a, b) : (b, a);
                 if (!strokes.Contains(key)) strokes.Add(key);
             }
-            var mirI = new HashSet<(int, int)>();   // Spiegelung querfeldein
+            var mirrored = new HashSet<(int, int)>();   // Spiegelung querfeldein
             foreach (var (a, b) in strokes)
             {
-                // Flips the column and keeps the row, so 0→2 and 5→3. ax and ay are the mirrored a
+                // Flips the column and keeps the row, so 0→2 and 5→3. ma and mb are the mirrored a
                 // and b.
-                int ax = 2 - a % 3 + a / 3 * 3, ay = 2 - b % 3 + b / 3 * 3;
-                mirI.Add(ax < ay ? (ax, ay) : (ay, ax));
+                int ma = 2 - a % 3 + a / 3 * 3, mb = 2 - b % 3 + b / 3 * 3;
+                mirrored.Add(ma < mb ? (ma, mb) : (mb, ma));
             }
-            if (!mirI.SetEquals(strokes)) break;   // nicht spiegelgleich, taugt
+            if (!mirrored.SetEquals(strokes)) break;   // nicht spiegelgleich, taugt
         }
         Texture2D Paint(bool mirror) => ShadowPuzzle.Paint(128, (u, vv, r) =>
         {
@@ -199,7 +199,7 @@ class SealsPuzzle : ShadowPuzzle
             var p = new Vector2(mirror ? -u : u, vv);
             float d = float.MaxValue;
             foreach (var (a, b) in strokes)
-                d = Mathf.Min(d, ShadowPuzzle.SegDist(p, fp(a), fp(b)));
+                d = Mathf.Min(d, ShadowPuzzle.SegDist(p, GridPoint(a), GridPoint(b)));
             // The line is fully opaque within 0.045 of a stroke and fades to zero at 0.07.
             float line = Mathf.Clamp01((0.07f - d) * 40f);
             float disc = Mathf.Clamp01((0.045f - Mathf.Abs(r - 0.86f)) * 40f);
