@@ -119,7 +119,7 @@ class SealsPuzzle : ShadowPuzzle
             for (int i = 0; i < Slots; i++) freeDirs.Add(Quaternion.Euler(0, baseAngle + i * 360f / Slots, 0) * Vector3.forward);
         }
         // Mindestabstand je nach Blickstrahl-Breite, auch am Kreis-Vorsprung
-        float sep = Mathf.Max(15f, 57.29578f * (0.272f + SealSize / 2f) / r);
+        float sep = Mathf.Max(15f, Mathf.Rad2Deg * (0.272f + SealSize / 2f) / r);
         var dirs = new List<Vector3>();
         // Spreads the picks over the free list. With 24 free directions and 7 slots, the stride is
         // 3.43 and the indices are 0, 3, 6, 10, 13, 17, 20.
