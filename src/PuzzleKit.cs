@@ -34,7 +34,7 @@ internal static class PuzzleKit
     /// In a room this is the shared Photon clock wrapped every 10000 s, which keeps millisecond
     /// precision in a float. Offline it is local game time.
     /// </summary>
-    public static float Now => !PhotonNetwork.InRoom ? Time.time : (float)(PhotonNetwork.Time % 1.0E4);
+    public static float Now => !PhotonNetwork.InRoom ? Time.time : (float)(PhotonNetwork.Time % 10000.0);
 
     #endregion
 
@@ -102,7 +102,7 @@ internal static class PuzzleKit
             {
                 float cy = colN == 1 ? 0 : Mathf.Lerp(.62f, -.62f, (float)i / (colN - 1));
                 // Scaling v by 1.42 matches the 136:96 aspect, so the pips come out round.
-                on = Mathf.Max(on, Mathf.Clamp01((.13f - new Vector2((u - cx) * 1f, (w - cy) * 1.42f).magnitude) * 30));
+                on = Mathf.Max(on, Mathf.Clamp01((.13f - new Vector2(u - cx, (w - cy) * 1.42f).magnitude) * 30));
             }
         }
         return Color.Lerp(Color.Lerp(ink, frame, mask), sparkle, on);
