@@ -165,12 +165,12 @@ namespace SelteRel
                 try { c.Tick(); } catch { }
             }
             // Fallback: einfacher Punktkreis mit verschiedener Anzahl
-            if (!pips.TryGetValue(index, out var t2) || t2 == null)
+            if (!pips.TryGetValue(index, out var pipTex) || pipTex == null)
             {
                 // The fallback draws index dots on a circle, with at least one dot. A single dot
                 // sits in the centre.
                 int n = Mathf.Max(1, index);
-                pips[index] = t2 = ShadowPuzzle.Paint(128, (u, w, _) =>
+                pips[index] = pipTex = ShadowPuzzle.Paint(128, (u, w, _) =>
                 {
                     float a = 0;
                     for (int i = 0; i < n; i++)
@@ -184,7 +184,7 @@ namespace SelteRel
                     return new Color(1, 1, 1, a);
                 });
             }
-            return t2;
+            return pipTex;
         }
         public override void Tick(bool active)
         {
