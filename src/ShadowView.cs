@@ -260,12 +260,12 @@ namespace SelteRel
             if (player == null || cam == null) return;
 
             bool hit = false;
-            Vector3 b0 = player.transform.position;
+            Vector3 feet = player.transform.position;
             // Probes at 0.3, 0.9 and 1.5 m above the feet. Any of them within 0.55 m of the box
             // counts.
             for (float h = 0.3f; h <= 1.5f && !hit; h += 0.6f)
             {
-                Vector3 p = b0 + Vector3.up * h;
+                Vector3 p = feet + Vector3.up * h;
                 hit = (dreamCol.ClosestPoint(p) - p).sqrMagnitude < 0.55f * 0.55f;
             }
             if (!hit && PuzzleKit.Clicked)
