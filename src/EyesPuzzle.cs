@@ -12,7 +12,7 @@ internal class EyesPuzzle : ShadowPuzzle
     /// <summary>
     /// Sized like Max, so Count must stay at or below 14.
     /// </summary>
-    readonly float[] nextBlink = new float[14], blinkUntil = new float[14];
+    readonly float[] nextBlink = new float[Max], blinkUntil = new float[Max];
     float waitUntil;
     int Real => ShadowRules.EyesReal(v.Data.depth);
     int Count => Real + ShadowRules.EyesFake(v.Data.depth);
@@ -94,6 +94,6 @@ internal class EyesPuzzle : ShadowPuzzle
         // Further clicks are ignored for 0.4 s after a pick.
         waitUntil = Time.time + .4f;
         // The eye index is sent, not its bit.
-        Send(5, pick);
+        Send(ShadowObjects.ActPick, pick);
     }
 }

@@ -11,7 +11,7 @@ class SilencePuzzle : ShadowPuzzle
     Vector3 center;
     const float Radius = 0.6f;
     /// <summary>
-    /// Used both as the marker count and as the base duration in seconds.
+    /// Number of markers on the circle.
     /// </summary>
     const float Markers = 20f;
     Material ringMat;
@@ -26,11 +26,11 @@ class SilencePuzzle : ShadowPuzzle
     /// <summary>
     /// 20 s at depth 0, up to 20 + 24 = 44 s at depth 3.
     /// </summary>
-    float Seconds => Markers + 8f * Mathf.Clamp(v.Data.depth, 0, 3);   // steigt mit der Tiefe
+    float Seconds => 20f + 8f * Mathf.Clamp(v.Data.depth, 0, 3);   // steigt mit der Tiefe
 
     protected override void Make()
     {
-        var dir = PuzzleKit.FreeDir(v, out float dist, out float floorY);
+        var dir = PuzzleKit.FreeDir(v, out float dist, out _);
         // Eight points on a ring just outside the circle must find floor within 0.15 m of the
         // centre's height.
         if (PuzzleKit.Spot(v, dir, v.HorizRadius + Radius + 0.1f, v.HorizRadius + 2.6f, (feet, d) =>
@@ -81,7 +81,7 @@ class SilencePuzzle : ShadowPuzzle
         glow.type = LightType.Point;
         glow.color = new Color(0.5f, 0.25f, 1f);
         glow.range = 1.8f;
-        glow.intensity = Radius;
+        glow.intensity = 0.6f;
         glow.shadows = LightShadows.None;
     }
 
@@ -150,7 +150,7 @@ class SilencePuzzle : ShadowPuzzle
                     string why = !inCircle ? "Kreis verlassen" : moves ? "bewegt" : loudT >= 0.15f ? "zu laut" : turnT >= 0.2f ? "umgesehen" : "gegriffen";
                     Plugin.Log.LogInfo($"[SelteRel][SCHATTEN] #{v.Data.id} Stille gebrochen: {why} nach {time:0.0} s");
                     // Phase 3 stops the circle from re-arming right away after a failure is sent.
-                    phase = 3; time = 0; Send(2, 0);   // neu beginnen
+                    phase = 3; time = 0; Send(ShadowObjects.ActError, 0);   // neu beginnen
                 }
                 else
                 {
@@ -169,7 +169,7 @@ class SilencePuzzle : ShadowPuzzle
 
                     if (time >= Seconds)
                     {
-                        phase = 3; time = 0; Send(3, 0);   // gelöst
+                        phase = 3; time = 0; Send(ShadowObjects.ActDone, 0);   // gelöst
                     }
                 }
                 break;
