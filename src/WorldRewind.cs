@@ -192,9 +192,9 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
             w.objs.Add(s);
         }
 
-        var dir = EnemyDirector.instance;
-        if (dir != null)
-            foreach (var ep in dir.enemiesSpawned)
+        var director = EnemyDirector.instance;
+        if (director != null)
+            foreach (var ep in director.enemiesSpawned)
             {
                 if (ep == null || Compat.IsPhantom(ep)) continue;
                 var e = SoulEffects.En(ep);
