@@ -50,8 +50,8 @@ internal class OracleScene
     int offerState;
     float offerStart;
     string farewell;
-    OfferCard? freeCard;
-    OfferCard? paidCard;
+    OfferCard freeCard;
+    OfferCard paidCard;
     public Vector3 Spawn { get; private set; }
     public bool Done { get; private set; }
 
@@ -212,7 +212,7 @@ internal class OracleScene
     /// Shared across scene instances and by both the real and the mirrored build; each is created
     /// on first use only.
     /// </summary>
-    static Material? obsidian, goldInlay, glyph;
+    static Material obsidian, goldInlay, glyph;
 
     /// Der Kranz: 12 Stelen mit goldener Sichel, dazu Bühnenkante, Stufe und Goldringe auf der Bühne sowie drei
     /// flache Ringe im Boden.
@@ -437,7 +437,7 @@ internal class OracleScene
         Transform t;
         TextMeshPro label;
         Light light;
-        Material? mat;
+        Material mat;
         float side;
         float scale = 0.01f;
         float taken = -1f, faded = -1f;
@@ -478,7 +478,7 @@ internal class OracleScene
         public void Take(Transform to) { taken = 0f; takeTo = to; }
         public void Fade() { faded = 0f; }
 
-        public void Tick(OracleFigure fig, Camera? cam, bool hover)
+        public void Tick(OracleFigure fig, Camera cam, bool hover)
         {
             if (t == null) return;
             float dt = Time.deltaTime;
@@ -548,7 +548,7 @@ internal class OracleScene
             if (offer.paid != null) paidCard = OfferCard.Make(root, offer.paid, 3, true, -side, figure);
         }
 
-        OfferCard? hover = null;
+        OfferCard hover = null;
         if (offerState == 1 && cam != null)
         {
             // Only a card within 11 degrees of the view centre counts as looked at; if both are

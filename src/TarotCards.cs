@@ -22,7 +22,7 @@ internal class TarotCards : MonoBehaviour, IOnEventCallback
     public const byte Ev = 174;
     internal const int MsgSetup = 0, MsgUse = 1, MsgGift = 2, MsgGoal = 3;
 
-    internal static TarotCards? Instance;
+    internal static TarotCards Instance;
     private void Awake() { Instance = this; PhotonNetwork.AddCallbackTarget(this); }
     private void OnDestroy() { PhotonNetwork.RemoveCallbackTarget(this); if (Instance == this) Instance = null; }
 
@@ -93,7 +93,7 @@ internal class TarotCards : MonoBehaviour, IOnEventCallback
     private int testRank;
 
     /// <summary>Host: eine Karte in die Welt legen (PhysGrabObject mit Netz-View).</summary>
-    internal GameObject? SpawnCard(Vector3 pos, int rank)
+    internal GameObject SpawnCard(Vector3 pos, int rank)
     {
         var crystal = SoulCrystals.CrystalItem();
         if (crystal == null) { Plugin.Log.LogWarning("[SelteRel][TAROT] kein Power-Crystal-Item gefunden"); return null; }
@@ -279,7 +279,7 @@ internal class TarotCard : MonoBehaviour
 {
     public int rank = 1;
     internal bool consumed;
-    private PhysGrabObject pgo = null!;
+    private PhysGrabObject pgo;
     private float cooldown;
 
     private void Start() => pgo = GetComponent<PhysGrabObject>();
@@ -327,7 +327,7 @@ internal static class TarotDropPatch
         catch (System.Exception ex) { Plugin.Log.LogWarning("[SelteRel][TAROT] " + ex.Message); }
     }
 
-    private static EnemyHealth? Health(EnemyParent ep)
+    private static EnemyHealth Health(EnemyParent ep)
     {
         var enemy = Acc.Get<Enemy>(ep, "Enemy");
         return enemy != null && Acc.Get<bool>(enemy, "HasHealth") ? Acc.Get<EnemyHealth>(enemy, "Health") : null;
@@ -339,9 +339,9 @@ internal static class TarotDropPatch
 internal static class TarotArt
 {
     internal static readonly Color Gold = new(1f, 0.78f, 0.35f);
-    private static readonly Texture2D?[] fronts = new Texture2D[4];
-    private static readonly Sprite?[] icons = new Sprite[4];
-    private static Texture2D? back;
+    private static readonly Texture2D[] fronts = new Texture2D[4];
+    private static readonly Sprite[] icons = new Sprite[4];
+    private static Texture2D back;
     private const int Wd = 160, Ht = 270;
 
     private static float Hash(int x, int y)
