@@ -276,7 +276,6 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
 
     private IEnumerator Restore(World w)
     {
-        const string wTag = "[SelteRel][REWIND]";
         var respawned = new List<(GameObject go, ObjSnap snap)>();
         var lateEquipped = new List<ObjSnap>();
 
@@ -298,7 +297,7 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
             var eq = p.GetComponent<ItemEquippable>();
             if (eq != null && eq.IsEquipped()) continue;
             try { p.DestroyPhysGrabObject(); removed++; }
-            catch (Exception e) { Plugin.Log.LogWarning($"{wTag} Entfernen: {e.Message}"); }
+            catch (Exception e) { Plugin.Log.LogWarning($"{LogTag} Entfernen: {e.Message}"); }
         }
         var values = new List<(int, float, float)>();
 
@@ -378,7 +377,7 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
                     es.ep.Despawn();
                 }
             }
-            catch (Exception e) { Plugin.Log.LogWarning($"{wTag} Gegner {es.ep.enemyName}: {e.Message}"); }
+            catch (Exception e) { Plugin.Log.LogWarning($"{LogTag} Gegner {es.ep.enemyName}: {e.Message}"); }
 
             var view = es.ep.GetComponent<PhotonView>();
             // Only enemies alive at the snapshot send their health to peers.
@@ -397,8 +396,8 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
             if (want != now && want != ExtractionPoint.State.Idle)
             {
                 try { SetState(es.point, want); }
-                catch (Exception e) { Plugin.Log.LogWarning($"{wTag} Extraktion: {e.Message}"); }
-                Plugin.Log.LogInfo($"{wTag} Extraktion {es.point.name}: {now} -> {want}");
+                catch (Exception e) { Plugin.Log.LogWarning($"{LogTag} Extraktion: {e.Message}"); }
+                Plugin.Log.LogInfo($"{LogTag} Extraktion {es.point.name}: {now} -> {want}");
             }
 
             // Die Sperre wird an alle Mitspieler verteilt.
@@ -427,7 +426,7 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
             PhotonNetwork.RaiseEvent(EvWorld, payload, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, ExitGames.Client.Photon.SendOptions.SendReliable);
         ApplyShared(payload, w.current);
 
-        Plugin.Log.LogInfo($"{wTag} Welt zurück: {moved} Objekte versetzt, {kept} wiederhergestellt, {removed} entfernt, Geld {nowMoney} -> {w.currency}, Extraktionen fertig {w.completed}");
+        Plugin.Log.LogInfo($"{LogTag} Welt zurück: {moved} Objekte versetzt, {kept} wiederhergestellt, {removed} entfernt, Geld {nowMoney} -> {w.currency}, Extraktionen fertig {w.completed}");
 
         // Despawn and Spawn happen one frame apart.
         yield return null; // ein Bild abwarten
@@ -441,7 +440,7 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
             {
                 AccessTools.Method(typeof(EnemyParent), "Spawn").Invoke(es.ep, null);
             }
-            catch (Exception e) { Plugin.Log.LogWarning($"{wTag} Wiederbeleben: {e.Message}"); }
+            catch (Exception e) { Plugin.Log.LogWarning($"{LogTag} Wiederbeleben: {e.Message}"); }
         }
 
         // After 0.8 s, objects that drifted more than about 0.71 m (squared distance above 0.5)
@@ -551,7 +550,7 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
                 if (comp != null && !object.Equals(st.GetValue(comp), val))
                     update.Invoke(comp, new object[] { val });
         }
-        catch (Exception e) { Plugin.Log.LogWarning($"{wTag()} Gegner-Zustand: {e.Message}"); }
+        catch (Exception e) { Plugin.Log.LogWarning($"{LogTag} Gegner-Zustand: {e.Message}"); }
     }
 
     private static void Place(PhysGrabObject p, ObjSnap s)
@@ -579,7 +578,7 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
             }
             p.transform.SetPositionAndRotation(s.pos, s.rot);
         }
-        catch (Exception e) { Plugin.Log.LogWarning($"{wTag()} Versetzen: {e.Message}"); }
+        catch (Exception e) { Plugin.Log.LogWarning($"{LogTag} Versetzen: {e.Message}"); }
     }
 
     private static int ViewOf(PhysGrabObject p)
@@ -655,7 +654,7 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
         string key = name.Replace("(Clone)", "").Trim();
         if (!prefabs.TryGetValue(key, out var pr))
         {
-            Plugin.Log.LogInfo($"{wTag()} keine Vorlage für \"{key}\"");
+            Plugin.Log.LogInfo($"{LogTag} keine Vorlage für \"{key}\"");
             return null;
         }
 
@@ -665,7 +664,7 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
                 return PhotonNetwork.InstantiateRoomObject(pr.path, pos, rot);
             return pr.fallback != null ? UnityEngine.Object.Instantiate(pr.fallback, pos, rot) : null;
         }
-        catch (Exception e) { Plugin.Log.LogWarning($"{wTag()} {key} neu erzeugen: {e.Message}"); return null; }
+        catch (Exception e) { Plugin.Log.LogWarning($"{LogTag} {key} neu erzeugen: {e.Message}"); return null; }
     }
 
     // ------------------------------------------------------------------ Abgleich der Mitspieler
@@ -776,10 +775,10 @@ internal class WorldRewind : MonoBehaviour, IOnEventCallback
         // The host already applied the same payload in Restore.
         if (PhotonNetwork.IsMasterClient) return;
         try { ApplyShared((object[])e.CustomData); }
-        catch (Exception ex) { Plugin.Log.LogWarning($"{wTag()} Welt-Daten: {ex.Message}"); }
+        catch (Exception ex) { Plugin.Log.LogWarning($"{LogTag} Welt-Daten: {ex.Message}"); }
     }
 
-    private static string wTag() => "[SelteRel][REWIND]";
+    private const string LogTag = "[SelteRel][REWIND]";
 
     // ------------------------------------------------------------------ Stände
 
