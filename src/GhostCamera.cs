@@ -12,12 +12,12 @@ namespace SelteRel;
 /// </summary>
 internal static class GhostCameraExt
 {
-    public static PlayerLocalCamera localCamera(this PlayerAvatar a)
+    public static PlayerLocalCamera LocalCamera(this PlayerAvatar a)
     {
         return Acc.Get<PlayerLocalCamera>(a, "localCamera");
     }
 
-    public static void headEnergySet(this SpectateCamera sc, float v)
+    public static void SetHeadEnergy(this SpectateCamera sc, float v)
     {
         Acc.Set(sc, "headEnergy", v);
     }

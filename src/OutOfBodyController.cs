@@ -238,7 +238,7 @@ internal class OutOfBodyController : MonoBehaviour, IOnEventCallback
         }
         a.transform.position = pos;
         Physics.SyncTransforms();
-        PlayerLocalCamera cam = GhostCameraExt.localCamera(a);
+        PlayerLocalCamera cam = GhostCameraExt.LocalCamera(a);
         if (cam != null) cam.Teleported();
     }
 

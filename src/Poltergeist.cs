@@ -304,7 +304,7 @@ namespace SelteRel
                 mainCam.transform.localPosition = Vector3.zero;
                 mainCam.transform.localRotation = Quaternion.identity;
                 AudioManager.instance.AudioListener.TargetPositionTransform = mainCam.transform;
-                GhostCameraExt.localCamera(me).Teleported();
+                GhostCameraExt.LocalCamera(me).Teleported();
                 if (head != null) head.SpectatedSet(false);
                 Acc.Set(sc, "player", null);
                 Acc.Set(sc, "playerOverride", null);
