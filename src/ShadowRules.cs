@@ -13,28 +13,28 @@ namespace SelteRel
         /// Every rule below clamps depth to 0..3, so difficulty stops growing after depth 3 and a
         /// negative depth acts like 0.
         /// </summary>
-        private static int D(int depth) => Mathf.Clamp(depth, 0, 3);
+        private static int ClampDepth(int depth) => Mathf.Clamp(depth, 0, 3);
 
         /// <summary>
         /// Depth 2 gives 1000 * 1.8 = 1800; depth 3 and above give 2200.
         /// </summary>
-        public static int CallFullFor(int depth) => Mathf.RoundToInt(CallFull * (1f + 0.4f * D(depth)));
-        public static int EyesReal(int depth) => 5 + D(depth);
-        public static int EyesFake(int depth) => 3 + D(depth);
-        public static int CandleLength(int depth) => 4 + D(depth);
+        public static int CallFullFor(int depth) => Mathf.RoundToInt(CallFull * (1f + 0.4f * ClampDepth(depth)));
+        public static int EyesReal(int depth) => 5 + ClampDepth(depth);
+        public static int EyesFake(int depth) => 3 + ClampDepth(depth);
+        public static int CandleLength(int depth) => 4 + ClampDepth(depth);
         /// <summary>
         /// Integer division gives 2 rounds at depth 0-1 and 3 rounds at depth 2-3.
         /// </summary>
-        public static int CupsRounds(int depth) => 2 + D(depth) / 2;
-        public static int CupsSwaps(int depth) => 6 + 2 * D(depth);
-        public static float CupsSpeed(int depth) => 1f + 0.3f * D(depth);
-        public static int HiLoStreak(int depth) => 3 + D(depth);
+        public static int CupsRounds(int depth) => 2 + ClampDepth(depth) / 2;
+        public static int CupsSwaps(int depth) => 6 + 2 * ClampDepth(depth);
+        public static float CupsSpeed(int depth) => 1f + 0.3f * ClampDepth(depth);
+        public static int HiLoStreak(int depth) => 3 + ClampDepth(depth);
         /// <summary>
         /// Depth 0 gives 3 throws, depth 1-2 give 2, and depth 3 gives 1.
         /// </summary>
-        public static int DiceThrows(int depth) => D(depth) == 0 ? 3 : D(depth) >= 3 ? 1 : 2;
-        public static int Wisps(int depth) => 5 + D(depth);
-        public static float WispSpeed(int depth) => 1f + 0.25f * D(depth);
+        public static int DiceThrows(int depth) => ClampDepth(depth) == 0 ? 3 : ClampDepth(depth) >= 3 ? 1 : 2;
+        public static int Wisps(int depth) => 5 + ClampDepth(depth);
+        public static float WispSpeed(int depth) => 1f + 0.25f * ClampDepth(depth);
 
         /// <summary>
         /// Counts the set bits, for progress values that are stored as bit masks.
